@@ -1,0 +1,9 @@
+namespace AlviDor
+{
+    /// <summary>
+    /// Empty class.
+    /// </summary>
+    public class Class1
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrataTia
+{
+    /// <summary>
+    /// Empty class with no members; nothing in this file depends on it.
+    /// </summary>
+    public class Class1
+    {
+    }
+}
