@@ -75,8 +75,8 @@ namespace BeldaRex
                         // recreated empty before writing.
                         if (!File.Exists(ErrorLog.strLogFilePath))
                         {
-                            // Returns false when the path has no backslash or the directory cannot
-                            // be created. Nothing is logged in that case.
+                            // Returns false when the path has no directory separator or the directory
+                            // cannot be created. Nothing is logged in that case.
                             if (CheckDirectory(ErrorLog.strLogFilePath))
                             {
                                 // Opening and closing the stream only creates the file. The entry
@@ -438,8 +438,8 @@ namespace BeldaRex
             {
                 int intLastIndexOf;
 
-                // Searches for the last backward slash in the string
-                intLastIndexOf = strLogPath.Trim().LastIndexOf("\\");
+                // Searches for the last directory separator in the string
+                intLastIndexOf = strLogPath.Trim().LastIndexOf(Path.DirectorySeparatorChar);
                 string dirToWriteTo = strLogPath.Trim().Substring(0, intLastIndexOf);
                 if (!Directory.Exists(dirToWriteTo))
                 {
@@ -495,7 +495,7 @@ namespace BeldaRex
 
         public static void SendEmail(string Subject, string Message, Boolean async,Boolean report)
         {
-            Zu3DWebService wp = new Zu3DWebService();
+            TalvoVio wp = new TalvoVio();
 
             // Calling GetLogFilePath creates the file if needed, so an empty log is still sent
             // instead of failing to open.
