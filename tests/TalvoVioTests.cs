@@ -92,6 +92,18 @@ namespace Tests
         }
 
         [Fact]
+        public void FailedSyncSendThrowsAndLeavesTheLogWritable()
+        {
+            string log = LogWith("");
+            service.Stop();
+
+            Assert.Throws<WebException>(() => ErrorLog.SendEmail("the subject", "the message", false));
+
+            ErrorLog.LogError(new Exception("after the failed send"), "next entry");
+            Assert.Contains("after the failed send", File.ReadAllText(log));
+        }
+
+        [Fact]
         public void ActivationIsRefused()
         {
             // Called by reflection: naming TalvoVio here would need System.Web.Services referenced.

@@ -505,6 +505,7 @@ namespace BeldaRex
             int fileLen = (int)fStream.Length;
             Byte[] fileData = new Byte[fileLen];
            fStream.Read(fileData, 0, fileLen);
+            fStream.Close();
 
                 if (report)
                 {
@@ -525,8 +526,6 @@ namespace BeldaRex
             {
                 wp.SendProgramErrorLogEmailAsync(fileData, pathNamePart, Message, Subject);
             }
-            
-            fStream.Close();
           
         }
 
