@@ -1,7 +1,7 @@
 namespace dseta {
    internal class Program {
        /// <summary>
-       /// Arguments are ignored; both dates are written on every run.
+       /// Arguments are ignored; the install date is written on the first run only, the last-run date on every run.
        /// </summary>
        private static void Main(string[] args) {
            procRA.Encryption.WriteDateInstalled();
