@@ -106,12 +106,9 @@ namespace Tests
         [Fact]
         public void ActivationIsRefused()
         {
-            // Called by reflection: naming TalvoVio here would need System.Web.Services referenced.
-            Type client = typeof(FilmInfo).Assembly.GetType("BeldaRex.TalvoVio");
-            object[] args = { "REG-CODE", "HARDWARE", null, null };
-            Assert.False((bool)client.GetMethod("ActivateProduct").Invoke(Activator.CreateInstance(client), args));
-            Assert.Null(args[2]);
-            Assert.Null(args[3]);
+            Assert.False(new TalvoVio().ActivateProduct("REG-CODE", "HARDWARE", out string code, out string product));
+            Assert.Null(code);
+            Assert.Null(product);
         }
     }
 }
