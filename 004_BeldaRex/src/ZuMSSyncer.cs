@@ -1,4 +1,3 @@
-using ZuErrorLogging;
 using Microsoft.Synchronization;
 using Microsoft.Synchronization.Files;
 using System;
@@ -156,10 +155,8 @@ namespace BeldaRex
                 SyncOrchestrator agent = new SyncOrchestrator();
                 agent.LocalProvider = sourceProvider;
                 agent.RemoteProvider = destinationProvider;
-                // Download pulls from RemoteProvider into LocalProvider, but the local provider
-                // here is the source. The direction of flow therefore depends on this pairing, so
-                // changing either side will change which folder is written to.
-                agent.Direction = SyncDirectionOrder.Download; // Sync source to destination
+                // Upload applies the local provider's (the source's) changes to the remote one.
+                agent.Direction = SyncDirectionOrder.Upload; // Sync source to destination
 
 
                 // Subscribe to events to report progress.

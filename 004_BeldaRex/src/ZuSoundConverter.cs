@@ -915,7 +915,7 @@ namespace BeldaRex
                 File.Delete(tmpWaveFilename);
             }
             float lastPercentDone = 0;
-            WaveFileWriter.CreateWaveFileReportProgressBytesRead = (b, f) =>
+            Action<long> reportProgressBytesRead = b =>
             {
                 if (ConvertSoundProgressChanged != null)
                 {
@@ -935,10 +935,16 @@ namespace BeldaRex
 #pragma warning disable 618
                 using (var resampler = new MediaFoundationResampler(songAsset, waveFormat))
 #pragma warning restore 618
+                using (var writer = new WaveFileWriter(nextFileToMake.FullPathAndFilename, resampler.WaveFormat))
                 {
-                    // The shared progress callback is static on WaveFileWriter, so it is set
-                    // before the task starts writing.
-                    WaveFileWriter.CreateWaveFile(nextFileToMake.FullPathAndFilename, resampler);
+                    // Progress is reported as the bytes of the source read so far.
+                    var buffer = new byte[resampler.WaveFormat.AverageBytesPerSecond * 4];
+                    int read;
+                    while ((read = resampler.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        writer.Write(buffer, 0, read);
+                        reportProgressBytesRead(songAsset.Position);
+                    }
                 }
                 songAsset.Dispose();
 
