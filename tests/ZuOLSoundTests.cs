@@ -10,18 +10,18 @@ namespace Tests
 {
     // OpenAL's context is one per process, so these tests run one at a time.
     [Collection("OpenAL")]
-    public class ZuOLSoundTests
+    public class ZuOLSoundTests : IDisposable
     {
         // Two converted sub-files, as ZuSoundConverter lays them out: bytes [0, 26460) in the first
         // and [26460, 52920) in the second, 0.15 s each at 44100 Hz, 16 bits, stereo.
         const int FileBytes = 26460;
         readonly string[] files = new string[2];
+        readonly string folder = Path.Combine(Path.GetTempPath(), "ZuOLSoundTests", Guid.NewGuid().ToString());
 
         public ZuOLSoundTests()
         {
             // There is no audio device here; OpenAL Soft's null output plays in real time.
             Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
-            string folder = Path.Combine(Path.GetTempPath(), "ZuOLSoundTests", Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             for (int f = 0; f < files.Length; f++)
             {
@@ -30,6 +30,11 @@ namespace Tests
                     for (int i = 0; i < FileBytes; i++)
                         writer.WriteByte((byte)(f + 1));
             }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
         }
 
         ZuOLSound NewSound()
