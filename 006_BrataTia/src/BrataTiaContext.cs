@@ -164,6 +164,19 @@ namespace BrataTia
             gc.DrawImage(img.Img, RectangleFToRect(destRect));
         }
 
+        /// <summary>
+        /// Draws the sourceRect part of the image scaled into destRect; parts of sourceRect outside
+        /// the image stay empty.
+        /// </summary>
+        public void DrawImage(ZuImage img, RectangleF destRect, RectangleF sourceRect, bool withTransparency)
+        {
+            var sx = destRect.Width / sourceRect.Width;
+            var sy = destRect.Height / sourceRect.Height;
+            gc.PushClip(new RectangleGeometry(destRect));
+            gc.DrawImage(img.Img, new Rect(destRect.X - sourceRect.X * sx, destRect.Y - sourceRect.Y * sy, img.Width * sx, img.Height * sy));
+            gc.Pop();
+        }
+
         // used to show saved images that have been open using LoadImageFromFile
         // this function receives an destination rectangle and the saved image , 
         // then scales the souce to match detsination rect 
@@ -173,7 +186,7 @@ namespace BrataTia
             {
                 return;
             }
-            if (img.Type == CachedGraphics.GraphicType.Image)
+            if (img.Type == CachedGraphics.GraphicsType.ZuImage)
             {
                 gc.DrawImage(((ZuImage)img).Img, destRect);
             }
@@ -225,6 +238,7 @@ namespace BrataTia
                     break;
 
                 case ZuImageTools.ResizeImageMode.Stretch:
+                case ZuImageTools.ResizeImageMode.IntendedNonConformedImage:
                     comboTtrans.Scale(sx, sy);
                     imgSrcRect = new RectangleF(destRect.X, destRect.Y,destRect.Width / sx,destRect.Height / sy);
                     break;

@@ -10,7 +10,9 @@ namespace BrataTia {
     [JsonObject(MemberSerialization.OptIn)]
     public class TextPaintInfo {
         public enum FillMode {
-            Solid, Gradient
+            Solid, Gradient,
+            // Gradient runs vertically (bottom to top), so these two are the same modes.
+            Flat = Solid, GradientVert = Gradient
         }
 
         [JsonProperty]

@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace BrataTia
 {
@@ -314,7 +315,14 @@ namespace BrataTia
             Normal,
             Rubber,
             Replacer,
-            Magic
+            Magic,
+            // The brush that paints the chosen source picture, which is what Magic does.
+            MagicRubber = Magic,
+            MagicSourceRemove,
+            MagicSourceMask,
+            Erase,
+            Fix,
+            None
         }
 
         public enum BrushShape
@@ -322,7 +330,9 @@ namespace BrataTia
             Circle,
             Square,
             Triangle,
-            Octagon
+            Octagon,
+            // Circle brushes are already soft-edged by Fuzziness.
+            RoundFuzzy = Circle
         }
 
         /// <summary>

@@ -15,7 +15,9 @@ namespace BrataTia
         public enum FontMode
         {
             Custom,
-            System
+            System,
+            // An installed font, such as Arial.
+            Normal = System
         }
 
         [JsonProperty] FontMode _fontMode;

@@ -1,6 +1,3 @@
-using ZuErrorLogger;
-using BrataTia.ComputationalGeometry;
-using BrataTia.MachineLearning;
 using System.Drawing;
 using System.Windows;
 
@@ -10,7 +7,10 @@ namespace BrataTia
     {
         Original,
         Method2,
-        iOS
+        iOS,
+        // The chroma engine's default: the keying of Method2 (ApplyChroma2), which video frames
+        // get directly.
+        Three = Method2
     }
     /// <summary>
     /// Several names share one value because they describe the same transform; for example

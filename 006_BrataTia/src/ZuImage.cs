@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.IO;
-using ZuVCDisplay;
 
 using System.Drawing;
 using System.Windows.Media.Imaging;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using BeldaRex;
@@ -311,7 +312,7 @@ namespace BrataTia
 
                         foreach (PathFigure pf in pgop.Figures)
                         {                            
-                            foreach (PathSegment ps in pf.Segments)
+                            foreach (System.Windows.Media.PathSegment ps in pf.Segments)
                             {
                                 if (ps is PolyLineSegment)
                                 {

@@ -314,7 +314,10 @@ namespace BrataTia
         {
             Zoom,
             Stretch,
-            Center
+            Center,
+            // Images meant not to conform to the frame ratio; their drawing layer is rebuilt to
+            // the frame ratio, and they are drawn stretched to the frame.
+            IntendedNonConformedImage
         }
 
 
@@ -1302,7 +1305,7 @@ namespace BrataTia
         /// Builds a flood-fill outline starting from pos, matching pixels to the colour at that
         /// point within threshold.
         /// </summary>
-        public static ZuPath FillGraphicsPathMaker(ZuImage img, System.Drawing.Point pos, byte threshold)
+        public static ZuPath FillGraphicsPathMaker(ZuImage img, Point pos, byte threshold)
         {
             var pixData = new ZuPixelData(img);
             var col = pixData.GetPixelColor(new PointF(pos.X, pos.Y));
@@ -1350,7 +1353,7 @@ namespace BrataTia
                 // DelayCreation reads only the header, so the size is available without decoding
                 // the pixels.
                 var frame = BitmapFrame.Create(fs, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
-                return new System.Drawing.Size(frame.PixelWidth, frame.PixelHeight);
+                return new SizeF(frame.PixelWidth, frame.PixelHeight);
             }
         }
 

@@ -18,7 +18,10 @@ namespace BrataTia
 
         public enum ComboOrder
         {
-            ScaleRotateTranslate
+            ScaleRotateTranslate,
+            // Scale, rotate, then translate by X and Y times the two adjust ratios: what ToMatrix
+            // builds for either order.
+            SrtRxRyT
         }
 
         /// <summary>

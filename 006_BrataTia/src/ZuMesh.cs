@@ -1,6 +1,3 @@
-using ZuErrorLogger;
-using BrataTia.ComputationalGeometry;
-using BrataTia.MachineLearning;
 using Newtonsoft.Json;
 using System.Windows.Media.Animation;
 

@@ -2,10 +2,8 @@ using AForge.Video.FFMPEG;
 using Newtonsoft.Json;
 using System;
 using System.IO;
-using ZuVCWrapper;
 using System.Collections.Generic;
 using System.Windows.Media.Imaging;
-using ZuErrorLogger;
 using System.Threading;
 
 namespace BrataTia
@@ -46,7 +44,8 @@ namespace BrataTia
         [JsonProperty]
         private bool previewCreated;
         private Size previewOutSize, productionOutSize;
-        public enum VideoMode { Preview, Production };
+        // Playback (per frame and in real time) reads preview frames.
+        public enum VideoMode { Preview, Production, NormalMO = Preview, Realtime = Preview };
         private VideoMode videoMode;
         private string fullPath="";
         [JsonProperty]
@@ -112,12 +111,12 @@ namespace BrataTia
 			} while ( exceptionRaised && tolerance<100 );
 		}
         public event EventHandler PreviewCreationStarted;
-        public event EventHandler PreviewCreationFinished;
-        public event EventHandler<System.ComponentModel.ProgressChangedEventArgs> PreviewCreationProgressChanged;
+        public override event EventHandler PreviewCreationFinished;
+        public override event EventHandler<System.ComponentModel.ProgressChangedEventArgs> PreviewCreationProgressChanged;
 
-        public event EventHandler ProductionConversionStarted;
-        public event EventHandler ProductionConversionFinished;
-        public event EventHandler<System.ComponentModel.ProgressChangedEventArgs> ProductionConversionProgressChanged;
+        public override event EventHandler ProductionConversionStarted;
+        public override event EventHandler ProductionConversionFinished;
+        public override event EventHandler<System.ComponentModel.ProgressChangedEventArgs> ProductionConversionProgressChanged;
         public bool PreviewCreated { get { return previewCreated; } }
 
         public Size PreviewOutSize
@@ -143,7 +142,7 @@ namespace BrataTia
         /// The preview path is the same as the full path, so the preview counts as finished
         /// whenever the video file already exists.
         /// </summary>
-        public void Setup(string pathToProjectVideoFolder, string vidFilename, double frRate, Size outputSize)
+        public override void Setup(string pathToProjectVideoFolder, string vidFilename, double frRate, Size outputSize)
         {
                previewOutSize = outputSize;
                videoFilename = vidFilename;
@@ -437,7 +436,7 @@ namespace BrataTia
         }
         
         public Action<string,double> AudioExtracted;
-        public void ExtractAudio(string fullPathToProjectSoundFolder)
+        public override void ExtractAudio(string fullPathToProjectSoundFolder)
         {
             var vcWrap = new ZuVCWrapper.ZuVCWrapper();
             
@@ -463,7 +462,7 @@ namespace BrataTia
             vcWrap.ExtractAudioAsWav(fullAssetPath, destfile);
         }
 
-        public event EventHandler ReadyForPreviewFramesToBeRead;
+        public override event EventHandler ReadyForPreviewFramesToBeRead;
         public EventHandler<string> VideoConversionFailed;
         private void CreatePreviewVideo(string sourcePath, Action finishedAction)
         {
@@ -556,7 +555,7 @@ namespace BrataTia
               };
 
         }
-        public void CancelConversion()
+        public override void CancelConversion()
         {
             // Completion handlers remove wrappers from this list, so this loop can fail if a
             // conversion finishes while it runs.

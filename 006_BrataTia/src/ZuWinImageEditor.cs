@@ -1,4 +1,3 @@
-using BrataTia.ComputationalGeometry;
 using System.Windows;
 using System.Windows.Media.Imaging;
 
