@@ -76,7 +76,7 @@ namespace Tests
         {
             string src = Video("a.mp4");
             var vc = new VC();
-            var progress = Wait(vc, () => vc.ConvertToX264(src, F("c.mp4"), 0.5, 2.5));
+            var progress = Wait(vc, () => vc.ConvertToX264(src, F("c.mp4"), 1, null));
             Assert.NotEmpty(progress);
             Assert.All(progress, p => Assert.InRange(p, 0, 100));
             var info = new VC();
@@ -103,7 +103,9 @@ namespace Tests
 
             Tool("ffmpeg", "-v error -y -f lavfi -i testsrc=size=640x480:rate=25:duration=60 -c:v mpeg4 " + F("long.avi"));
             var cancelled = new VC();
-            Assert.Contains(-1, Wait(cancelled, () => cancelled.ConvertToX264(F("long.avi"), F("out.mp4")), true));
+            var progress = Wait(cancelled, () => cancelled.ConvertToX264(F("long.avi"), F("out.mp4")), true);
+            Assert.Contains(-1, progress);
+            Assert.True(progress.Max() < 90);   // stopped, not run to the end
             Assert.False(File.Exists(F("out.mp4")));
         }
 
