@@ -137,7 +137,10 @@ namespace ZuVCWrapper
             return p.StandardInput;
         }
 
-        /// <summary>Stops the running job, deletes its output and raises OnCancelled; with no job started yet it raises OnCancelled at once.</summary>
+        /// <summary>
+        /// Stops the job, deletes its output and has it raise OnCancelled instead of OnCompleted. A job
+        /// not started yet is cancelled when it starts (the export cancels during the sound mix).
+        /// </summary>
         public void Cancel()
         {
             Process p;
@@ -149,12 +152,7 @@ namespace ZuVCWrapper
                 cancelled = true;
                 p = process;
             }
-            if (p == null)
-            {
-                if (OnCancelled != null)
-                    OnCancelled(this, EventArgs.Empty);
-            }
-            else if (!p.HasExited)
+            if (p != null && !p.HasExited)
                 p.Kill();
         }
 
@@ -167,14 +165,14 @@ namespace ZuVCWrapper
             Task.Factory.StartNew(() =>
             {
                 Probe(sourcePath);
-                Process p;
+                Process p = null;
                 lock (locker)
-                {
-                    if (cancelled)
-                        return;
-                    p = process = Start(args, false);
-                }
-                Finish(p, (endSeconds ?? Duration) - (startSeconds ?? 0), destPath, null);
+                    if (!cancelled)
+                        p = process = Start(args, false);
+                if (p != null)
+                    Finish(p, (endSeconds ?? Duration) - (startSeconds ?? 0), destPath, null);
+                else if (OnCancelled != null)
+                    OnCancelled(this, EventArgs.Empty);
             });
         }
 

@@ -107,6 +107,11 @@ namespace Tests
             Assert.Contains(-1, progress);
             Assert.True(progress.Max() < 90);   // stopped, not run to the end
             Assert.False(File.Exists(F("out.mp4")));
+
+            var early = new VC();
+            early.Cancel();   // as the export does when cancelled during the sound mix
+            Assert.Equal(new[] { -1 }, Wait(early, () => early.ConvertToX264(F("long.avi"), F("out.mp4"))));
+            Assert.False(File.Exists(F("out.mp4")));
         }
 
         [Fact]
