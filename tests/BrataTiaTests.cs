@@ -69,6 +69,12 @@ namespace Tests
 
             Assert.True(r.IntersectsWith(new RectangleF(14, 15, 5, 5)));
             Assert.False(r.IntersectsWith(new RectangleF(10, 10, 0, 5)));
+
+            // The timeline's visible part of a label: the overlap, or nothing when apart.
+            r.Intersect(new RectangleF(12, 4, 10, 6));
+            Assert.Equal(new RectangleF(12, 8, 3, 2), r);
+            r.Intersect(new RectangleF(30, 30, 5, 5));
+            Assert.Equal(0, r.Width);
         }
 
         [Fact]

@@ -274,8 +274,21 @@ namespace BrataTia {
                 return Rect.Empty;
         }
 
+        /// <summary>
+        /// Becomes the overlap of the two rectangles, or Empty when they do not overlap.
+        /// </summary>
         public void Intersect(RectangleF r)
         {
+            double left = Math.Max(x, r.x), top = Math.Max(y, r.y);
+            double right = Math.Min(x + width, r.x + r.width), bottom = Math.Min(y + height, r.y + r.height);
+            if (right >= left && bottom >= top)
+            {
+                x = left; y = top; width = right - left; height = bottom - top;
+            }
+            else
+            {
+                this = Empty;
+            }
         }
 
         /// <summary>
