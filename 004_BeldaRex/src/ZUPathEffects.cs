@@ -6,8 +6,8 @@ using System.Windows.Media;
 namespace BeldaRex
 {
 	/// <summary>
-	/// Fills a path with effects on a graphics context. Only FillGradient draws anything; the other
-	/// effect methods draw nothing.
+	/// Fills a path with effects on a graphics context. Only FillGradient and DrawInnerGlow draw
+	/// anything; the other effect methods draw nothing.
 	/// </summary>
 	public class ZUPathEffects
 	{
@@ -72,6 +72,14 @@ namespace BeldaRex
 
 		public void DrawInnerGlow(ZuColor glowColor, double radius)
 		{
+			// Clipped to the path, only the inner half of each stroke shows. Four faint strokes,
+			// the widest reaching radius in, pile up to the strongest colour at the edge.
+			context.SaveState();
+			context.SetClip(path);
+			var faint = ZuColor.FromARGB((byte)(glowColor.A / 4), glowColor);
+			for (int i = 1; i <= 4; i++)
+				context.StrokePath(faint, radius * i / 2, path);
+			context.RestoreState();
 		}
 
 		public void DrawInnerShadow() { }

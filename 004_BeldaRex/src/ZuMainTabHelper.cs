@@ -494,8 +494,7 @@ namespace BeldaRex
 			ZUPathEffects tabedges = new ZUPathEffects(path, context);
             tabedges.FillGradient(BackgroundTopColor, BackgroundBottomColor);
 
-			// Drawn twice; removing one call changes the result only if DrawInnerGlow does
-			// anything.
+			// Drawn twice, which deepens the glow.
 			tabedges.DrawInnerGlow(new ZuColor(0x36 / 255.0, 0x36 / 255.0, 0x36 / 255.0, 1.0), 3 * Zu3DProject.RetinaScale);
 
             tabedges.DrawInnerGlow(new ZuColor(0x36 / 255.0, 0x36 / 255.0, 0x36 / 255.0, 1.0), 3 * Zu3DProject.RetinaScale);

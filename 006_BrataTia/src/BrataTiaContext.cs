@@ -133,11 +133,17 @@ namespace BrataTia
         }
         public bool TransparencyIsOn => transparencyIsOn;
 
+        /// <summary>
+        /// Sets how images are scaled for the whole DrawingVisual, so the last call before it is
+        /// rendered wins. A context over an outside DrawingContext has no visual and is unchanged.
+        /// </summary>
         public void EnableHighQuality()
         {
+            if (dv != null) RenderOptions.SetBitmapScalingMode(dv, BitmapScalingMode.HighQuality);
         }
         public void EnableLowQuality()
         {
+            if (dv != null) RenderOptions.SetBitmapScalingMode(dv, BitmapScalingMode.LowQuality);
         }
 
         public static RectangleF RectToRectangleF(RectangleF rect)
@@ -363,14 +369,17 @@ namespace BrataTia
             gc.DrawEllipse(getBrush(col),null,new System.Windows.Point(rec.X+rec.Width/2,rec.Y+rec.Height/2),rec.Width/2,rec.Height/2);
         }
 
-        public void FillRectangleHashed(ZuColor color, RectangleF rect)
+        /// <summary>
+        /// The phase moves the tiles by that many units, so the hatching can be made to crawl.
+        /// </summary>
+        public void FillRectangleHashed(ZuColor color, RectangleF rect, SizeF phase = default(SizeF))
         {
             var brush = new VisualBrush();
 
             brush.TileMode = TileMode.Tile;
             // A 12x12 viewbox is squeezed into each 10x10 tile. The line runs from (15,-3) to
             // (-3,15), past the tile corners, so diagonals join seamlessly between tiles.
-            brush.Viewport = new Rect(0, 0, 10, 10);
+            brush.Viewport = new Rect(phase.Width, phase.Height, 10, 10);
             brush.ViewportUnits = BrushMappingMode.Absolute;
             brush.Viewbox = new Rect(0, 0, 12, 12);
             brush.ViewboxUnits = BrushMappingMode.Absolute;
@@ -399,10 +408,12 @@ namespace BrataTia
 
         public void FillRectangleWithRedDiagonalPattern(RectangleF rect, SizeF phase)
         {
+            FillRectangleHashed(ZuColor.Red, rect, phase);
         }
 
         public void FillRectangleWithGreenDiagonalPattern(RectangleF rect, SizeF phase)
         {
+            FillRectangleHashed(ZuColor.Green, rect, phase);
         }
 
         public void StrokeRectangle(ZuColor color, double width, RectangleF rect)

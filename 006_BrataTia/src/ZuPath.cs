@@ -115,6 +115,17 @@ namespace BrataTia
 
         public void AddPath(ZuPath path)
         {
+            // The other path's figures exist only once its context is closed. Flattening bakes its
+            // Transform into the points, as this path has one Transform for all its figures;
+            // curves come back as short lines.
+            path.CloseFigure();
+            foreach (PathFigure pf in path.BasePath.GetFlattenedPathGeometry().Figures)
+            {
+                streamGeomContext.BeginFigure(pf.StartPoint, pf.IsFilled, pf.IsClosed);
+                foreach (var s in pf.Segments)
+                    if (s is LineSegment l) streamGeomContext.LineTo(l.Point, s.IsStroked, s.IsSmoothJoin);
+                    else streamGeomContext.PolyLineTo(((PolyLineSegment)s).Points, s.IsStroked, s.IsSmoothJoin);
+            }
         }
 
         public void AddLines(PointF[] points)
