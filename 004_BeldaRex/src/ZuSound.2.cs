@@ -19,7 +19,7 @@ namespace BeldaRex
         internal static double ZoomedOutPercentageChange = 1;
         internal int GetHeight(TimeLineState timelineState)
         {
-            if (timelineState == TimeLineState.ZoedIn)
+            if (timelineState == TimeLineState.ZoomedIn)
             {
                 return zoomedin_height;
             }
@@ -32,7 +32,7 @@ namespace BeldaRex
         }
         internal void SetHeight(int value, TimeLineState timelineState)
         {
-            if (timelineState == TimeLineState.ZoedIn)
+            if (timelineState == TimeLineState.ZoomedIn)
             {
                 zoomedin_height = value;
             }
