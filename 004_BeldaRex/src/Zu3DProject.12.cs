@@ -581,7 +581,8 @@ namespace BeldaRex
             SelectionDelete,
             SelectionPaste,
             SelectionTransform,
-            DrawShape
+            DrawShape,
+            DrawWithBrush
         }
 
         private WholeClipAction lastWholeClipAction

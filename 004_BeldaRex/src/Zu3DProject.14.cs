@@ -1024,12 +1024,6 @@ namespace BeldaRex
             None
         }
 
-        enum ExtensionType
-        {
-            Z3DM,
-            Z3D
-        }
-
         public enum GridPresets
         {
             Select,
@@ -1041,14 +1035,16 @@ namespace BeldaRex
         {
             None,
             Drawing,
-            Captured
+            Captured,
+            Artwork
         }
 
         public enum MoveFramesActions
         {
             Move,
             PasteFromCut,
-            PasteFromCopy
+            PasteFromCopy,
+            MoveInTimeLine
         }
 
         public enum MuliEditUndoMode
@@ -1118,6 +1114,47 @@ namespace BeldaRex
             Video,
             Audio,
             Other
+        }
+
+        /// <summary>
+        /// One value per timeline context menu entry, in menu order; Separator marks every
+        /// separator entry.
+        /// </summary>
+        public enum TimelineContextMenuItemType
+        {
+            SetAsCaptureTrack,
+            MuteSoundTrack,
+            ToggleHiddenTrack,
+            ToggleReferenceTrack,
+            SetVideoTrackTransparency,
+            MoveSoundTrackUp,
+            MoveSoundTrackDown,
+            MoveVideoTrackUp,
+            MoveVideoTrackDown,
+            AddVideoTrack,
+            ClearSoundTrack,
+            DeleteVideoTrack,
+            VideoTrackProperties,
+            Cut,
+            Copy,
+            Paste,
+            RippleDeleteEmpty,
+            EditTitle,
+            MuteSound,
+            Volume,
+            SetClipTransparency,
+            FlipHorizontal,
+            FlipVertical,
+            TransformClip,
+            TrimClip,
+            Properties,
+            HoldFrame,
+            PlaySelectedFrames,
+            ReSync,
+            ConvertToFrames,
+            Group,
+            Ungroup,
+            Separator
         }
 
 

@@ -861,12 +861,6 @@ namespace BeldaRex
 
 		bool waitingForChromaKeyColourSelectionTap = false;
 
-		enum TimeLineContextMenuStatus
-		{
-			Anim,
-			Title
-		}
-
 		TimeLineContextMenuStatus _contextMenuStatus;
 		#endregion
 
