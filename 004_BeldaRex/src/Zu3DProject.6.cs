@@ -434,7 +434,7 @@ namespace BeldaRex
 
             //limit to maxUndos...
             if (UndoActions.Count > maxUndos)
-                UndoActions.RemoveRange(24, UndoActions.Count - maxUndos);
+                UndoActions.RemoveRange(maxUndos, UndoActions.Count - maxUndos);
 
             RedoActions.Clear();
 
