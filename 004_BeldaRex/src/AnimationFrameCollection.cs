@@ -110,7 +110,7 @@ namespace BeldaRex
             var g = new BrataTiaContext((int)frameSize.Width, (int)frameSize.Height);
             // The result is a plain fill in the project default background colour at the requested
             // size; no frame content is drawn.
-            g.FillRectangle(PrideNixProject.theProject.DefaultBackgroundColour, new RectangleF(0, 0, frameSize.Width, frameSize.Height));
+            g.FillRectangle(Zu3DProject.theProject.DefaultBackgroundColour, new RectangleF(0, 0, frameSize.Width, frameSize.Height));
             var img = g.UnderLyingImage;
             g.Dispose();
             return img;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using BrataTia;
 using System.Threading.Tasks;
-using ZuErrorLog;
 using Newtonsoft.Json;
 
 namespace BeldaRex

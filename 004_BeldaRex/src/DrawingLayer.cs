@@ -85,7 +85,7 @@ namespace BeldaRex
 
         PointF shapeStart = PointF.Empty;
         PointF shapeEnd = PointF.Empty;
-        PrideNixProject.DrawingShapes currentShape = PrideNixProject.DrawingShapes.Square;
+        Zu3DProject.DrawingShapes currentShape = Zu3DProject.DrawingShapes.Square;
 
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace BeldaRex
         /// Start and end are both set to pos, so a shape that is never dragged has zero width and
         /// height.
         /// </summary>
-        public void StartDrawingShape(PointF pos, PrideNixProject.DrawingShapes shape)
+        public void StartDrawingShape(PointF pos, Zu3DProject.DrawingShapes shape)
         {
             shapeStart = pos;
             shapeEnd = pos;
@@ -204,7 +204,7 @@ namespace BeldaRex
         /// 30. The caller owns the returned path and must dispose it. For a shape value with no
         /// case here, the result is null.
         /// </summary>
-        public static ZuPath GetPath(PointF shapeStart, PointF shapeEnd, PrideNixProject.DrawingShapes currentShape)
+        public static ZuPath GetPath(PointF shapeStart, PointF shapeEnd, Zu3DProject.DrawingShapes currentShape)
         {
             int offset = 0;
             double minX = Math.Min(shapeStart.X, shapeEnd.X);
@@ -223,18 +223,18 @@ namespace BeldaRex
             ZuPath aPath = null;
             switch (currentShape)
             {
-                case PrideNixProject.DrawingShapes.Square:
+                case Zu3DProject.DrawingShapes.Square:
                     aPath = new ZuPath(new RectangleF(minX + offset, minY + offset, w, h));
                     aPath.CloseFigure();
                     break;
 
-                case PrideNixProject.DrawingShapes.Circle:
+                case Zu3DProject.DrawingShapes.Circle:
                     aPath = new ZuPath(false);
                     aPath.AddEllipseInRect(new RectangleF(minX + offset, minY + offset, w, h));
                     aPath.CloseFigure();
                     break;
 
-                case PrideNixProject.DrawingShapes.Star:
+                case Zu3DProject.DrawingShapes.Star:
                     // The ten points alternate between outer tips and inner corners, as fractions
                     // of w and h measured from the top-left of the box.
                     PointF[] points = new PointF[10];
@@ -256,7 +256,7 @@ namespace BeldaRex
                     aPath.AddLines(points);
                     aPath.CloseFigure();
                     break;
-                case PrideNixProject.DrawingShapes.Arrow:
+                case Zu3DProject.DrawingShapes.Arrow:
                     // The arrow points the way the drag went. With i = 0 the tip is at x = minX +
                     // w and the shaft starts at minX. For example, w = 100 puts the head's base at
                     // x 52. With i = 1 the head's base is at x 48 and the tip is at minX.
@@ -274,7 +274,7 @@ namespace BeldaRex
                     aPath.AddLines(points2);
                     aPath.CloseFigure();
                     break;
-                case PrideNixProject.DrawingShapes.Explode:
+                case Zu3DProject.DrawingShapes.Explode:
                     // The 22 points alternate between outer spikes and inner notches, giving a
                     // jagged burst that touches every edge of the box.
                     PointF[] points3 = new PointF[22];
@@ -306,7 +306,7 @@ namespace BeldaRex
                     aPath.AddLines(points3);
                     aPath.CloseFigure();
                     break;
-                case PrideNixProject.DrawingShapes.Lightening:
+                case Zu3DProject.DrawingShapes.Lightening:
                     // Mirrored with i like the arrow, so the bolt's slant follows the horizontal
                     // drag direction.
                     PointF[] points4 = new PointF[11];

@@ -400,7 +400,7 @@ namespace BeldaRex {
 					img = getImage(filename);
 				} catch (Exception) { }
 				try {
-					int bottom = img.Bounds.Bottom;
+					double bottom = img.Bounds.Bottom;
 				} catch (Exception) { }
 				return img;
 			}
@@ -411,7 +411,7 @@ namespace BeldaRex {
 				ZuImage img = null;
 				try {
 					img = getImage(filename);
-					int bottom = img.Bounds.Bottom;
+					double bottom = img.Bounds.Bottom;
 				} catch (Exception ex) {
 				}
 				return img;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows.Media;
 using BrataTia;
-using ZuErrorLogger;
 using System.IO;
 using Newtonsoft.Json;
 using System.Reflection;

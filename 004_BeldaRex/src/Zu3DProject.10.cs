@@ -3,7 +3,6 @@ using System.Runtime.Serialization;
 using System.Collections;
 using System.Collections.Generic;
 using BrataTia;
-using ZuAudio;
 
 namespace BeldaRex
 {

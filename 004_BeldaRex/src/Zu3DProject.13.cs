@@ -9,8 +9,6 @@ namespace BeldaRex
 	using System.Xml.Serialization;
 	using BrataTia;
 	using Newtonsoft;
-	using Microsoft.Synchronization;
-	using Microsoft.Synchronization.Files;
 	using System.Security.AccessControl;
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Linq;
@@ -603,7 +601,7 @@ namespace BeldaRex
             for (int i = 0; i < gif.NumberOfFrames; i++)
             {
               bool isLast = false;                
-              ZuImage im = gif.GetFrameAtIndex(i, ref isLast);
+              ZuImage im = gif.GetFrameAtIndex(i, out isLast);
               capturedFramesMultipleImageClipboard.AddFrameImage(null, im);
             }
 

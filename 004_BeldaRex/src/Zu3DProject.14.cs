@@ -18,14 +18,7 @@ using System.Data;
 using System.Windows.Media.Media3D;
 using System.Runtime.Serialization;
 
-using ZuSaveLib;
-using ZuWrapper;
-using ZuErrorLog;
-using Uploader;
-using JanusUpdateApp;
 using BrataTia;
-using ZuVisionEngine;
-using HierarchyData;
 using Microsoft.Win32;
 
 using Newtonsoft.Json;

@@ -11,24 +11,10 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Media;
 using BrataTia;
-using BrataTia.Cameras;
-using BrataTia.VideoFormats;
-using ZuModReg;
-using ZuErrorLog;
-using ZuCommonClasses;
 using NAudio.Wave;
-using ZuProCapture;
-using OpenTK;
 
-using WriteableBitmapEx;
 using System.Windows;
 using System.Windows.Media;
-using Microsoft.Synchronization;
-using Microsoft.Synchronization.Files;
-using WPFWrapper;
-using WPFWrapper.Zu3D;
-using Zu3DWebService;
-using ZTools;
 
 namespace BeldaRex
 {
@@ -527,7 +513,7 @@ namespace BeldaRex
 			{
 				// The file name is always the safe name plus the project extension, whichever
 				// folder was chosen. The result is null when no folder resolves.
-				string fl = projectSafeName + Zu3DProject.ProjectFileExt;
+				string fl = projectSafeName + ProjectFileExt;
 				pth = Path.Combine(pth, fl);
 				return pth;
 			}

@@ -4,9 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BrataTia;
-using ZuErrorLogClasses;
-using Salaam;
-using Zu3D;
 
 namespace BeldaRex
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using BrataTia;
-using ZuErrorLog;
 using System.Runtime.Serialization;
 using System.Threading;
 using Newtonsoft.Json;

@@ -9,9 +9,7 @@ using Newtonsoft.Json;
 
 using System.Runtime.InteropServices;
 using BrataTia;
-using ZuVCWrapper;
 
-using ZuRemoteCameraClient;
 
 
 namespace BeldaRex

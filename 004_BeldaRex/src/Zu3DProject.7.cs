@@ -2,19 +2,12 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Runtime.Serialization;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ZuAudio;
 using BrataTia;
-using Zu3D;
-using ZuProgress;
-using ZuZip;
-using ZuJson;
 using Newtonsoft.Json;
-using ZuVideo;
-using LumenWorks.Framework.IO.Csv;
-using ZuAudioVisualization;
-using VideoCompositionFilter;
 
 namespace BeldaRex
 {
@@ -59,7 +52,7 @@ namespace BeldaRex
 				if (activeFramePath != imageFilename) {
 					DrawingLayer drawingLayer = new DrawingLayer(fullImageSize);
 					drawingLayer.SetImagePath (imageFilename);
-					drawingLayer.LoadImagesFromDisk (autoCreate: false);
+					drawingLayer.LoadImagesFromDisk (false);
 					drawingLayer.Fill (lastFillColor, new Point ((int)lastFillPoint.X, (int)lastFillPoint.Y), (byte)lastFillTolerance);
 					drawingLayer.SaveImageToDisk ();
 					drawingLayer.Dispose ();
@@ -142,7 +135,7 @@ namespace BeldaRex
 				if (activeFramePath != imageFilename) {
 					DrawingLayer drawingLayer = new DrawingLayer(fullImageSize);
 					drawingLayer.SetImagePath (imageFilename);
-					drawingLayer.LoadImagesFromDisk (autoCreate: false);
+					drawingLayer.LoadImagesFromDisk (false);
 					// A shape is replayed as a start point followed by a stop with the stored
 					// style. Both calls are needed to produce the stroke.
 					drawingLayer.StartDrawingShape (lastShapeStartPoint, lastDrawnShape);
@@ -298,7 +291,7 @@ namespace BeldaRex
 							}
 
 							imgToMod.SetImagePath (imageFilename);
-							imgToMod.LoadImagesFromDisk (autoCreate: false);
+							imgToMod.LoadImagesFromDisk (false);
 							pathForPasting.RecoverFromThreadCache ();
 							imgToMod.CommitSelection (imgToPaste, pathForPasting, transformsForPasting, true);
 							imgToMod.SaveImageToDisk ();
@@ -398,7 +391,7 @@ namespace BeldaRex
 
 					if (imgToMod != null) {
 						imgToMod.SetImagePath (imageFilename);
-						imgToMod.LoadImagesFromDisk (autoCreate: false);
+						imgToMod.LoadImagesFromDisk (false);
 						ZuImage imgToPaste = imgToMod.CutSelection (originalPathForCutting);
 						imgToMod.CommitSelection (imgToPaste, originalPathForMatch, newSelectionTransforms, true);
 						imgToMod.SaveImageToDisk ();
@@ -499,7 +492,7 @@ namespace BeldaRex
 						imgDataCreator.SetImagePath (imageFilename);
 						// A backup of each image is made before the edit, because Fix mode reads
 						// that backup to restore the original pixels.
-						imgDataCreator.EnsureBackupImageExists (autoCreate: false);
+						imgDataCreator.EnsureBackupImageExists (false);
 						imgDataCreator.Dispose ();
 					}
 
@@ -635,7 +628,7 @@ namespace BeldaRex
 					// One engine instance is reused for every image and is disposed after each
 					// one. The same instance is also handed to the frames through SetChromaEngine.
 					engine.SetImagePath (imageFilename);
-					engine.LoadImagesFromDisk (autoCreate: false);
+					engine.LoadImagesFromDisk (false);
 					engine.ApplyChroma ();
 					engine.SaveImageToDisk ();
 					engine.Dispose ();

@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.Serialization;
 using BrataTia;
 using System.Threading;
-using ZuErrorLog;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
@@ -120,7 +119,7 @@ namespace BeldaRex
             }
             catch (Exception ex)
             {
-                ZuErrorLog.ErrorLog.LogError(ex, "Undo Whole Clip Actions Async");
+                ErrorLog.LogError(ex, "Undo Whole Clip Actions Async");
                 return false;
             }
             // The frame list is taken before the task starts, so frames added while the task runs
@@ -599,7 +598,7 @@ namespace BeldaRex
             }
         }
 
-        private void ScrollHorizontalToFrame(int FrameIndx, double percentdistfromleftEdge, bool allowNegative)
+        private void ScrollHorizontalToFrame(int FrameIndx, double percentdistfromleftEdge = 0.5, bool allowNegative = false)
         {
             double refLocation = this.FrameLeftEdge(FrameIndx);
             if(this.UpdateTimelineXScroll != null)

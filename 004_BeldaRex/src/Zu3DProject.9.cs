@@ -1,9 +1,6 @@
 using System;
 using BrataTia;
-using ZuVCWrapper;
 using System.Collections.Generic;
-using LumenWorks.Framework.IO.Csv;
-using ZuRemoteCameraClient;
 using NAudio.Dsp;
 using NAudio.Wave;
 using System.Linq;
@@ -11,7 +8,6 @@ using System.Runtime;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using ZuWrappedClasses;
 
 namespace BeldaRex
 {

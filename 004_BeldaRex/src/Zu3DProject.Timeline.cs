@@ -4,8 +4,6 @@ using System;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
-using ZuErrorLog;
-using Zu3DWebService;
 using BrataTia;
 
 namespace BeldaRex

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using BrataTia;
-using ZuErrorLog;
 
 #if NETFX_CORE
 using Windows.UI.Xaml;
@@ -515,7 +514,7 @@ namespace BeldaRex
 					curSelectionController.Reset(null, curImageEditMode);
 			}
 			if (oldFrms != null) {
-				foreach (var frm in oldFrms) {
+				foreach (AnimationFrame frm in oldFrms) {
 					if (frm != null) {
 						//if at all possible, want to make sure that a display image for a clip frame does not get lost so can 
 						//just peak at cached frame when that happens instead of loading from the source again.

@@ -1,4 +1,3 @@
-using ZuErrorLogging;
 using Microsoft.Synchronization;
 using Microsoft.Synchronization.Files;
 using System;

@@ -13,11 +13,11 @@ namespace BeldaRex
         /// Always reads the static current project. It is null when no project is open, which is
         /// what the enabled checks test for.
         /// </summary>
-        private PrideNixProject proj
+        private Zu3DProject proj
         {
             get
             {
-                return PrideNixProject.theProject;
+                return Zu3DProject.theProject;
             }
         }
 
@@ -28,9 +28,9 @@ namespace BeldaRex
         {
             get
             {
-                if (PrideNixProject.Exists)
+                if (Zu3DProject.Exists)
                 {
-                    return PrideNixProject.theProject.TheInterfaceSettings;
+                    return Zu3DProject.theProject.TheInterfaceSettings;
                 }
 
                 return null;
@@ -43,8 +43,8 @@ namespace BeldaRex
         {
             // These static events are never unsubscribed. Each controller stays attached for as
             // long as the process runs.
-            PrideNixProject.SetProjectDelegates += new EventHandler(PrideNixProject_SetProjectDelegates);
-            PrideNixProject.ClearProjectDelegates += new EventHandler(PrideNixProject_ClearProjectDelegates);
+            Zu3DProject.SetProjectDelegates += new EventHandler(PrideNixProject_SetProjectDelegates);
+            Zu3DProject.ClearProjectDelegates += new EventHandler(PrideNixProject_ClearProjectDelegates);
         }
 
         /// <summary>

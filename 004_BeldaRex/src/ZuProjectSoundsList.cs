@@ -3,7 +3,6 @@ using System.Collections;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Collections.Generic;
-using Salaam;
 
 namespace BeldaRex
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using BrataTia;
 using ZuOpenAL;
-using ZuVCWrapper;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using Newtonsoft.Json;

@@ -10,9 +10,6 @@ using NAudio.FileFormats.Wav;
 using System.Timers;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
-using Z3dWebService;
-using ZuModReg;
-using ZuErrorLog;
 
 namespace BeldaRex
 {

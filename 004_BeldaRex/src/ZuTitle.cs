@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Newtonsoft.Json;
-using ZuErrorLog;
 using BrataTia;
 
 namespace BeldaRex

@@ -130,7 +130,7 @@ namespace BeldaRex
         // it by 10 pixels until it is in a unique position
         private RectangleF GetUniqueRectangle(RectangleF rect)
         {
-            foreach (var box in this.theTitle)
+            foreach (TitleTextBox box in this.theTitle)
             {
                 if (box.Rect == rect || box.Location == rect.Location)
                 {
@@ -1178,7 +1178,7 @@ namespace BeldaRex
         public void BackgroundInfoSelected(ZuTitle.BackgroundImageInfo bkg)
         {
             this.SaveStateForUndo();
-            if (bkg.ImageLocation == ZuTitle.BackgroundImageInfo.BkgImageLocation.Embedded)
+            if (bkg.ImageLocation == AutoGenerateInformation.ImageSource.Embedded)
             {
                 var image = ZuImage.FromPackURI(bkg.EmbeddedImageUri);
                 this.SetBackgroundImage(image);

@@ -1,7 +1,5 @@
-using Zu3DWebService;
 using BrataTia;
 using Newtonsoft.Json;
-using ZuErrorLog;
 
 using System;
 using System.Collections.Generic;
@@ -746,7 +744,7 @@ namespace BeldaRex
 
                   try
                   {
-                      gifImage = tmpVideoFrameProvider.GetFrameAtIndex(i, ref bIndependent);
+                      gifImage = tmpVideoFrameProvider.GetFrameAtIndex(i, out bIndependent);
                   }
                   catch (Exception e)
                   {
@@ -835,7 +833,7 @@ namespace BeldaRex
                if (i < gifSplitter.NumberOfFrames)
                {
                   bool bIndependent = false;
-                  gifImage = gifSplitter.GetFrameAtIndex(i, ref bIndependent);
+                  gifImage = gifSplitter.GetFrameAtIndex(i, out bIndependent);
                   if (bIndependent && imgID != -1)
                   {
                       if (gifImage != null)

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
-using Salaam;
 using System.Windows.Media;
 using BrataTia;
 using Newtonsoft.Json;
-using ZuErrorLog;
-using ZuVCWrapper;
 
 namespace BeldaRex
 {
@@ -82,7 +79,7 @@ namespace BeldaRex
 
             using(StringWriter sw = new StringWriter())
             {
-                json.Serialize(sw, PrideNixProject.theProject.TheInterfaceSettings);
+                json.Serialize(sw, Zu3DProject.theProject.TheInterfaceSettings);
                 return(sw.ToString());
             }
         }
@@ -353,10 +350,10 @@ namespace BeldaRex
             aspectRatioHeight = ratiosArray[0];
 
             if (((ProjectFrameRatio != oldRatio))
-                && (PrideNixProject.theProject != null)
-                && (PrideNixProject.theProject.ProjectAspectRatioChanged != null))
+                && (Zu3DProject.theProject != null)
+                && (Zu3DProject.theProject.ProjectAspectRatioChanged != null))
             {
-                PrideNixProject.theProject.ProjectAspectRatioChanged();
+                Zu3DProject.theProject.ProjectAspectRatioChanged();
             }
         }
 
