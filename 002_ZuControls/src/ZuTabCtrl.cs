@@ -123,7 +123,7 @@ namespace ZuControls
 			RefreshDisplay (sizeInfo.NewSize);
 		}
 
-		void RefreshDisplay(Size size){
+		void RefreshDisplay(System.Windows.Size size){
 			ZuPath tabsPath = SetupMainTabPath ();
 
 			ZuPath u_tabsPath = SetupUnselectedTabs ();

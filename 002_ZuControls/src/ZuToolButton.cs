@@ -11,8 +11,8 @@ namespace ZuControls
 	{
 		public ZuToolButton ()
 		{
-			InnerGlow = 1.0f;
-			Radius = 8.0f;
+			InnerGlow = 1;
+			Radius = 8;
 
 			// Vertical gradient from white to blue at a 90 degree angle.
 			Background = new LinearGradientBrush(Colors.White, Color.FromArgb(255, 13, 151, 255), 90);
