@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using BeldaRex;
+using Xunit;
+
+namespace Tests
+{
+    // Moving a grouped object uses ZuTimelineObjectController.tmpProcessedGroups (static).
+    [Collection("TimelineGroups")]
+    public class TitleCollectionTests
+    {
+        static ZuTitle Title(int start, int duration, bool selected = false)
+        {
+            var title = new ZuTitle();
+            title.StartFrame = start;
+            title.Duration = duration;
+            title.Selected = selected;
+            return title;
+        }
+
+        static ZuTimelineObject.ZuTimelineObjectGroup GroupSelected(ZuTitleCollection titles)
+        {
+            var group = new ZuTimelineObject.ZuTimelineObjectGroup();
+            titles.AddSelectedTitlesToGroup(ref group);
+            return group;
+        }
+
+        [Fact]
+        public void OverlappingTitlesAreFoundTopmostFirst()
+        {
+            var titles = new ZuTitleCollection { Title(10, 10), Title(0, 100) };
+            titles.SortByLength();
+
+            Assert.Equal(100, titles[0].Duration);
+            Assert.Equal(10, titles.FindTitle(15).Duration);
+            Assert.Equal(100, titles.FindTitle(50).Duration);
+            Assert.Null(titles.FindTitle(100));
+            Assert.Equal(2, titles.GetTitlesAtFrame(19).Count);
+            Assert.Single(titles.GetTitlesAtFrame(20));
+        }
+
+        [Fact]
+        public void SplitTitleLeavesTwoTitlesOverTheSameFrames()
+        {
+            var title = Title(10, 40, true);
+            var titles = new ZuTitleCollection { title };
+
+            titles.SplitTitlesAtIndex(10);
+            Assert.Single(titles);
+
+            titles.SplitTitlesAtIndex(30);
+            var second = titles.FindTitle(30);
+            Assert.Equal(2, titles.Count);
+            Assert.NotEqual(title.ID, second.ID);
+            Assert.Equal(new[] { 10, 30 }, new[] { title.StartFrameIndex, title.EndFrameIndx });
+            Assert.Equal(new[] { 30, 50 }, new[] { second.StartFrameIndex, second.EndFrameIndx });
+            Assert.True(title.FadeIn && !title.FadeOut);
+            Assert.True(!second.FadeIn && second.FadeOut);
+            Assert.True(title.Selected && !second.Selected);
+        }
+
+        [Fact]
+        public void CopiedTitlesAreNewTitlesAndCutTitlesLeaveTheList()
+        {
+            var kept = Title(0, 10);
+            var picked = Title(20, 10, true);
+            var titles = new ZuTitleCollection { kept, picked };
+
+            var copy = (ZuTitle)Assert.Single(titles.CopySelectedTitles());
+            Assert.Equal(2, titles.Count);
+            Assert.NotEqual(picked.ID, copy.ID);
+            Assert.Equal(20, copy.StartFrameIndex);
+
+            Assert.Same(picked, Assert.Single(titles.CutSelectedTitles()));
+            Assert.Same(kept, Assert.Single(titles));
+        }
+
+        [Fact]
+        public void GroupedTitlesSelectAndMoveTogetherOncePerPass()
+        {
+            var a = Title(0, 10, true);
+            var b = Title(20, 10, true);
+            var titles = new ZuTitleCollection { a, b };
+            GroupSelected(titles);
+
+            a.Selected = false;
+            Assert.False(b.Selected);
+
+            ZuTimelineObjectController.tmpProcessedGroups.Clear();
+            a.startFrame = 4;
+            b.startFrame = 100;
+            Assert.Equal(new[] { 4, 24 }, new[] { a.StartFrameIndex, b.StartFrameIndex });
+
+            ZuTimelineObjectController.tmpProcessedGroups.Clear();
+            b.startFrame = 30;
+            Assert.Equal(new[] { 10, 30 }, new[] { a.StartFrameIndex, b.StartFrameIndex });
+
+            b.Selected = true;
+            titles.UnGroupSelectedItems();
+            Assert.Equal(Guid.Empty, a.TimelineObjectGroupID);
+            Assert.Equal(Guid.Empty, b.TimelineObjectGroupID);
+        }
+
+        [Fact]
+        public void SecondHalvesOfASplitGroupFormANewGroup()
+        {
+            var a = Title(0, 40, true);
+            var b = Title(10, 40, true);
+            var titles = new ZuTitleCollection { a, b };
+            var group = GroupSelected(titles);
+
+            titles.SplitTitlesAtIndex(20);
+            var newGroups = new Dictionary<Guid, ZuTimelineObject.ZuTimelineObjectGroup>();
+            titles.ReGroupOrphanedTimelimeObjects(ref newGroups);
+
+            var newGroup = Assert.Single(newGroups.Values);
+            Assert.NotEqual(group.ID, newGroup.ID);
+            Assert.Equal(4, titles.Count);
+            foreach (var title in titles)
+            {
+                Assert.True(title.StartFrameIndex == 20 ? newGroup.Contains(title) : group.Contains(title));
+            }
+        }
+
+        [Fact]
+        public void GroupsComeBackUnderTheirOldIDAfterUndo()
+        {
+            var a = Title(0, 10, true);
+            var b = Title(20, 10, true);
+            var titles = new ZuTitleCollection { a, b };
+            var group = GroupSelected(titles);
+            var groups = new List<ZuTimelineObject.ZuTimelineObjectGroup> { group };
+
+            titles.CacheGroupReferences(ref groups, true);
+            Assert.Equal(Guid.Empty, a.TimelineObjectGroupID);
+            groups.Clear();
+
+            titles.RemapGroupsAfterUndo(ref groups);
+            var restored = Assert.Single(groups);
+            Assert.Equal(group.ID, restored.ID);
+            Assert.True(restored.Contains(a) && restored.Contains(b));
+        }
+    }
+
+    public class KeyFrameAndUndoListTests
+    {
+        [Fact]
+        public void KeyFramesOfACopiedClipAreItsOwn()
+        {
+            var source = new List<ZuVideoClip.TransformationKeyFrame> { new ZuVideoClip.TransformationKeyFrame(null, 4) };
+            var copy = source.Copy();
+
+            source[0].ClipFrameIndex -= 3;
+            Assert.Equal(4, copy[0].ClipFrameIndex);
+        }
+
+        [Fact]
+        public void UndoRedoListKeepsTheNewestAndPushesOpposites()
+        {
+            var list = new UndoRedoList<string>(2);
+            Assert.Null(list.PushItem("a", UndoRedoType.Undo));
+            list.PushItem("b", UndoRedoType.Undo);
+            Assert.Equal("a", list.PushItem("c", UndoRedoType.Undo));
+
+            Assert.Equal("c", list.PopItem(UndoRedoType.Undo));
+            list.PushOppositeItem("c", UndoRedoType.Undo);
+            Assert.Equal("c", list.PopItem(UndoRedoType.Redo));
+            Assert.Equal("b", list.PopItem(UndoRedoType.Undo));
+            Assert.Null(list.PopItem(UndoRedoType.Undo));
+        }
+    }
+}
