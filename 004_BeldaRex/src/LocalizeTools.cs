@@ -400,7 +400,7 @@ namespace BeldaRex {
 					img = getImage(filename);
 				} catch (Exception) { }
 				try {
-					double bottom = img.Bounds.Bottom;
+					int bottom = (int)img.Bounds.Bottom;
 				} catch (Exception) { }
 				return img;
 			}
@@ -411,7 +411,7 @@ namespace BeldaRex {
 				ZuImage img = null;
 				try {
 					img = getImage(filename);
-					double bottom = img.Bounds.Bottom;
+					int bottom = (int)img.Bounds.Bottom;
 				} catch (Exception ex) {
 				}
 				return img;

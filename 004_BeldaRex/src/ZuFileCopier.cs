@@ -80,13 +80,13 @@ namespace BeldaRex
 
         protected override Exception StartSync()
         {
-            OnSyncStarted(null);
+            OnSyncStarted(EventArgs.Empty);
             // Copying runs before pruning, so a failed copy never leaves the destination with
             // fewer files than before. Any exception thrown here escapes instead of being
             // returned.
             CopyDirectory(replicaSrcRootPath, replicaDestPath,true,true);
             DeleteDeletedNetworkedFiles(replicaSrcRootPath, replicaDestPath);
-            OnSyncFinished(null);
+            OnSyncFinished(EventArgs.Empty);
             return null;
         }
 
