@@ -51,7 +51,7 @@ namespace ZuCamera
                     px[i + 2] = inSquare ? (byte)220 : (byte)0;
                     px[i + 3] = 255;
                 }
-            BitmapSource bmp = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, px, width * 4);
+            BitmapSource bmp = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null, px, width * 4);
             bmp.Freeze();
             return new ZuImage(bmp);
         }
