@@ -9,9 +9,7 @@ using Newtonsoft.Json;
 
 using System.Runtime.InteropServices;
 using BrataTia;
-using ZuVCWrapper;
 
-using ZuRemoteCameraClient;
 
 
 namespace BeldaRex
@@ -434,7 +432,7 @@ namespace BeldaRex
 
             //limit to maxUndos...
             if (UndoActions.Count > maxUndos)
-                UndoActions.RemoveRange(24, UndoActions.Count - maxUndos);
+                UndoActions.RemoveRange(maxUndos, UndoActions.Count - maxUndos);
 
             RedoActions.Clear();
 
