@@ -14,10 +14,7 @@ namespace BeldaRex
     public class ZuTitleCollection : List<ZuTitle>
     {
         [NonSerialized]
-        private List<List<ZuTitle>> UndoCollections = new List<List<ZuTitle>>();
-        [NonSerialized]
-        private List<List<ZuTitle>> RedoCollections = new List<List<ZuTitle>>();
-        private int maxUndos = 10;
+        private UndoRedoList<List<ZuTitle>> undoRedo = new UndoRedoList<List<ZuTitle>>(10);
 
         internal void SetProjectReference(Zu3DProject projectRef)
         {
@@ -321,16 +318,12 @@ namespace BeldaRex
 
         #region Undo
         /// <summary>
-        /// Stores copies of the titles as they are now, newest first; only the newest maxUndos are
+        /// Stores copies of the titles as they are now, newest first; only the newest 10 are
         /// kept.
         /// </summary>
         internal void SaveStateForUndo()
         {
-            UndoCollections.Insert(0, CreateTitleListCopy());
-            if (UndoCollections.Count > maxUndos)
-            {
-                UndoCollections.RemoveRange(maxUndos, UndoCollections.Count - maxUndos);
-            }
+            undoRedo.PushItem(CreateTitleListCopy(), UndoRedoType.Undo);
         }
 
         /// <summary>
@@ -340,35 +333,31 @@ namespace BeldaRex
         private void SaveStateForRedo()
         {
             ZuTimelineObjectController.CacheGroupReferences(this, ref Zu3DProject.theProject.timelineObjectGroups, true);
-            RedoCollections.Insert(0, new List<ZuTitle>(this));
-            if (RedoCollections.Count > maxUndos)
-            {
-                RedoCollections.RemoveRange(maxUndos, RedoCollections.Count - maxUndos);
-            }
+            undoRedo.PushItem(new List<ZuTitle>(this), UndoRedoType.Redo);
         }
 
         internal bool Undo()
         {
-            if (UndoCollections.Count > 0)
+            List<ZuTitle> titles = undoRedo.PopItem(UndoRedoType.Undo);
+            if (titles == null)
             {
-                SaveStateForRedo();
-                ReplaceTitles(UndoCollections[0]);
-                UndoCollections.RemoveAt(0);
-                return true;
+                return false;
             }
-            return false;
+            SaveStateForRedo();
+            ReplaceTitles(titles);
+            return true;
         }
 
         internal bool Redo()
         {
-            if (RedoCollections.Count > 0)
+            List<ZuTitle> titles = undoRedo.PopItem(UndoRedoType.Redo);
+            if (titles == null)
             {
-                SaveStateForUndo();
-                ReplaceTitles(RedoCollections[0]);
-                RedoCollections.RemoveAt(0);
-                return true;
+                return false;
             }
-            return false;
+            SaveStateForUndo();
+            ReplaceTitles(titles);
+            return true;
         }
 
         private void ReplaceTitles(List<ZuTitle> titles)
