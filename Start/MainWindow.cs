@@ -21,7 +21,7 @@ namespace Start
     /// timeline, the main menu of ZuMainMenuController, the tabs of ZuMainTabHelper and a play
     /// button, and passes keys through the shortcut list to the project.
     /// </summary>
-    public class MainWindow : Window
+    public partial class MainWindow : Window
     {
         readonly string licenceState;
         readonly InterfaceSettings settings;
