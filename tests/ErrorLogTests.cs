@@ -33,6 +33,19 @@ namespace Tests
         }
 
         [Fact]
+        public void EntryDateLineHoldsTheDateAndTimeLineTheTime()
+        {
+            string path = FreshLog();
+            string before = DateTime.Now.ToLongTimeString();
+            ErrorLog.LogErrorToFile(new Exception("dated"), "when");
+            string after = DateTime.Now.ToLongTimeString();
+
+            string[] lines = File.ReadAllLines(path);
+            Assert.Contains("Date        : " + DateTime.Now.ToShortDateString(), lines);
+            Assert.Contains(lines, l => l == "Time        : " + before || l == "Time        : " + after);
+        }
+
+        [Fact]
         public void LogPastItsSizeCapIsStartedAfresh()
         {
             string path = FreshLog();

@@ -81,6 +81,46 @@ namespace Tests
         }
 
         [Fact]
+        public void ExpiredLicenceAndInvalidNetworkDetailsLeaveTheOriginalEdition()
+        {
+            string reason;
+            // A running trial gives the full edition; each failure must take it away again.
+            RunDseta();
+            Settings.Write("expiryDate", DateTime.Now.AddDays(-1).ToShortDateString());
+            Assert.False(ZuRegistration.CheckIfRegistered(out reason));
+            Assert.Equal("Licence has expired", reason);
+            Assert.Equal(ProductType.Original, ZuRegistration.Product);
+
+            Settings.Write("expiryDate", "");
+            Assert.False(ZuRegistration.CheckIfRegistered(out reason));
+            Assert.Equal(ProductType.Studio3, ZuRegistration.Product);
+            Settings.Write("NetworkCode", "not-a-licence-code");
+            Settings.Write("NetworkLicenceTo", Encryption.CryptRfc("A School", "not-a-licence-code", true));
+            Assert.False(ZuRegistration.CheckIfRegistered(out reason));
+            Assert.Equal("Invalid licence details", reason);
+            Assert.Equal(ProductType.Original, ZuRegistration.Product);
+        }
+
+        [Fact]
+        public void LimitedNetworkLicenceRefusesASessionWhenEverySeatIsTaken()
+        {
+            // ZU05UL allows six sessions with this one: six of other machines leave none free, and
+            // a file not written for five minutes is stale, so it frees a seat.
+            string share = Directory.CreateDirectory(Path.Combine(Store, "share")).FullName;
+            Settings.Write("NetworkCode", "seat-test");
+            Settings.Write("NetworkLicenceType", Encryption.CryptRfc(LicenceType.ZU05UL.ToString(), "seat-test", true));
+            ZuRegistration.NetworkShareLicencePath = share;
+            for (int i = 0; i < 6; i++)
+                File.WriteAllText(Path.Combine(share, "user_machine" + i + ".zlk"), "");
+            Assert.False(ZuRegistration.CheckForFreeActiveSessions());
+
+            string stale = Path.Combine(share, "user_machine0.zlk");
+            File.SetLastWriteTime(stale, DateTime.Now.AddMinutes(-6));
+            Assert.True(ZuRegistration.CheckForFreeActiveSessions());
+            Assert.False(File.Exists(stale));
+        }
+
+        [Fact]
         public void CompareVersionsTellsWhetherTheSecondIsNewer()
         {
             Assert.Equal(1, ZuRegistration.CompareVersions("2.00.0001", "2.00.0010"));

@@ -381,8 +381,8 @@ namespace BeldaRex
                         sw.WriteLine("Info          : " + additionalInf);
                     sw.WriteLine("Source        : " + sError);
                     sw.WriteLine("Method        : " + methodname);
-                    sw.WriteLine("Date        : " + System.DateTime.Now.ToLongTimeString());
-                    sw.WriteLine("Time        : " + System.DateTime.Now.ToShortDateString());
+                    sw.WriteLine("Date        : " + System.DateTime.Now.ToShortDateString());
+                    sw.WriteLine("Time        : " + System.DateTime.Now.ToLongTimeString());
                     sw.WriteLine("Computer    : " + Dns.GetHostName().ToString());
 
                     // end of create header error log message

@@ -229,6 +229,7 @@ namespace BeldaRex
 			this.projectPath = copyProject.projectPath;
 			this.projectSafeName = copyProject.projectSafeName;
 			this.projectDisplayName = copyProject.projectDisplayName;
+			this.projectExtensionType = copyProject.projectExtensionType;
 			this.dataFolder = copyProject.dataFolder;
 			this.version = copyProject.version;
 			this.zu3dProjectVersion = copyProject.zu3dProjectVersion;

@@ -841,6 +841,7 @@ namespace BeldaRex
                 {
 
                     FailedReason = "Invalid licence details";
+                    ZuRegistration.productType = ProductType.Original;
                     return false;
                 }
 
@@ -863,6 +864,7 @@ namespace BeldaRex
                     {
                         FailedReason = "Licence has expired";
                         mRegistered = false;
+                        productType = ProductType.Original;
                         return mRegistered;
                     }
                 }
