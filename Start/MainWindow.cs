@@ -23,7 +23,7 @@ namespace Start
     /// </summary>
     public partial class MainWindow : Window
     {
-        readonly string licenceState;
+        string licenceState;
         readonly InterfaceSettings settings;
         readonly ZuMainMenuController menuController = new ZuMainMenuController();
         readonly Menu menu = new Menu();
@@ -48,13 +48,7 @@ namespace Start
 
         public MainWindow(string projectFile)
         {
-            // The licence as the product decides it; the edition it leaves (ZuRegistration.Product)
-            // also decides which tabs there are.
-            string reason;
-            bool registered = ZuRegistration.CheckIfRegistered(out reason);
-            int trialDays = ZuRegistration.ReadTrialDaysLeft();
-            licenceState = ZuRegistration.MProduct + (registered ? "" : trialDays > 0 ? " - trial, " + trialDays + " days left"
-                : " - unregistered" + (reason == "" ? "" : ": " + reason));
+            CheckLicence();
 
             InterfaceSettings.Load();
             settings = InterfaceSettings.TheInterfaceSettings;
@@ -95,6 +89,7 @@ namespace Start
             menuController.OnFileNew = NewProject;
             menuController.OnFileClose = CloseProject;
             menuController.OnFileExit = Close;
+            SetFileAndHelpHandlers();
             menuController.Setup();
             BuildMenu();
             menu.AddHandler(MenuItem.SubmenuOpenedEvent, new RoutedEventHandler((s, e) => RefreshMenu((MenuItem)e.OriginalSource)));
@@ -105,6 +100,8 @@ namespace Start
 
             Loaded += (s, e) =>
             {
+                if (!StartNetworkSession())
+                    return;
                 if (projectFile != null)
                     OpenProject(projectFile);
                 else
@@ -113,6 +110,7 @@ namespace Start
             Closing += (s, e) =>
             {
                 CloseProject();
+                ZuRegistration.StopRecordingActiveSession();
                 if (settings.SaveInterfaceOnClose)
                     settings.Save();
             };
@@ -123,12 +121,12 @@ namespace Start
         /// Opens the project file through the project's own opener, which reads it on a worker
         /// thread; a failure shows in the status line.
         /// </summary>
-        void OpenProject(string projectFile)
+        void OpenProject(string projectFile, string displayName = null)
         {
             Zu3DProject.ZuProjectAsyncOpener opener = new Zu3DProject.ZuProjectAsyncOpener();
             opener.ProjectLoaded = p => Dispatcher.Invoke(() => Zu3DProject.FinishedLoadingAysncProject(p, settings));
             opener.ProjectLoadingFailed = message => Dispatcher.Invoke(() => status.Text = message);
-            opener.OpenProjectAsync(projectFile);
+            opener.OpenProjectAsync(projectFile, null, displayName);
         }
 
         void NewProject()
@@ -142,8 +140,11 @@ namespace Start
         {
             if (proj == null)
                 return;
-            if (proj.IsDirty)
-                proj.SaveProject(false);
+            // Always: the background save an edit starts holds the project as it was before the
+            // edit, yet clears the dirty flag when it ends.
+            proj.SaveProject(false);
+            if (proj.TheProjectSyncer != null)
+                proj.TheProjectSyncer.Sync();
             Zu3DProject.Close();
         }
 
@@ -180,6 +181,8 @@ namespace Start
             p.ProjectAspectRatioChanged += () => Refresh(filmView);
             p.ChangeCursor = cursor => OnUi(() => filmView.Cursor = timeline.Cursor = CursorHelper.ToCursor(cursor));
             p.InvokeOnMainThread = action => Dispatcher.Invoke(action);
+            p.OpenOpenProjectDialog = OpenProjectDialog;
+            p.OpenNewProjectDialog = NewProject;
 
             p.StartLiveView = () => OnUi(() => { camera.Start(); liveTimer.Start(); });
             p.StopLiveView = () => OnUi(() => { camera.Stop(); liveTimer.Stop(); });
