@@ -670,9 +670,9 @@ namespace BeldaRex
 
         public void DrawFrameCursor(BrataTiaContext g, RectangleF visibleRect, double xScroll, double yScroll, bool isScrolling)
         {
-            // The cursor draws while playing, or when stopped only if the interface setting allows
-            // it.
-            if (CurrentPlayBackMode != PlayBackMode.Stopped || theInterfaceSettings.DrawPlayCursorWhilstPlaying)
+            // The cursor always draws when stopped, and while playing only if the interface setting
+            // allows it.
+            if (CurrentPlayBackMode == PlayBackMode.Stopped || theInterfaceSettings.DrawPlayCursorWhilstPlaying)
             {
                 g.SaveState();
                 g.TranslateTransform(0, yScroll);
