@@ -54,7 +54,7 @@ namespace Start
             using (DrawingContext gdc = group.Open())
             {
                 BrataTiaContext g = new BrataTiaContext(gdc, frame);
-                proj.DrawCompositeFrame(g, FrameSize, proj.CurrentFrameIndex, null);
+                proj.DrawCompositeFrame(g, FrameSize, proj.CurrentFrameIndex, proj.TheInterfaceSettings.GridSettings);
                 if (proj.DrawLiveImage)
                 {
                     ZuImage live = ZuLiveImage.Instance.GetCopyOfSize(FrameSize);

@@ -95,6 +95,7 @@ namespace Start
             menuController.OnFileNew = NewProject;
             menuController.OnFileClose = CloseProject;
             menuController.OnFileExit = Close;
+            SetSettingsMenuHandlers();
             menuController.Setup();
             BuildMenu();
             menu.AddHandler(MenuItem.SubmenuOpenedEvent, new RoutedEventHandler((s, e) => RefreshMenu((MenuItem)e.OriginalSource)));
