@@ -90,6 +90,7 @@ namespace Start
             menuController.OnFileClose = CloseProject;
             menuController.OnFileExit = Close;
             SetFileAndHelpHandlers();
+            SetSettingsMenuHandlers();
             menuController.Setup();
             BuildMenu();
             menu.AddHandler(MenuItem.SubmenuOpenedEvent, new RoutedEventHandler((s, e) => RefreshMenu((MenuItem)e.OriginalSource)));
