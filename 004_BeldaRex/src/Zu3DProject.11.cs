@@ -179,13 +179,21 @@ namespace BeldaRex
 					else
 						return LocalizeTools.GetString("sckMuteOff");
 
-                // Both frame-rate keys only report the current rate; this method does not change
-                // it.
+                // The frame-rate keys step the rate by one frame a second, with undo, and report
+                // the new rate.
                 case ShortCutKeyActions.IncreaseFrameRate:
+                    SetFrameRate(FrameRate + 1, true);
                     return LocalizeTools.GetString("sckFramerate") + FrameRate.ToString("0.0");
 
                 case ShortCutKeyActions.DecreaseFrameRate:
+                    SetFrameRate(FrameRate - 1, true);
                     return LocalizeTools.GetString("sckFramerate") + FrameRate.ToString("0.0");
+
+                // The preview keys play as the green play button does; like Play, only pausing
+                // is reported.
+                case ShortCutKeyActions.PreviewPlayBack:
+                case ShortCutKeyActions.PreviewLoop:
+                    return UserTogglePlay(Zu3DProject.PlayButton.Green) ? null : LocalizeTools.GetString("sckPaused");
 
                 case ShortCutKeyActions.IncreaseTrans:
 					return LocalizeTools.GetString("sckIncreaseTransparency");
@@ -297,7 +305,34 @@ namespace BeldaRex
                 }
                 break;
 
+            // The area-selection keys act on the selection the controller holds.
+            case ShortCutKeyActions.CutSelectedArea:
+                UserCutCurrentSelection();
+                break;
 
+            case ShortCutKeyActions.CopySelectedArea:
+                UserCopyCurrentSelection();
+                break;
+
+            case ShortCutKeyActions.PasteSelectedArea:
+                UserPasteCurrentSelection();
+                break;
+
+            case ShortCutKeyActions.DeleteSelectedArea:
+                UserDeleteCurrentSelection();
+                break;
+
+            case ShortCutKeyActions.ClearSelection:
+                if (curSelectionController != null)
+                {
+                    curSelectionController.ClearAndCommitSelection();
+                    RefreshFilmView();
+                }
+                break;
+
+            case ShortCutKeyActions.CopyDrawingLayerToNextFrame:
+                UserCopyDrawingLayerToNextFrame();
+                break;
 			}
 
             return null;
