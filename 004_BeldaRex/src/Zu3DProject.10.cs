@@ -894,7 +894,9 @@ namespace BeldaRex
 
 					AnimationFrame fr = VideoTracks[indx].GetFrameAtIndex(frameIndex, out trackOpacity, out matrixData, out matrixRect);
 					if (fr != null) {
-						ZuImage img = fr.CachedCapFullImage;
+						// The full-size path records the scale matrix that display points are
+						// mapped to the captured image through.
+						ZuImage img = fr.GetTransformedCapturedImage(frameSize, false);
 						if (img != null) {
 							if (trackOpacity != 1.0) {
 								g.TurnOnTransparency(trackOpacity);

@@ -238,7 +238,7 @@ namespace BeldaRex
 
             // Drawing is re-initialised whenever the user moves to a different frame than the last
             // one drawn on.
-            if (lastDrawnOnFrameID != ActivePlaybackFrame.FrameID || curDrawingMode == DrawingMode.Selection && curSelectionController == null)
+            if (lastDrawnOnFrameID != ActivePlaybackFrame.FrameID)
             {
 			  UserInitDrawingOnFilmView();
             }
@@ -294,9 +294,11 @@ namespace BeldaRex
 
 
           case DrawingMode.Selection:
+            // A selection tool chosen while no frame was active has no controller yet; it is
+            // made here, as for a tool chosen on a frame.
             if (curSelectionController == null)
             {
-              ActivePlaybackFrame.InitForPotentialDrawing(curImageEditMode);
+              UserInitDrawingOnFilmView();
             }
 
             if (curSelectionController != null)
