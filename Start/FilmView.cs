@@ -10,9 +10,10 @@ namespace Start
     /// <summary>
     /// The film view: the project draws its current frame here, with the live camera image where
     /// the project shows it, at the size of its drawing frame, scaled to fit the view. Mouse
-    /// presses, moves and lifts go to the project in that frame's coordinates.
+    /// presses, moves and lifts go to the project in that frame's coordinates; a lift with no
+    /// move since the press goes as a tap.
     /// </summary>
-    public class FilmView : FrameworkElement
+    public partial class FilmView : FrameworkElement
     {
         private Zu3DProject proj
         {
@@ -66,6 +67,7 @@ namespace Start
                         live.Dispose();
                     }
                 }
+                DrawEditing(g, frame);
             }
             group.ClipGeometry = new RectangleGeometry(frame);
             group.Transform = new MatrixTransform(Scale, 0, 0, Scale, FrameOffset.X, FrameOffset.Y);
@@ -89,6 +91,7 @@ namespace Start
                 return;
             PointF p = FramePoint(e);
             proj.UserPressOnFilmView(p, FrameSize, (float)(1 / Scale), p);
+            StartPress(e);
             CaptureMouse();
         }
 
@@ -96,11 +99,11 @@ namespace Start
         {
             if (proj == null)
                 return;
-            PointF p = FramePoint(e);
-            if (IsMouseCaptured)
-                proj.UserTouchMoveOverFilmView(p, Clipped(p), p, Clipped(p), (float)(1 / Scale));
-            else
+            PointF p = mouse = FramePoint(e);
+            if (!IsMouseCaptured)
                 proj.UserMoveOverFilmView(p, 1 / Scale);
+            else if (MovedSincePress(e))
+                proj.UserTouchMoveOverFilmView(p, Clipped(p), p, Clipped(p), (float)(1 / Scale));
         }
 
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
@@ -109,7 +112,10 @@ namespace Start
                 return;
             ReleaseMouseCapture();
             PointF p = FramePoint(e);
-            proj.UserLiftOffFilmView(p, Clipped(p), p, Clipped(p), (float)(1 / Scale));
+            if (moved)
+                proj.UserLiftOffFilmView(p, Clipped(p), p, Clipped(p), (float)(1 / Scale));
+            else
+                proj.UserTapOnFilmview(p, p, FrameSize, (float)(1 / Scale));
         }
     }
 }

@@ -166,12 +166,7 @@ namespace Start
             p.UpdateTimeLineSize = size => OnUi(() => timeline.SetSize(size));
             p.AnimationLengthChanged = () => OnUi(timeline.Resize);
 
-            // The window has no drawing controls: black on white, filled shapes.
-            p.GetBrushForegroundColor = () => ZuColor.Black;
-            p.GetBrushBackgroundColor = () => ZuColor.White;
-            p.GetShapeFillMode = () => DrawingLayer.ShapeFillMode.LineAndFill;
-            p.GetFillTolerance = () => 32;
-            p.GetShapeLineWidth = () => 2;
+            SetDrawingDelegates(p);
 
             p.RefreshPartialFilmView = mode => Refresh(filmView);
             p.RefreshTimeLine = () => Refresh(timeline);
@@ -285,7 +280,7 @@ namespace Start
                 return;
             bool shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
             bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
-            ZuShortCutKey key = settings.ShortCutKeys.FindKey(KeyChar(e.Key, shift), (int)e.Key, shift, ctrl, proj.CurrentShortCutKeyMode);
+            ZuShortCutKey key = settings.ShortCutKeys.FindKey(KeyChar(e.Key, shift, ctrl), (int)e.Key, shift, ctrl, proj.CurrentShortCutKeyMode);
             if (key != null)
             {
                 status.Text = proj.CarryOutKeyDownAction(key);
@@ -295,14 +290,15 @@ namespace Start
 
         /// <summary>
         /// The character of the keys the shortcut list names by character: letters (upper case
-        /// with Shift or Caps Lock), minus and plus.
+        /// with Shift, or with Caps Lock unless Ctrl is held, since the list names its Ctrl
+        /// shortcuts in lower case), minus and plus.
         /// </summary>
-        static char KeyChar(Key key, bool shift)
+        static char KeyChar(Key key, bool shift, bool ctrl)
         {
             if (key >= Key.A && key <= Key.Z)
             {
                 char c = (char)('a' + (key - Key.A));
-                return shift ^ Keyboard.IsKeyToggled(Key.CapsLock) ? char.ToUpper(c) : c;
+                return shift ^ (!ctrl && Keyboard.IsKeyToggled(Key.CapsLock)) ? char.ToUpper(c) : c;
             }
             if (key == Key.OemMinus || key == Key.Subtract)
                 return '-';
@@ -330,6 +326,7 @@ namespace Start
                 if (icon != null)
                     tabs.TabImages.Add(icon);
                 tabs.TabContentViews.Add(new UserControl { Content = new TextBlock { Text = LocalizeTools.GetString(name), Margin = new Thickness(10) } });
+                SetDrawingTabContent(name, tabs.TabContentViews[i]);
             }
             tabs.CurTabIndex = tabHelper.CurrentTabIndex;
         }
