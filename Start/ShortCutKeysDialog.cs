@@ -17,12 +17,12 @@ namespace Start
     public class ShortCutKeysDialog : SettingsDialog
     {
         readonly InterfaceSettings settings;
-        readonly Func<Key, bool, char> keyChar;
+        readonly Func<Key, bool, bool, char> keyChar;
         readonly ZuShortCutKeysList keys;
         readonly ListView list;
 
-        /// <param name="keyChar">The character the window reads a key as (with Shift), '\0' for none.</param>
-        public ShortCutKeysDialog(InterfaceSettings settings, Func<Key, bool, char> keyChar) : base("_Confgure_Short-cut_keys")
+        /// <param name="keyChar">The character the window reads a key as (with Shift and Ctrl), '\0' for none.</param>
+        public ShortCutKeysDialog(InterfaceSettings settings, Func<Key, bool, bool, char> keyChar) : base("_Confgure_Short-cut_keys")
         {
             this.settings = settings;
             this.keyChar = keyChar;
@@ -54,7 +54,7 @@ namespace Start
             bool shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
             bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
             ZuShortCutKey old = keys[i];
-            char c = keyChar(e.Key, shift);
+            char c = keyChar(e.Key, shift, ctrl);
             keys[i] = c != '\0' ? new ZuShortCutKey(c, shift, ctrl, old.Action, old.ShortCutKeyMode)
                 : new ZuShortCutKey((int)e.Key, shift, ctrl, old.Action, old.ShortCutKeyMode);
             list.Items.Refresh();
