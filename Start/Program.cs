@@ -1,6 +1,11 @@
 using System;
+using System.Resources;
 using System.Windows;
 using BeldaRex;
+
+// The program's Resource items are built into its en-GB satellite, Zu3D.resources (UICulture in
+// Start.csproj): WPF's pack URIs find them there whatever the user's culture.
+[assembly: NeutralResourcesLanguage("en-GB", UltimateResourceFallbackLocation.Satellite)]
 
 namespace Start
 {
