@@ -194,6 +194,7 @@ namespace Start
             undoRedo[ShortCutKeyActions.Redo] = new KeyValuePair<string, bool>("", false);
             p.UpdateUndoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Undo] = new KeyValuePair<string, bool>(text, enabled));
             p.UpdateRedoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Redo] = new KeyValuePair<string, bool>(text, enabled));
+            p.OpenTitleWindowDialog = TitleWindow.Open;
 
             BuildMenu();
             SetTitle();

@@ -78,7 +78,11 @@ namespace Start
             if (proj == null)
                 return;
             if (e.ClickCount == 2)
-                proj.UserDoubleClickOnTimeline(e.GetPosition(this));
+            {
+                // A title opens the title dialog on it once this press is handled, not inside it.
+                if (proj.UserDoubleClickOnTimeline(e.GetPosition(this)) is ZuTitle)
+                    Dispatcher.BeginInvoke(new Action(proj.UserEditTitleDialog));
+            }
             else
                 proj.UserSinglePressOnTimeLine(e.GetPosition(this), Keyboard.Modifiers.HasFlag(ModifierKeys.Control), Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
             CaptureMouse();
