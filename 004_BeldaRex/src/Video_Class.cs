@@ -811,24 +811,24 @@ namespace BeldaRex
             if (!autoCaptureReadyForNextImage)
                 return;
 
-            autoCaptureReadyForNextImage = false;
-
             ZuImage currentImage = null;
 
             // moo keeps the undistorted picture so the difference overlay can be drawn on it for
             // procImage.
             currentImage = ZuLiveImage.Instance.GetCopyOfSize(autoCaptureCompareSize);
 
+            // With no live image yet (before the camera's first frame) it returns before closing
+            // the gate, so the next check runs.
+            if (currentImage == null)
+                return;
+
+            autoCaptureReadyForNextImage = false;
+
             ZuImage moo = currentImage.Clone();
             moo.EnterWindowsThreadSafeMode();
 
             currentImage = ZuImageTools.EdgeDetection(currentImage);
             currentImage = ZuImageTools.NormaliseImage(currentImage);
-
-            // Returning here leaves the gate closed, so no further checks run until ImageCaptured
-            // opens it.
-            if (currentImage == null)
-                return;
 
             currentImage.EnterWindowsThreadSafeMode();
             bool takeNewFRame = false;

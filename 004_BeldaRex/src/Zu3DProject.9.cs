@@ -598,8 +598,7 @@ namespace BeldaRex
 		public AnimationFrame UserCaptureNewImage(int nFrameHold, ZuImage newImage, ChromaKey[] keys)
 		{
 			// Length updates are suspended so inserting frames does not recompute the animation
-			// length per step; the early return on a null image below leaves them suspended, so
-			// ResumeUpdateAnimationLength is skipped on that path.
+			// length per step; the early return on a null image below resumes them too.
 			SuspendUpdateAnimationLength();
 			// Resolving the capture track may rewrite CaptureTrackID (active track mode, empty ID,
 			// or a deleted track all fall back to the first track).
@@ -607,6 +606,7 @@ namespace BeldaRex
 
 			if (newImage == null)
 			{
+				ResumeUpdateAnimationLength();
 				return null;
 			}
 			SaveStateForUndo(UndoActionType.EditFrames, LocalizeTools.GetString("urCaptureNewFrame"));
@@ -616,10 +616,10 @@ namespace BeldaRex
 
 			if (theInterfaceSettings.CaptureInsertMode == InterfaceSettings.CaptureImageInsertMode.PositionOfPlayCursor)
 			{
-				// In play-cursor mode the frame is inserted at the current frame and the cursor
-				// then steps past it, so successive captures land in order.
+				// In play-cursor mode the frames are inserted after the current frame and the cursor
+				// then steps to the last of them, so successive captures land in order.
 				newAnimFrame = captureTrack.InsertNewFrameAtIndex(newAnimFrame, nFrameHold, CurrentFrameIndex);
-				GotoFrameAtIndx(CurrentFrameIndex + 1, captureTrack.VideoTrackID);
+				GotoFrameAtIndx(CurrentFrameIndex + nFrameHold, captureTrack.VideoTrackID);
 				ScrollHorizontalToFrame(CurrentFrameIndex + 1, 0.5, false);
 			}
 			else

@@ -121,15 +121,14 @@ namespace BeldaRex
         }
         
         /// <summary>
-        /// Capture happens once numSeconds exceeds the interval. With 4 seconds this is tick 10 (5
-        /// s after start), because integer division makes ticks 8 and 9 both give 4, which is not
-        /// greater.
+        /// Capture happens once numSeconds reaches the interval. With 4 seconds this is tick 8 (4
+        /// s after start), the first tick whose integer division gives 4.
         /// </summary>
         void tmTimelapseTimer_Tick(object sender, EventArgs e)
         {
 	        nTimelapseCount ++;
 	        int numSeconds = nTimelapseCount/2;
-	        if (numSeconds > TimelapseDurations[selectedDurationIndex].NumberOfSeconds)
+	        if (numSeconds >= TimelapseDurations[selectedDurationIndex].NumberOfSeconds)
 	        {
                 
                 //take next image
@@ -146,7 +145,7 @@ namespace BeldaRex
 		        return;
 	        }
 
-	        // Seconds left. It can be 0 on the last ticks before capture, which is shown as "NOW".
+	        // Seconds left, down to 1: the capture comes on the tick it would reach 0.
 	        int nSecDisp = TimelapseDurations[selectedDurationIndex].NumberOfSeconds - numSeconds;
 	
 
