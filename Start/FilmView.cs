@@ -60,6 +60,9 @@ namespace Start
                     ZuImage live = ZuLiveImage.Instance.GetCopyOfSize(FrameSize);
                     if (live != null)
                     {
+                        // The onion skin: the previous frame under the live image.
+                        if (proj.DisplayOSImage)
+                            proj.DrawCompositeFrame(g, FrameSize, proj.CurrentFrameIndex - 1, null);
                         g.TurnOnTransparency(ZuLiveImage.Instance.LiveImageAlpha);
                         g.DrawImage(live, frame, false, true);
                         g.TurnOffTransparency();

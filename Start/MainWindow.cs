@@ -33,7 +33,7 @@ namespace Start
         readonly ZuMainTabHelper tabHelper = new ZuMainTabHelper(new RectangleF(0, 0, ZuMainTabHelper.MW, 400));
         readonly ZuButton playButton = new ZuButton();
         readonly TextBlock status = new TextBlock();
-        readonly StandInCamera camera;
+        StandInCamera camera;
         readonly DispatcherTimer playTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(10) };
         readonly DispatcherTimer liveTimer = new DispatcherTimer();
         readonly Stopwatch clock = Stopwatch.StartNew();
@@ -58,8 +58,7 @@ namespace Start
 
             InterfaceSettings.Load();
             settings = InterfaceSettings.TheInterfaceSettings;
-            camera = new StandInCamera((int)settings.CaptureFrameSize.Width, (int)settings.CaptureFrameSize.Height, InterfaceSettings.DefaultCaptureFrameRate);
-            liveTimer.Interval = TimeSpan.FromMilliseconds(1000 / InterfaceSettings.DefaultCaptureFrameRate);
+            SetupCamera();
             liveTimer.Tick += (s, e) => filmView.InvalidateVisual();
             playTimer.Tick += (s, e) => proj.TimerLoopTick();
 
@@ -95,6 +94,7 @@ namespace Start
             menuController.OnFileNew = NewProject;
             menuController.OnFileClose = CloseProject;
             menuController.OnFileExit = Close;
+            menuController.OnSettingsCaptureSettings = OnSettingsCaptureSettings;
             menuController.Setup();
             BuildMenu();
             menu.AddHandler(MenuItem.SubmenuOpenedEvent, new RoutedEventHandler((s, e) => RefreshMenu((MenuItem)e.OriginalSource)));
@@ -184,6 +184,7 @@ namespace Start
             p.StartLiveView = () => OnUi(() => { camera.Start(); liveTimer.Start(); });
             p.StopLiveView = () => OnUi(() => { camera.Stop(); liveTimer.Stop(); });
             p.RequestFrameCaptured = frames => p.CaptureNewImageFromLiveImage(frames);
+            SetCameraDelegates(p);
 
             // Playback: the project works out the frame from the clock on every tick while it plays.
             p.GetMillisecondTimeStamp = () => clock.Elapsed.TotalMilliseconds;
@@ -207,6 +208,7 @@ namespace Start
             camera.Stop();
             liveTimer.Stop();
             playTimer.Stop();
+            ClearCameraDelegates();
             undoRedo.Clear();
             SetTitle();
             Refresh(filmView);
@@ -330,6 +332,8 @@ namespace Start
                 if (icon != null)
                     tabs.TabImages.Add(icon);
                 tabs.TabContentViews.Add(new UserControl { Content = new TextBlock { Text = LocalizeTools.GetString(name), Margin = new Thickness(10) } });
+                if (name == "tab" + ZuMainTabHelper.TabType.Camera)
+                    tabs.TabContentViews[i].Content = CameraTab();
             }
             tabs.CurTabIndex = tabHelper.CurrentTabIndex;
         }

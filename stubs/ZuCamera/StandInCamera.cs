@@ -12,6 +12,11 @@ namespace ZuCamera
 {
     public class StandInCamera
     {
+        /// <summary>
+        /// The name its settings are stored under, as a capture device's moniker string names it.
+        /// </summary>
+        public const string MonikerString = "ZuCamera.StandInCamera";
+
         readonly int width, height;
         readonly double frameRate;
         Timer timer;
