@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using BeldaRex;
 using Xunit;
 
@@ -157,6 +160,84 @@ namespace Tests
             Assert.Equal("c", list.PopItem(UndoRedoType.Redo));
             Assert.Equal("b", list.PopItem(UndoRedoType.Undo));
             Assert.Null(list.PopItem(UndoRedoType.Undo));
+        }
+    }
+}
+
+namespace Tests
+{
+    // Video tracks and clips of a project made in memory (no folder, no window). Saving for undo
+    // clears ZuTimelineObjectController.tmpProcessedGroups. What gives its undo entry a text
+    // through LocalizeTools (track add and delete, the project's hold frame) can't run here: the
+    // string table is read from the entry assembly, which the test host lacks.
+    [Collection("TimelineGroups")]
+    public class VideoTrackEditTests
+    {
+        static Zu3DProject Project(out ZuVideoTrackList tracks)
+        {
+            // On mono a class with a ZuImage (WPF) field loads only while ZuImage has not yet
+            // failed to load, which copying a clip for undo tries: the classes with one that these
+            // edits use load first.
+            foreach (Type t in new[] { typeof(ZuVideoClip), typeof(ChromaEngine), typeof(ZuSound) })
+                RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+            var p = new Zu3DProject();
+            tracks = new ZuVideoTrackList(true, p);
+            typeof(Zu3DProject).GetField("VideoTracks", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(p, tracks);
+            p.TheInterfaceSettings = new InterfaceSettings { AutoSaveProjectOnChange = false };
+            return p;
+        }
+
+        static void Place(Zu3DProject p, ZuVideoTrack track, int start, int length)
+        {
+            track.PlaceFramesAtIndex(Enumerable.Range(0, length).Select(i => AnimationFrame.CreateEmptyFrame(p)).ToList(), start);
+        }
+
+        // The clips' frame ranges, start inclusive, end exclusive, in frame order.
+        static string Ranges(ZuVideoTrack track)
+        {
+            return string.Join(" ", Enumerable.Range(-5, 60).Select(track.ClipFromIndex).Where(c => c != null).Distinct()
+                .Select(c => "[" + c.StartFrameIndex + "," + c.EndFrameIndx + ")"));
+        }
+
+        [Fact]
+        public void UndoOfAFrameAndClipEditRewindsOneStep()
+        {
+            var p = Project(out var tracks);
+            Place(p, tracks[0], 0, 5);
+            p.SaveStateForUndo(UndoActionType.EditFrames | UndoActionType.EditClips, "paste");
+            Place(p, tracks[0], 10, 5);
+            p.SaveStateForUndo(UndoActionType.EditFrames | UndoActionType.EditClips, "paste");
+            Place(p, tracks[0], 20, 5);
+
+            Assert.True(p.Undo());
+            Assert.Equal("[0,5) [10,15)", Ranges(tracks[0]));
+            Assert.True(p.Redo());
+            Assert.Equal("[0,5) [10,15) [20,25)", Ranges(tracks[0]));
+            Assert.True(p.Undo());
+            Assert.True(p.Undo());
+            Assert.Equal("[0,5)", Ranges(tracks[0]));
+        }
+
+        [Fact]
+        public void RippleDeleteOfALeadingGapStartsTheTrackAtFrameZero()
+        {
+            var p = Project(out var tracks);
+            Place(p, tracks[0], 10, 10);
+            Place(p, tracks[0], 30, 5);
+
+            tracks[0].UserRippleDeleteEmptyClip(5);
+            Assert.Equal("[0,10) [20,25)", Ranges(tracks[0]));
+        }
+
+        [Fact]
+        public void HoldFramePushesTheFollowingClipsRight()
+        {
+            var p = Project(out var tracks);
+            Place(p, tracks[0], 0, 5);
+            Place(p, tracks[0], 5, 5);
+
+            tracks[0].UserHoldFrame(2, 3);
+            Assert.Equal("[0,8) [8,13)", Ranges(tracks[0]));
         }
     }
 }

@@ -14,6 +14,7 @@ namespace BeldaRex
 				SaveStateForUndo(UndoActionType.VideoTracks, LocalizeTools.GetString("urAddVideoTrack"));
 				VideoTracks.CreateNewVideoTrackAtIndex(this, tl.TrackIndx);
 				ClearRowHeadersCache();
+				ActiveVideoTrackID = _activeVideoTrackID;
 
 				StoreSafeVideoTrackInfo();
 				UpdateAnimationLength();
@@ -101,14 +102,17 @@ namespace BeldaRex
 			if (VideoTracks.Count > 1 && indx < VideoTrackCount) {
 				SaveStateForUndo(UndoActionType.VideoTracks, LocalizeTools.GetString("urDeleteVideoTrack"));
 				VideoTracks.RemoveAt(indx);
-				// After removal the active or capture track may now sit past the end; both fall
+				// The active or capture track may be the one removed, no longer listed; both fall
 				// back to the last track so they always name an existing one.
-				if (VideoTrackIndxFromID(ActiveVideoTrackID) >= VideoTrackCount) {
+				if (VideoTrackIndxFromID(ActiveVideoTrackID) < 0) {
 					ActiveVideoTrackID = VideoTracks[VideoTrackCount - 1].VideoTrackID;
 				}
-				if (VideoTrackIndxFromID(CaptureTrackID) >= VideoTrackCount) {
+				if (VideoTrackIndxFromID(CaptureTrackID) < 0) {
 					CaptureTrackID = VideoTracks[VideoTrackCount - 1].VideoTrackID;
 				}
+				// Reapplied so the active index follows the tracks that moved up.
+				ActiveVideoTrackID = _activeVideoTrackID;
+				StoreSafeVideoTrackInfo();
 				UpdateAnimationLength();
 			}
 		}

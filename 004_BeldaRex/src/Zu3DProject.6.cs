@@ -658,7 +658,8 @@ namespace BeldaRex
                 {
                     fromTempFolder = fromTempFolder && Titles.Undo();
                 }
-                if ((action & UndoActionType.EditClips) == UndoActionType.EditClips)
+                if ((action & UndoActionType.EditClips) == UndoActionType.EditClips
+                    && (action & UndoActionType.EditFrames) != UndoActionType.EditFrames)
                 {
                     fromTempFolder = fromTempFolder && VideoTracks.UndoClipChanges();
                 }
@@ -782,7 +783,8 @@ namespace BeldaRex
                 {
                     refreshFromTempFolder = refreshFromTempFolder && activeSounds.Redo();
                 }
-                if ((action & UndoActionType.EditClips) == UndoActionType.EditClips)
+                if ((action & UndoActionType.EditClips) == UndoActionType.EditClips
+                    && (action & UndoActionType.EditFrames) != UndoActionType.EditFrames)
                 {
                     refreshFromTempFolder = refreshFromTempFolder && VideoTracks.RedoClipChanges();
                 }

@@ -691,8 +691,8 @@ namespace BeldaRex
                                 
                         }
                         // A right-click on a video track always moves the playhead to the clicked
-                        // frame, whatever was hit.
-                        this.GotoFrameAtIndx(curLocationInfo.FrameIndx);
+                        // frame on the clicked track, whatever was hit.
+                        this.GotoFrameAtIndx(curLocationInfo.FrameIndx, VideoTrackIDFromIndx(curLocationInfo.VideoTrackIndx));
 
                         break;
                     case TimelineTrackType.Audio:

@@ -172,7 +172,7 @@ namespace BeldaRex {
             // Acts only when frmIndex lies in a gap; clicking on a clip does nothing.
             if (ClipFromIndex(frmIndex) != null) {
                 return; }
-            int startFrmIndx = -1;
+            int startFrmIndx = 0;
             int endFrmIndx = -1;
             RemoveZeroLengthClips();
             TrackClips.Sort();
@@ -192,7 +192,9 @@ namespace BeldaRex {
         internal void UserHoldFrame(int FrameIndx, int FrmCount) {
             ZuVideoClip clip = ClipFromIndex(FrameIndx);
             if (clip != null) {
-                clip.UserHoldFrame(FrameIndx, FrmCount); }}
+                int origEndIndex = clip.EndFrameIndx;
+                clip.UserHoldFrame(FrameIndx, FrmCount);
+                ShuffleClipsRight(origEndIndex, clip.EndFrameIndx); }}
 
 
         internal enum UndoMode
