@@ -70,6 +70,7 @@ namespace Start
             status.VerticalAlignment = VerticalAlignment.Center;
             status.Margin = new Thickness(10, 0, 0, 0);
             StackPanel bar = new StackPanel { Orientation = Orientation.Horizontal, Children = { playButton, status } };
+            AddTimelineControls(bar);
 
             Grid body = new Grid();
             body.ColumnDefinitions.Add(new ColumnDefinition());
@@ -195,6 +196,7 @@ namespace Start
             p.UpdateUndoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Undo] = new KeyValuePair<string, bool>(text, enabled));
             p.UpdateRedoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Redo] = new KeyValuePair<string, bool>(text, enabled));
 
+            SetTimelineDelegates(p);
             BuildMenu();
             SetTitle();
             timeline.Resize();
@@ -208,6 +210,7 @@ namespace Start
             liveTimer.Stop();
             playTimer.Stop();
             undoRedo.Clear();
+            RefreshTimelineControls();
             SetTitle();
             Refresh(filmView);
             Refresh(timeline);
