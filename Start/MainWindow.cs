@@ -63,6 +63,7 @@ namespace Start
             status.VerticalAlignment = VerticalAlignment.Center;
             status.Margin = new Thickness(10, 0, 0, 0);
             StackPanel bar = new StackPanel { Orientation = Orientation.Horizontal, Children = { playButton, status } };
+            AddTimelineControls(bar);
 
             Grid body = new Grid();
             body.ColumnDefinitions.Add(new ColumnDefinition());
@@ -196,6 +197,7 @@ namespace Start
             p.UpdateRedoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Redo] = new KeyValuePair<string, bool>(text, enabled));
             p.OpenTitleWindowDialog = TitleWindow.Open;
 
+            SetTimelineDelegates(p);
             BuildMenu();
             SetTitle();
             timeline.Resize();
@@ -210,6 +212,7 @@ namespace Start
             playTimer.Stop();
             ClearCameraDelegates();
             undoRedo.Clear();
+            RefreshTimelineControls();
             SetTitle();
             Refresh(filmView);
             Refresh(timeline);
