@@ -107,8 +107,21 @@ namespace ZuVCWrapper
 
         public void TrimWithOutReencoding(string sourcePath, string destPath) { TrimWithOutReencoding(sourcePath, destPath, null, null); }
 
-        /// <summary>Copies the streams into the container destPath names; cuts fall on the nearest key frames.</summary>
-        public void TrimWithOutReencoding(string sourcePath, string destPath, double? startSeconds, double? endSeconds) { Convert(sourcePath, destPath, startSeconds, endSeconds, "-c copy"); }
+        // The sounds an MP4 file holds as they are; another sound, such as the PCM that cameras write in
+        // MOV and AVI files, can't go into one.
+        static readonly string[] Mp4Sounds = { "aac", "mp3", "mp2", "ac3", "eac3", "alac", "opus", "vorbis" };
+
+        /// <summary>
+        /// Copies the streams into the container destPath names, except a sound an MP4 file can't hold,
+        /// which is encoded as AAC; cuts fall on the nearest key frames.
+        /// </summary>
+        public void TrimWithOutReencoding(string sourcePath, string destPath, double? startSeconds, double? endSeconds)
+        {
+            string sound;
+            Tool.Run(toolsFolder, "ffprobe", "-v error -select_streams a:0 -show_entries stream=codec_name -of csv=p=0 " + Tool.Quote(sourcePath), log, out sound);
+            bool encodeSound = Path.GetExtension(destPath).ToLowerInvariant() == ".mp4" && sound.Trim() != "" && !Mp4Sounds.Contains(sound.Trim());
+            Convert(sourcePath, destPath, startSeconds, endSeconds, "-c copy" + (encodeSound ? " -c:a aac" : ""));
+        }
 
         /// <summary>Writes the sound as a 44100 Hz, 16-bit stereo wav, the form the project's sounds use.</summary>
         public void ConvertAudioToWav(string sourcePath, string destPath) { Convert(sourcePath, destPath, null, null, Wav); }

@@ -51,6 +51,9 @@ namespace BeldaRex
             // The export works on a copy of the current project, so resizing derived clips and
             // shutting them down during the render leave the open project alone.
             var exportProj = Zu3DProject.theProject.CreateCopy(true);
+            // The frames written, the film's last frame (LastAnimationFrameIndx) included; the
+            // sound mixed for the film is as long as they are.
+            long frameCount = exportProj.LastAnimationFrameIndx + 1;
 
 
             var ext = vc.ExtensionFromFormat(format);
@@ -180,14 +183,12 @@ namespace BeldaRex
                     {
 
 
-						// Progress per frame, for example 100 / 250 frames = 0.4%. With zero
-						// frames this is infinity, but the loop below never runs.
-						double currentPercentageIncrement = 100.00 / exportProj.LastAnimationFrameIndx;
+						// Progress per frame, for example 100 / 250 frames = 0.4%.
+						double currentPercentageIncrement = 100.00 / frameCount;
 
 
-                        // Frames 0 to LastAnimationFrameIndx - 1 are written, so the frame at
-                        // LastAnimationFrameIndx itself is excluded.
-                        for (int i = 0; i < exportProj.LastAnimationFrameIndx; i++)
+                        // Frames 0 to LastAnimationFrameIndx are written, the last one included.
+                        for (int i = 0; i < frameCount; i++)
                         {
                             // draw frame to an image here
                             try
@@ -283,7 +284,7 @@ namespace BeldaRex
 
             // This runs before the mix starts; everything else follows from sox's OnCompleted.
             thisTask.TaskProgressChangedWithMessage.Invoke(0,LocalizeTools.GetString("_Creating_soundtrack"), LocalizeTools.GetString("_Creating_composite_soundtrack_for_your_film"));
-            sox.CreateMergedSoundTrack(soundsToMerge, exportProj.AnimationLengthSeconds, tmpAudioFullFilename);
+            sox.CreateMergedSoundTrack(soundsToMerge, frameCount / exportProj.FrameRate, tmpAudioFullFilename);
 
 
         }

@@ -737,13 +737,17 @@ namespace BeldaRex
                     wrap.OnProgressChanged += (sp, ep) => { importTask.TaskProgressChanged(ep.ProgressPercentage); };
 
                     // The clip is added only after conversion completes, so in this branch the
-                    // method returns 0 before the frames exist.
+                    // method returns 0 before the frames exist. It is placed on the main thread,
+                    // since it changes the timeline.
                     wrap.OnCompleted += (sw, ew) =>
                     {
                         importTask.TaskComplete();
-                        AddVideoFromVideoSourcesFolderToProject(customClipName, filename, DestFrameIndx,
-                            VideoTrackID, minNumFrames, wrap.IsFlippedVertically);
-                        ZuTimelineObjectController.tmpProcessedGroups.Clear();
+                        InvokeOnMainThread(() =>
+                        {
+                            AddVideoFromVideoSourcesFolderToProject(customClipName, filename, DestFrameIndx,
+                                VideoTrackID, minNumFrames, wrap.IsFlippedVertically);
+                            ZuTimelineObjectController.tmpProcessedGroups.Clear();
+                        });
                     };
 
                     if (Path.GetExtension(srcMediaPath).ToLower() == ".wmv")

@@ -928,7 +928,7 @@ namespace BeldaRex
 
     #region Suported media file exts
     public static List<string> ImageExtensions = new List<string>() { "jpeg", "jpg", "png", "tif", "tiff", "bmp", "gif" };
-    public static List<string> VideoExtension = new List<string>() { "mp4", "mov", "avi", "apng", "mpg", "3gp", "wma" };
+    public static List<string> VideoExtension = new List<string>() { "mp4", "mov", "avi", "apng", "mpg", "3gp", "wmv" };
     public static List<string> AudioExtension = new List<string>() { "mp3", "wav", "3gp", "aiff", "wma" };
 
 

@@ -1034,6 +1034,12 @@ namespace BeldaRex
 			addedSound.ConvertSoundProgressChanged
 				+= HandleConvertSoundProgressChanged;
 
+			// The sound goes down one track at a time until it no longer overlaps, and is placed on
+			// the free track found, before it joins a group.
+			while (!activeSounds.ValidLocationForSound(addedSound, FrameIndx, track))
+			{
+				track++;
+			}
 			activeSounds.AddActiveSound(addedSound);
 			UpdateSoundPosition(addedSound, FrameIndx, track);
 
@@ -1042,12 +1048,6 @@ namespace BeldaRex
 				group.Add(addedSound);
 			}
 
-			// The sound is moved down one track at a time until it no longer overlaps. This loop
-			// only changes the local track number and doesn't move the sound again.
-			while (!activeSounds.ValidLocationForSound(addedSound, FrameIndx, track))
-			{
-				track++;
-			}
 			// update the height of theProject.TimeLineResizePanel
 
 			RefreshTimelineSize();

@@ -145,12 +145,13 @@ namespace BeldaRex
                 }
             };
 
+            // The key's path, which also stops the sounds already playing when mute goes on.
             OnSettingsMute = () => {
 
                 if (intf != null)
                 {
                     
-                    intf.bMute = !intf.bMute;
+                    proj.CarryOutKeyDownAction(ShortCutKeyActions.ToggleMute);
                 }
             };
 
