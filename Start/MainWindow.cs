@@ -95,6 +95,7 @@ namespace Start
             menuController.OnFileNew = NewProject;
             menuController.OnFileClose = CloseProject;
             menuController.OnFileExit = Close;
+            SetMediaMenuHandlers();
             menuController.Setup();
             BuildMenu();
             menu.AddHandler(MenuItem.SubmenuOpenedEvent, new RoutedEventHandler((s, e) => RefreshMenu((MenuItem)e.OriginalSource)));
@@ -194,6 +195,7 @@ namespace Start
             undoRedo[ShortCutKeyActions.Redo] = new KeyValuePair<string, bool>("", false);
             p.UpdateUndoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Undo] = new KeyValuePair<string, bool>(text, enabled));
             p.UpdateRedoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Redo] = new KeyValuePair<string, bool>(text, enabled));
+            SetMediaDelegates(p);
 
             BuildMenu();
             SetTitle();
@@ -208,6 +210,7 @@ namespace Start
             liveTimer.Stop();
             playTimer.Stop();
             undoRedo.Clear();
+            RefreshSoundList();
             SetTitle();
             Refresh(filmView);
             Refresh(timeline);
@@ -330,6 +333,8 @@ namespace Start
                 if (icon != null)
                     tabs.TabImages.Add(icon);
                 tabs.TabContentViews.Add(new UserControl { Content = new TextBlock { Text = LocalizeTools.GetString(name), Margin = new Thickness(10) } });
+                if (name == "tab" + ZuMainTabHelper.TabType.Sound)
+                    tabs.TabContentViews[i].Content = SoundTab();
             }
             tabs.CurTabIndex = tabHelper.CurrentTabIndex;
         }
