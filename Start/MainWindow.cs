@@ -92,6 +92,7 @@ namespace Start
             SetFileAndHelpHandlers();
             SetSettingsMenuHandlers();
             menuController.OnSettingsCaptureSettings = OnSettingsCaptureSettings;
+            SetMediaMenuHandlers();
             menuController.Setup();
             BuildMenu();
             menu.AddHandler(MenuItem.SubmenuOpenedEvent, new RoutedEventHandler((s, e) => RefreshMenu((MenuItem)e.OriginalSource)));
@@ -196,6 +197,7 @@ namespace Start
             p.UpdateUndoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Undo] = new KeyValuePair<string, bool>(text, enabled));
             p.UpdateRedoMenuItem = (text, enabled) => OnUi(() => undoRedo[ShortCutKeyActions.Redo] = new KeyValuePair<string, bool>(text, enabled));
             p.OpenTitleWindowDialog = TitleWindow.Open;
+            SetMediaDelegates(p);
 
             SetTimelineDelegates(p);
             BuildMenu();
@@ -213,6 +215,7 @@ namespace Start
             ClearCameraDelegates();
             undoRedo.Clear();
             RefreshTimelineControls();
+            RefreshSoundList();
             SetTitle();
             Refresh(filmView);
             Refresh(timeline);
@@ -339,6 +342,8 @@ namespace Start
                 SetDrawingTabContent(name, tabs.TabContentViews[i]);
                 if (name == "tab" + ZuMainTabHelper.TabType.Camera)
                     tabs.TabContentViews[i].Content = CameraTab();
+                if (name == "tab" + ZuMainTabHelper.TabType.Sound)
+                    tabs.TabContentViews[i].Content = SoundTab();
             }
             tabs.CurTabIndex = tabHelper.CurrentTabIndex;
         }
