@@ -199,8 +199,25 @@ namespace Tests
                 .Select(c => "[" + c.StartFrameIndex + "," + c.EndFrameIndx + ")"));
         }
 
+        // Copying a clip for undo makes mono fail to load ZuImage, and with it every class that
+        // holds one, for the rest of the process (the other tests open projects): the undo runs in
+        // an application domain of its own.
         [Fact]
         public void UndoOfAFrameAndClipEditRewindsOneStep()
+        {
+            AppDomain domain = AppDomain.CreateDomain("Undo", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(PasteTwiceThenUndoAndRedo);
+                Assert.Equal(new[] { "True [0,5) [10,15)", "True [0,5) [10,15) [20,25)", "True True [0,5)" }, (string[])domain.GetData("steps"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void PasteTwiceThenUndoAndRedo()
         {
             var p = Project(out var tracks);
             Place(p, tracks[0], 0, 5);
@@ -209,13 +226,11 @@ namespace Tests
             p.SaveStateForUndo(UndoActionType.EditFrames | UndoActionType.EditClips, "paste");
             Place(p, tracks[0], 20, 5);
 
-            Assert.True(p.Undo());
-            Assert.Equal("[0,5) [10,15)", Ranges(tracks[0]));
-            Assert.True(p.Redo());
-            Assert.Equal("[0,5) [10,15) [20,25)", Ranges(tracks[0]));
-            Assert.True(p.Undo());
-            Assert.True(p.Undo());
-            Assert.Equal("[0,5)", Ranges(tracks[0]));
+            var steps = new List<string>();
+            steps.Add(p.Undo() + " " + Ranges(tracks[0]));
+            steps.Add(p.Redo() + " " + Ranges(tracks[0]));
+            steps.Add(p.Undo() + " " + p.Undo() + " " + Ranges(tracks[0]));
+            AppDomain.CurrentDomain.SetData("steps", steps.ToArray());
         }
 
         [Fact]
