@@ -216,7 +216,7 @@ namespace BeldaRex
 
                 case ShortCutKeyActions.Open:
 					OpenOpenProjectDialog();
-					return LocalizeTools.GetString("sckNew");
+					return LocalizeTools.GetString("sckOpen");
 
 
                 case ShortCutKeyActions.Help:
