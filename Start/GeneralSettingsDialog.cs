@@ -12,7 +12,7 @@ namespace Start
     /// settings (the ratio through SetAspectRatio, which tells the project when it changes) and
     /// saves the settings.
     /// </summary>
-    public class GeneralSettingsDialog : SettingsDialog
+    public class GeneralSettingsDialog : OkCancelDialog
     {
         readonly InterfaceSettings settings;
         readonly CheckBox autoSave, scrollTimeline, drawPlayCursor;

@@ -13,7 +13,7 @@ namespace Start
     /// draws a grid whose DrawOnExport flag is set, so a chosen grid has it on: the film view and
     /// the exporter both pass the settings' grid, and both show it.
     /// </summary>
-    public class GridSetupDialog : SettingsDialog
+    public class GridSetupDialog : OkCancelDialog
     {
         readonly InterfaceSettings settings;
         readonly RadioButton off;

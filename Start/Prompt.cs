@@ -12,40 +12,30 @@ namespace Start
     /// dialogs that ask for a number (or a few, or a text) all go through it. Labels are string
     /// keys, shown through LocalizeTools.
     /// </summary>
-    public class Prompt : Window
+    public class Prompt : OkCancelDialog
     {
         readonly TextBox[] boxes;
 
-        Prompt(string title, string[] labels, string[] values)
+        Prompt(string title, string[] labels, string[] values) : base(title)
         {
-            Title = LocalizeTools.GetString(title);
-            Owner = Application.Current.MainWindow;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            SizeToContent = SizeToContent.WidthAndHeight;
-            ResizeMode = ResizeMode.NoResize;
-
-            Grid grid = new Grid { Margin = new Thickness(10) };
+            Grid grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(200) });
             boxes = new TextBox[labels.Length];
             for (int i = 0; i < labels.Length; i++)
             {
-                grid.RowDefinitions.Add(new RowDefinition());
-                TextBlock label = new TextBlock { Text = LocalizeTools.GetString(labels[i]), Margin = new Thickness(0, 4, 10, 4), VerticalAlignment = VerticalAlignment.Center };
-                boxes[i] = new TextBox { Text = values[i] ?? "", Margin = new Thickness(0, 4, 0, 4) };
-                Grid.SetRow(label, i);
-                Grid.SetRow(boxes[i], i);
-                Grid.SetColumn(boxes[i], 1);
-                grid.Children.Add(label);
-                grid.Children.Add(boxes[i]);
+                boxes[i] = new TextBox { Text = values[i] ?? "" };
+                AddRow(grid, labels[i], boxes[i]);
             }
-
-            Button ok = new Button { Content = LocalizeTools.GetString("dlgOK"), IsDefault = true, Width = 80, Margin = new Thickness(0, 0, 10, 0) };
-            Button cancel = new Button { Content = LocalizeTools.GetString("dlgCancel"), IsCancel = true, Width = 80 };
-            ok.Click += (s, e) => DialogResult = true;
-            StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(10), Children = { ok, cancel } };
-            Content = new StackPanel { Children = { grid, buttons } };
+            SetBody(grid);
             Loaded += (s, e) => { if (boxes.Length > 0) { boxes[0].Focus(); boxes[0].SelectAll(); } };
+        }
+
+        /// <summary>
+        /// The answers stay in the boxes, where the caller reads them after OK.
+        /// </summary>
+        protected override void Apply()
+        {
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Start
     /// keys the window reads as characters, else by key code; same action and mode. OK puts the
     /// copy in the settings and saves them.
     /// </summary>
-    public class ShortCutKeysDialog : SettingsDialog
+    public class ShortCutKeysDialog : OkCancelDialog
     {
         readonly InterfaceSettings settings;
         readonly Func<Key, bool, bool, char> keyChar;

@@ -16,7 +16,7 @@ namespace Start
     /// for a speech bubble, its bubble, and sees the title in a preview. OK commits the title
     /// through the helper; Cancel commits nothing.
     /// </summary>
-    public class TitleWindow : Window
+    public class TitleWindow : OkCancelDialog
     {
         readonly ZuTitleEditorHelper helper = new ZuTitleEditorHelper();
         readonly TextBox text = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 60 };
@@ -34,13 +34,9 @@ namespace Start
             new TitleWindow(title, startFrame, mode).ShowDialog();
         }
 
-        TitleWindow(ZuTitle title, int startFrame, ZuTitle.TitleInitMode mode)
+        // The helper gives the window its title for the mode (SetWindowTitle).
+        TitleWindow(ZuTitle title, int startFrame, ZuTitle.TitleInitMode mode) : base(null)
         {
-            Owner = Application.Current.MainWindow;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            SizeToContent = SizeToContent.WidthAndHeight;
-            ResizeMode = ResizeMode.NoResize;
-
             // As wide as the frame the title code lays titles out in, at the drawing frame's ratio.
             SizeF frame = Zu3DProject.theProject.TheInterfaceSettings.DrawingFrameSize;
             SizeF previewSize = new SizeF(ZuTitle.DEFAULT_FRAME_SIZE, ZuTitle.DEFAULT_FRAME_SIZE * frame.Height / frame.Width);
@@ -92,7 +88,7 @@ namespace Start
             exit.SelectionChanged += (s, e) => helper.SetTitleEffect(ZuTitleEditorHelper.TitleEffectLocation.Exit, (ZuTitle.TitleEffects)((ComboBoxItem)exit.SelectedItem).Tag);
             bubbles.SelectionChanged += (s, e) => helper.SpeechBubbleSelected((ZuSpeechBubble)((ComboBoxItem)bubbles.SelectedItem).Tag);
 
-            Grid grid = new Grid { Margin = new Thickness(10) };
+            Grid grid = new Grid { Margin = new Thickness(0, 10, 0, 0) };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition());
             AddRow(grid, "lblTitleText", text);
@@ -102,29 +98,17 @@ namespace Start
             if (speechBubble)
                 AddRow(grid, "lblSpeechBubble", bubbles);
 
-            Button ok = new Button { Content = LocalizeTools.GetString("dlgOK"), IsDefault = true, Width = 80, Margin = new Thickness(0, 0, 10, 0) };
-            Button cancel = new Button { Content = LocalizeTools.GetString("dlgCancel"), IsCancel = true, Width = 80 };
-            ok.Click += (s, e) =>
-            {
-                helper.CommitTitle();
-                DialogResult = true;
-            };
-            StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(10), Children = { ok, cancel } };
-            Content = new StackPanel { Children = { preview, grid, buttons } };
+            SetBody(new StackPanel { Children = { preview, grid } });
             Loaded += (s, e) => { text.Focus(); text.SelectAll(); };
         }
 
-        static void AddRow(Grid grid, string label, Control control)
+        /// <summary>
+        /// OK commits the title: the undo entry, the background clip where the mode has one, the
+        /// title in the project's titles.
+        /// </summary>
+        protected override void Apply()
         {
-            int row = grid.RowDefinitions.Count;
-            grid.RowDefinitions.Add(new RowDefinition());
-            TextBlock name = new TextBlock { Text = LocalizeTools.GetString(label), Margin = new Thickness(0, 4, 10, 4), VerticalAlignment = VerticalAlignment.Center };
-            control.Margin = new Thickness(0, 4, 0, 4);
-            Grid.SetRow(name, row);
-            Grid.SetRow(control, row);
-            Grid.SetColumn(control, 1);
-            grid.Children.Add(name);
-            grid.Children.Add(control);
+            helper.CommitTitle();
         }
 
         /// <summary>
