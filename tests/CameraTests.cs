@@ -7,25 +7,16 @@ using Xunit;
 
 namespace Tests
 {
-    // On mono a new project can't be made the program's way (NewProject needs shlwapi.dll and a
-    // WPF colour): the project is the public constructor's with its video tracks set through
-    // reflection. Zu3DProject.theProject and ZuAutoCapture.Instance are static.
+    // Zu3DProject.theProject and ZuAutoCapture.Instance are static.
     [Collection("Zu3DProject")]
     public class CameraTests
     {
         const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-        static Zu3DProject Project()
-        {
-            var project = new Zu3DProject { TheInterfaceSettings = new InterfaceSettings() };
-            typeof(Zu3DProject).GetField("VideoTracks", All).SetValue(project, new ZuVideoTrackList(true, project));
-            return project;
-        }
-
         [Fact]
         public void CaptureWithoutAnImageResumesTheLengthUpdates()
         {
-            var project = Project();
+            var project = TestProject.Create();
 
             Assert.Null(project.UserCaptureNewImage(1, null, null));
             Assert.True(project.UpdateAnimationLength());
@@ -60,7 +51,7 @@ namespace Tests
         [Fact]
         public void OneSecondTimelapseCapturesAtTheFirstTickOfSecondOne()
         {
-            var project = Project();
+            var project = TestProject.Create();
             int captures = 0;
             project.InvokeOnMainThread = capture => captures++;
             var timelapse = (ZuTimelapseHelper)FormatterServices.GetUninitializedObject(typeof(ZuTimelapseHelper));

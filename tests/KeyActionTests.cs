@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Windows.Input;
 using BeldaRex;
 using Xunit;
@@ -14,21 +13,6 @@ namespace Tests
     /// </summary>
     public class KeyActionTests
     {
-        // Zu3DProject.NewProject needs WPF (the background colour) and Windows (shlwapi): the
-        // project is made empty and given the parts playback reads.
-        static Zu3DProject Project()
-        {
-            var p = new Zu3DProject { TheInterfaceSettings = new InterfaceSettings() };
-            Set(p, "activeSounds", new ZuSoundManager(p));
-            Set(p, "VideoTracks", new ZuVideoTrackList(true, p));
-            return p;
-        }
-
-        static void Set(Zu3DProject p, string field, object value)
-        {
-            typeof(Zu3DProject).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(p, value);
-        }
-
         static string Press(Zu3DProject p, char character, Key key, bool shift, bool ctrl)
         {
             var keys = new ZuShortCutKeysList();
@@ -39,7 +23,7 @@ namespace Tests
         [Fact]
         public void ShiftSpacePlaysThePreview()
         {
-            var p = Project();
+            var p = TestProject.Create();
             Assert.Null(Press(p, '\0', Key.Space, true, false));
             Assert.True(p.IsPlaying);
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using BeldaRex;
 using Xunit;
@@ -180,11 +179,7 @@ namespace Tests
             // edits use load first.
             foreach (Type t in new[] { typeof(ZuVideoClip), typeof(ChromaEngine), typeof(ZuSound) })
                 RuntimeHelpers.RunClassConstructor(t.TypeHandle);
-            var p = new Zu3DProject();
-            tracks = new ZuVideoTrackList(true, p);
-            typeof(Zu3DProject).GetField("VideoTracks", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(p, tracks);
-            p.TheInterfaceSettings = new InterfaceSettings { AutoSaveProjectOnChange = false };
-            return p;
+            return TestProject.Create(out tracks);
         }
 
         static void Place(Zu3DProject p, ZuVideoTrack track, int start, int length)
