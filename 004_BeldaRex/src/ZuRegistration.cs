@@ -685,6 +685,17 @@ namespace BeldaRex
         #region LicenceServerCheckingRoutine
 
 
+        /// <summary>
+        /// A network licence that fails a check after its code was accepted leaves no
+        /// registration and the Original edition, as invalid network details do.
+        /// </summary>
+        private static bool NetworkLicenceRefused()
+        {
+            mRegistered = false;
+            productType = ProductType.Original;
+            return false;
+        }
+
         public static bool CheckIfRegistered(out string FailedReason)
         {
             FailedReason = "";
@@ -727,7 +738,7 @@ namespace BeldaRex
                                     if (expiryDate < DateTime.Now)
                                      {
                                         FailedReason = "Sorry this licence has expired";
-                                        return false;
+                                        return NetworkLicenceRefused();
                                      }
                                 }
 
@@ -744,7 +755,7 @@ namespace BeldaRex
                                 {
                                     FailedReason = "No licence file path set";
                                     mRegistered = false;
-                                    return false;
+                                    return NetworkLicenceRefused();
                                 }
                                 else
                                 {
@@ -754,7 +765,7 @@ namespace BeldaRex
                                     {
                                         FailedReason = string.Format("Cannot access licence file: {0}", licPath);
                                         mRegistered = false;
-                                        return false;
+                                        return NetworkLicenceRefused();
                                     }
                                     else
                                     {
@@ -799,7 +810,7 @@ namespace BeldaRex
                                                     {
 
                                                         FailedReason = string.Format("Permission to write to the path {0}{1}{0} is required.{0}{2}", Environment.NewLine, networkShareLicencePath, ex.Message);
-                                                        return false;
+                                                        return NetworkLicenceRefused();
                                                     }
 
                                                     FailedReason = "";
@@ -810,20 +821,20 @@ namespace BeldaRex
                                                 else
                                                 {
                                                     FailedReason = "Sorry this licence has expired";
-                                                    return false;
+                                                    return NetworkLicenceRefused();
                                                 }
                                             }
                                             else
                                             {
                                                 FailedReason = "Invalid licence file";
-                                                return false;
+                                                return NetworkLicenceRefused();
                                             }
                                         }
                                         catch (Exception ex)
                                         {
                                             ErrorLog.LogError(ex, "CheckIfReg");
                                             FailedReason = "Invalid licence file." + Environment.NewLine + ex.Message;
-                                            return false;
+                                            return NetworkLicenceRefused();
                                         }
                                     }
 
