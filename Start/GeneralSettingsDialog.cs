@@ -8,14 +8,14 @@ namespace Start
 {
     /// <summary>
     /// Settings > General Settings: the InterfaceSettings values the project reads, and the
-    /// project's aspect ratio. The numbers are asked for through Prompt; OK writes them all to the
-    /// settings (the ratio through SetAspectRatio, which tells the project when it changes) and
-    /// saves the settings.
+    /// project's aspect ratio, detected from the camera or the one given. The numbers are asked for
+    /// through Prompt; OK writes them all to the settings (a given ratio through SetAspectRatio,
+    /// which tells the project when it changes) and saves the settings.
     /// </summary>
     public class GeneralSettingsDialog : OkCancelDialog
     {
         readonly InterfaceSettings settings;
-        readonly CheckBox autoSave, scrollTimeline, drawPlayCursor;
+        readonly CheckBox autoSave, scrollTimeline, drawPlayCursor, autoRatio;
         readonly ComboBox resizeMode = new ComboBox { MinWidth = 200 };
         readonly TextBlock pauseText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         readonly TextBlock ratioText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
@@ -28,6 +28,7 @@ namespace Start
             autoSave = Check("lblAutoSaveProjectOnChange", settings.AutoSaveProjectOnChange);
             scrollTimeline = Check("lblScrollTimelineWhilePlaying", settings.ScrollTimelineWhilePlaying);
             drawPlayCursor = Check("lblDrawPlayCursorWhilstPlaying", settings.DrawPlayCursorWhilstPlaying);
+            autoRatio = Check("lblAspectRatioAutoDetect", settings.AspectRatioMode == InterfaceSettings.AspectRatioModes.AutoDetect);
             foreach (ZuImageTools.ResizeImageMode mode in Enum.GetValues(typeof(ZuImageTools.ResizeImageMode)))
             {
                 ComboBoxItem item = new ComboBoxItem { Content = LocalizeTools.GetString("lblResize" + mode), Tag = mode };
@@ -47,7 +48,7 @@ namespace Start
                     autoSave, scrollTimeline, drawPlayCursor,
                     Row("lblNonConformingImagesMode", resizeMode, null),
                     Row("lblPauseBeforeLoopSeconds", pauseText, AskPause),
-                    Row("lblAspectRatio", ratioText, AskRatio),
+                    Row("lblAspectRatio", ratioText, AskRatio), autoRatio,
                 }
             });
         }
@@ -96,6 +97,7 @@ namespace Start
             {
                 ratioWidth = ratio[0];
                 ratioHeight = ratio[1];
+                autoRatio.IsChecked = false;
             }
             ShowNumbers();
         }
@@ -107,7 +109,13 @@ namespace Start
             settings.DrawPlayCursorWhilstPlaying = drawPlayCursor.IsChecked == true;
             settings.NonConformingImagesMode = (ZuImageTools.ResizeImageMode)((ComboBoxItem)resizeMode.SelectedItem).Tag;
             settings.PauseBeforeLoopSeconds = pauseBeforeLoopSeconds;
-            settings.SetAspectRatio(ratioWidth, ratioHeight);
+            // Auto-detect takes the ratio from the camera each time the capture size is set (setting
+            // it again takes the camera's now); a given ratio lasts.
+            settings.AspectRatioMode = autoRatio.IsChecked == true ? InterfaceSettings.AspectRatioModes.AutoDetect : InterfaceSettings.AspectRatioModes.Manual;
+            if (settings.AspectRatioMode == InterfaceSettings.AspectRatioModes.Manual)
+                settings.SetAspectRatio(ratioWidth, ratioHeight);
+            else
+                settings.CaptureFrameSize = settings.CaptureFrameSize;
             settings.Save();
         }
     }

@@ -84,14 +84,16 @@ namespace Start
         }
 
         /// <summary>
-        /// A captured frame reopens the auto-capture's gate with its image; the timelapse dialog
-        /// is the window's one, opened or brought to the front.
+        /// A captured frame reopens the auto-capture's gate with a copy of the live image it was
+        /// taken from (the new frame holds no image yet: it saves its own on a worker task); the
+        /// timelapse dialog is the window's one, opened or brought to the front.
         /// </summary>
         void SetCameraDelegates(Zu3DProject p)
         {
             p.FrameCaptured = frame =>
             {
-                ZuImage image = frame.CachedCapFullImage;
+                ChromaKey[] keys;
+                ZuImage image = ZuLiveImage.Instance.CaptureImage(out keys);
                 if (image == null)
                     return;
                 ZuAutoCapture.Instance.ImageCaptured(image);

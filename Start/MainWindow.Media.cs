@@ -30,10 +30,11 @@ namespace Start
             menuController.OnFileExport = ExportFilm;
 
             // A sound from the Sound tab dragged over, dropped on or out of the timeline goes to the
-            // project in timeline coordinates, as the timeline's mouse input does.
+            // project in timeline coordinates. Over and on the timeline the project reads x past
+            // the row headers (a press subtracts them itself) and y as a press does.
             timeline.AllowDrop = true;
-            timeline.DragOver += (s, e) => { ZuSound sound = DraggedSound(e); if (sound != null) proj.UserDragSoundOverTimeline(sound, e.GetPosition(timeline)); };
-            timeline.Drop += (s, e) => { ZuSound sound = DraggedSound(e); if (sound != null) proj.UserDropSoundOnTimeline(sound, e.GetPosition(timeline)); };
+            timeline.DragOver += (s, e) => { ZuSound sound = DraggedSound(e); if (sound != null) proj.UserDragSoundOverTimeline(sound, PastRowHeaders(e.GetPosition(timeline))); };
+            timeline.Drop += (s, e) => { ZuSound sound = DraggedSound(e); if (sound != null) proj.UserDropSoundOnTimeline(sound, PastRowHeaders(e.GetPosition(timeline))); };
             timeline.DragLeave += (s, e) => { ZuSound sound = DraggedSound(e); if (sound != null) proj.UserDragSoundOutOfTimeline(sound, e.GetPosition(timeline)); };
         }
 
@@ -129,6 +130,14 @@ namespace Start
             e.Effects = sound != null ? DragDropEffects.Copy : DragDropEffects.None;
             e.Handled = true;
             return sound;
+        }
+
+        /// <summary>
+        /// A point on the timeline as the sound drag and drop read it: x past the row headers.
+        /// </summary>
+        PointF PastRowHeaders(System.Windows.Point position)
+        {
+            return new PointF(position.X - proj.TimelineRowHeaderWidth, position.Y);
         }
 
         /// <summary>

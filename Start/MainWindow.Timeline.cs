@@ -88,7 +88,8 @@ namespace Start
                 // The clip under the play cursor on the active track; without one there is nothing to edit.
                 if (p.GetActiveVideoClipID() == Guid.Empty)
                     return;
-                ZuMatrixData m = p.GetActiveClipTransforms();
+                // A clip never flipped or transformed has no transform data: it starts from none.
+                ZuMatrixData m = p.GetActiveClipTransforms() ?? new ZuMatrixData();
                 RectangleF crop = p.GetActiveClipCrops();
                 double[] v = Prompt.AskNumbers("Transform / Crop Clip",
                     new[] { "lblX", "lblY", "lblRotation", "lblXScale", "lblYScale", "lblCropX", "lblCropY", "lblCropWidth", "lblCropHeight" },

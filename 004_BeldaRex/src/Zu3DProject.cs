@@ -798,7 +798,7 @@ namespace BeldaRex
 		#endregion
 
 		#region Row Header
-		private int TimelineRowHeaderWidth = 50;
+		public int TimelineRowHeaderWidth = 50;
 		private const int RowHeaderExtra = 0;
 		double rowHeaderLastY = 0;
 		#endregion
