@@ -55,7 +55,7 @@ namespace Start
 
         /// <summary>
         /// The project's drawing delegates: colours, fill and line from the Drawing tab, and the
-        /// tabs' refresh when the keys or the selection's transform mode change.
+        /// tabs' refresh when the keys, the current frame or the selection's transform mode change.
         /// </summary>
         void SetDrawingDelegates(Zu3DProject p)
         {
@@ -65,6 +65,8 @@ namespace Start
             p.GetShapeLineWidth = () => lineWidth;
             p.GetFillTolerance = () => fillTolerance;
             p.ChromaKeysChanged = () => Dispatcher.BeginInvoke(new Action(RefreshChromaKeys));
+            // Another frame has its own keys (and cancels a colour pick).
+            p.CurrentFrameChanged = () => Dispatcher.BeginInvoke(new Action(RefreshChromaKeys));
             p.SelectionTransformModeChanged = on => OnUi(() => { if (transformMode != null) transformMode.IsChecked = on; });
             // A project starts with no tool chosen, and its brushes with the default settings.
             CheckTool(null);

@@ -34,6 +34,7 @@ namespace Start
         readonly ZuButton playButton = new ZuButton();
         readonly TextBlock status = new TextBlock();
         StandInCamera camera;
+        WindowState stateBeforeFullScreen;
         readonly DispatcherTimer playTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(10) };
         readonly DispatcherTimer liveTimer = new DispatcherTimer();
         readonly Stopwatch clock = Stopwatch.StartNew();
@@ -77,6 +78,11 @@ namespace Start
             DockPanel.SetDock(timeline.Scroller, Dock.Bottom);
             DockPanel.SetDock(bar, Dock.Bottom);
             Content = new DockPanel { Children = { menu, timeline.Scroller, bar, body } };
+            // None of the window's own controls keeps the keyboard focus after a click (as the play
+            // and clip buttons do), so Space, the arrows and the other film keys reach OnKeyDown.
+            foreach (Type type in new[] { typeof(Button), typeof(System.Windows.Controls.Primitives.ToggleButton), typeof(RadioButton), typeof(CheckBox),
+                typeof(Slider), typeof(ComboBox), typeof(ListBox), typeof(ListBoxItem), typeof(ScrollViewer) })
+                Resources.Add(type, new Style(type) { Setters = { new Setter(FocusableProperty, false) } });
             Width = 1100;
             Height = 760;
 
@@ -181,6 +187,7 @@ namespace Start
             p.InvokeOnMainThread = action => Dispatcher.Invoke(action);
             p.OpenOpenProjectDialog = OpenProjectDialog;
             p.OpenNewProjectDialog = NewProject;
+            p.ToggleFullScreen = ToggleFullScreen;
 
             p.StartLiveView = () => OnUi(() => { camera.Start(); liveTimer.Start(); });
             p.StopLiveView = () => OnUi(() => { camera.Stop(); liveTimer.Stop(); });
@@ -219,6 +226,25 @@ namespace Start
             SetTitle();
             Refresh(filmView);
             Refresh(timeline);
+        }
+
+        /// <summary>
+        /// Full screen (F11): the window loses its frame and fills the screen, then goes back to
+        /// its frame and the state it had.
+        /// </summary>
+        void ToggleFullScreen()
+        {
+            if (WindowStyle == WindowStyle.None)
+            {
+                WindowStyle = WindowStyle.SingleBorderWindow;
+                WindowState = stateBeforeFullScreen;
+                return;
+            }
+            stateBeforeFullScreen = WindowState;
+            // Normal first: a window maximised with its frame keeps clear of the taskbar.
+            WindowState = WindowState.Normal;
+            WindowStyle = WindowStyle.None;
+            WindowState = WindowState.Maximized;
         }
 
         void SetTitle()

@@ -907,8 +907,9 @@ namespace BeldaRex
 							}
 
 							g.DrawFullImageWithTransformations(img, ImageResizeMode, matrixData, matrixRect);
-							// Each image is disposed after drawing, and the frame caches are then
-							// cleared, so exporting many frames does not keep them all in memory.
+							// Each image is disposed after drawing, and the caches of frames other
+							// than the current one are then cleared, so exporting many frames does
+							// not keep them all in memory.
 							img.Dispose();
 							if (trackOpacity != 1.0) {
 								g.TurnOffTransparency();
@@ -929,8 +930,12 @@ namespace BeldaRex
 								}
 							}
 						}
-						fr.ClearImageCaches();
-						fr.ClearCapturedImageCache();
+						// The current frame keeps what the user edits (its drawing layer and
+						// chroma engine) between redraws; FrameChanged clears it once left.
+						if (frameIndex != CurrentFrameIndex) {
+							fr.ClearImageCaches();
+							fr.ClearCapturedImageCache();
+						}
 					}
 
 					if (grid != null && grid.DrawOnExport && grid.VideoTrackIndex == indx && grid.Above) {
