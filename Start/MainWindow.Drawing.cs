@@ -65,8 +65,9 @@ namespace Start
             p.GetShapeLineWidth = () => lineWidth;
             p.GetFillTolerance = () => fillTolerance;
             p.ChromaKeysChanged = () => Dispatcher.BeginInvoke(new Action(RefreshChromaKeys));
-            // Another frame has its own keys (and cancels a colour pick).
-            p.CurrentFrameChanged = () => Dispatcher.BeginInvoke(new Action(RefreshChromaKeys));
+            // Another frame has its own keys (and cancels a colour pick). A hidden Chroma tab reads
+            // them when it shows, so playback does not rebuild it on every frame.
+            p.CurrentFrameChanged = () => Dispatcher.BeginInvoke(new Action(() => { if (chromaKeys != null && chromaKeys.IsVisible) RefreshChromaKeys(); }));
             p.SelectionTransformModeChanged = on => OnUi(() => { if (transformMode != null) transformMode.IsChecked = on; });
             // A project starts with no tool chosen, and its brushes with the default settings.
             CheckTool(null);
