@@ -66,10 +66,10 @@ new FrameworkPropertyMetadata(false,
     /// no SelectedImage nothing is swapped.
     /// </summary>
     private void SelectChanged() {
-      // There is no null check here, so Selected changing before the template is applied throws.
-      Path highlightPath=(Path)this.Template.FindName("mouseDownRect",this);
+      // Before the template is applied there is no path yet; OnApplyTemplate sets its opacity later.
+      Path highlightPath=GetTemplateChild("mouseDownRect") as Path;
       if (this.Selected) {
-        highlightPath.Opacity=1;
+        if (highlightPath!=null) highlightPath.Opacity=1;
         if (SelectedImage!=null) {
           Image img=this.Content as Image;
           if (img!=null) {
@@ -79,11 +79,17 @@ new FrameworkPropertyMetadata(false,
           this.Content=SelectedImage;
         }
       } else {
-        highlightPath.Opacity=0;
+        if (highlightPath!=null) highlightPath.Opacity=0;
         if (defaultImage!=null) {
           this.Content=defaultImage;
         }
       }
+    }
+
+    public override void OnApplyTemplate() {
+      base.OnApplyTemplate();
+      Path highlightPath=GetTemplateChild("mouseDownRect") as Path;
+      if (highlightPath!=null) highlightPath.Opacity=this.Selected?1:0;
     }
 
     private static void OnSelectedChanged(DependencyObject d,DependencyPropertyChangedEventArgs e) {
