@@ -70,13 +70,13 @@ namespace ZuControls {
 
     /// <summary>
     /// All three clips are inset 5 on each side; below 10 pixels in either direction the width or
-    /// height goes negative and Rect throws.
+    /// height is held at zero.
     /// </summary>
     protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo) {
       base.OnRenderSizeChanged(sizeInfo);
-      ((RectangleGeometry)this.Template.FindName("clipRect",this)).Rect=new Rect(5,5,sizeInfo.NewSize.Width-10,sizeInfo.NewSize.Height-10);
-      ((RectangleGeometry)this.Template.FindName("clipRect2",this)).Rect=new Rect(5,5,sizeInfo.NewSize.Width-10,sizeInfo.NewSize.Height-10);
-      ((RectangleGeometry)this.Template.FindName("clipRect3",this)).Rect=new Rect(5,5,sizeInfo.NewSize.Width-10,sizeInfo.NewSize.Height-10);
+      ((RectangleGeometry)this.Template.FindName("clipRect",this)).Rect=new Rect(5,5,Math.Max(0,sizeInfo.NewSize.Width-10),Math.Max(0,sizeInfo.NewSize.Height-10));
+      ((RectangleGeometry)this.Template.FindName("clipRect2",this)).Rect=new Rect(5,5,Math.Max(0,sizeInfo.NewSize.Width-10),Math.Max(0,sizeInfo.NewSize.Height-10));
+      ((RectangleGeometry)this.Template.FindName("clipRect3",this)).Rect=new Rect(5,5,Math.Max(0,sizeInfo.NewSize.Width-10),Math.Max(0,sizeInfo.NewSize.Height-10));
     }
 
     /// <summary>
