@@ -280,6 +280,11 @@ namespace ZuControls
 					break;
                 }
 
+				// A null entry gets no icon.
+				if (TabImages [x] == null) {
+					continue;
+				}
+
 				RectangleF tabRect = RectangleForTab (x);
 
                 // Centres the icon vertically with a 2-unit nudge; the selected tab's icon moves 2
@@ -299,8 +304,7 @@ namespace ZuControls
 				tabImage.Width = tabImagePos.Width;
 				tabImage.Stretch = System.Windows.Media.Stretch.None;
 
-				// The size is read from TabImages[x] above, so a null entry fails there before
-				// this check.
+				// Null entries are skipped above, so this check always passes here.
 				if (TabImages [x] != null) {
 					tabImage.Source = TabImages [x].Img;
 				}
