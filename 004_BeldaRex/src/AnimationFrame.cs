@@ -1400,12 +1400,17 @@ namespace BeldaRex
                     gC = BrataTiaContext.ForImage((int)desiredSize.Width, (int)desiredSize.Height);
                 }
                 // The drawing is stretched over the whole visible rectangle of the context.
-                if (this.CachedDrawingFullImage != null)
-                gC.DrawImage((CachedGraphics)CachedDrawingFullImage, new RectangleF(0,0,(int)gC.VisibleRect.Width, (int)(int)gC.VisibleRect.Height), true);
+                ZuImage drawingImg = this.CachedDrawingFullImage;
+                if (drawingImg != null)
+                {
+                    gC.DrawImage((CachedGraphics)drawingImg, new RectangleF(0,0,(int)gC.VisibleRect.Width, (int)(int)gC.VisibleRect.Height), true);
+                    drawingImg.Dispose();
+                }
                 lock (cachedCapPreviewImageLocker)
                 {
                     this._cachedCapPreviewImage = gC.UnderLyingImage;
                 }
+                gC.Dispose();
             }
             lock (cachedCapPreviewImageLocker)
             {
@@ -2037,6 +2042,7 @@ namespace BeldaRex
             double sT;
             PointF inImg = this.TransformDisplayPointToImage(unTransformedLocation, out sT);
             this.theDrawingLayer.Fill(fillcolor, new Point((int)inImg.X, (int)inImg.Y), thres);
+            projectReference.EnsureDrawingFrameImageIsUnique(this);
             this.theDrawingLayer.SaveImageToDisk();
             this.SetFullImageCache(this.theDrawingLayer.GetImageCopy(), true, Zu3DProject.ImageType.Drawing);
         }
