@@ -121,7 +121,10 @@ namespace BeldaRex
             // Every slot is visited, so an unfilled slot gives a null frame here.
             foreach (var frame in this)
             {
-                (frame as AnimationFrame).RecreateCapturePreviewImage(desiredSize);
+                if (frame != null)
+                {
+                    (frame as AnimationFrame).RecreateCapturePreviewImage(desiredSize);
+                }
             }
         }
     }
