@@ -280,7 +280,7 @@ namespace BeldaRex
         static ZuImage CreateBlurredImage(ZuImage img)
         {
             // Returns a plain clone; no blur is applied.
-            ZuImage editImg = img.Clone();
+            ZuImage editImg = img != null ? img.Clone() : null;
             return editImg;
         }
 
@@ -422,9 +422,9 @@ namespace BeldaRex
             {
                 idx = _chromaKeys.IndexOf(key);
             }
-            // A missing key gives -1 and would pass this check; key order matters since
+            // A missing key gives -1 and is left alone; key order matters since
             // ApplyChroma re-keys in list order.
-            if (idx < ChromaKeys.Length - 1)
+            if (idx >= 0 && idx < ChromaKeys.Length - 1)
             {
                 int newIdx = idx + 1;
                 lock (this.chromaKeyListLocker)
