@@ -149,8 +149,10 @@ namespace BeldaRex
                 DrawShape(context, lineWidth, StrokeColor, FillColor, fillMode);
 
 
-                // The context's underlying image becomes the layer image. In this method the old
-                // image is not disposed first, unlike in Fill and OverlayImage.
+                // The context's underlying image becomes the layer image. As in Fill and
+                // OverlayImage, the old image is disposed first.
+                if (theImage != null)
+                    theImage.Dispose();
                 theImage = context.UnderLyingImage;
                 context.Dispose();
             }
