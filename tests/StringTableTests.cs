@@ -12,8 +12,8 @@ namespace Tests
         /// <summary>
         /// The string table the program ships, read from Zu3D.exe's embedded resource with the
         /// CsvReader call LocalizeTools.LoadStrings makes (LocalizeTools itself holds WPF images
-        /// and can't load on mono): every row has a key and a text, no key stands twice (a
-        /// duplicate aborts the whole load), and a menu key gives its text.
+        /// and can't load on mono): every row has a key and a text, no key stands twice (LoadStrings
+        /// would keep only the first), and a menu key gives its text.
         /// </summary>
         [Fact]
         public void ShippedTableLoadsWholeAndGivesTheMenuTexts()

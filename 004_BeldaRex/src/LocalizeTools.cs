@@ -98,9 +98,9 @@ namespace BeldaRex {
                                 val = dump[1];
                             
                             // Rows with no usable text are left out, and GetString then returns
-                            // the caller's text. Add throws on a duplicate key, which aborts the
-                            // whole load.
-                            if(!string.IsNullOrWhiteSpace(val))
+                            // the caller's text. For a duplicate key the first usable row is
+                            // kept.
+                            if(!string.IsNullOrWhiteSpace(val) && !localisedStrings.ContainsKey(key))
                                 localisedStrings.Add(key, val);
                         }
                     }
