@@ -1033,6 +1033,7 @@ namespace BeldaRex
             OutlineColour = newStyleTb.OutlineColour;
             OutlineSize = newStyleTb.OutlineSize;
             OuterGlowColour = newStyleTb.OuterGlowColour;
+            OuterGlowSize = newStyleTb.OuterGlowSize;
             // Goes through the property setter, so a changed direction redraws and may change
             // alignment and height.
             ScrollDirection = newStyleTb.ScrollDirection;
