@@ -95,6 +95,18 @@ namespace Tests
         }
 
         [Fact]
+        public void VideoCopiedOverAnExistingOneInAFolderWithANumberGetsTheNextNameBesideIt()
+        {
+            // As ImportVideoIntoVideoSourcesFolderAsync names a video whose name is taken.
+            string folder = F("Films(2)");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "clip.mp4"), "");
+            Assert.Equal(Path.Combine(folder, "clip(2).mp4"), Utilities.GetUnqiueFilename(Path.Combine(folder, "clip.mp4")));
+            File.WriteAllText(Path.Combine(folder, "clip(2).mp4"), "");
+            Assert.Equal(Path.Combine(folder, "clip(3).mp4"), Utilities.GetUnqiueFilename(Path.Combine(folder, "clip.mp4")));
+        }
+
+        [Fact]
         public void ImportedSoundBecomesTheProjectsWaveFiles()
         {
             ZuSound sound = ImportedSound();

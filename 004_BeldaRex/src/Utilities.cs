@@ -183,8 +183,9 @@ namespace BeldaRex
             int firstindx = filenameandpath.LastIndexOf('(');
             int lastindx = filenameandpath.LastIndexOf(')');
             string extPart = Path.GetExtension(filenameandpath);
+            int nameStart = filenameandpath.Length - Path.GetFileName(filenameandpath).Length;
 
-            if (firstindx != -1 && lastindx != -1)
+            if (firstindx >= nameStart && lastindx >= nameStart)
             {
                 // A non-numeric "(...)" leaves indx at 0 after TryParse fails, so the next
                 // candidate gets "(1)" appended after the whole name.
