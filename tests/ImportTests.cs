@@ -131,5 +131,25 @@ namespace Tests
             Assert.Equal(0, proj.AddSoundToTimeline(sound, first.AnimationEndFrame, 0).SoundTrackIndx);
             Assert.Equal(0, first.SoundTrackIndx);
         }
+
+        [Fact]
+        public void ConvertedVideoDoesNotOverwriteASourceOfTheSameName()
+        {
+            string avi = F("clip.avi");
+            Run("ffmpeg", "-v error -f lavfi -i testsrc=size=160x120:rate=25:duration=1 -c:v mpeg4 " + avi);
+            Directory.CreateDirectory(proj.VideoSourcesPath);
+            string existing = Path.Combine(proj.VideoSourcesPath, "clip.mp4");
+            File.WriteAllText(existing, "an earlier source");
+
+            string imported = null;
+            var done = new ManualResetEventSlim();
+            var task = ZuBackgroundTaskReporter.TheTaskReporter.AddNewTask("Import", "Import");
+            proj.ImportVideoIntoVideoSourcesFolderAsync(avi, null, null, true, path => { imported = path; done.Set(); }, task);
+            Assert.True(done.Wait(30000));
+
+            Assert.Equal("an earlier source", File.ReadAllText(existing));
+            Assert.NotEqual(existing, imported);
+            Assert.True(new FileInfo(imported).Length > 0);
+        }
     }
 }

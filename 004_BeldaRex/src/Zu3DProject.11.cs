@@ -653,10 +653,14 @@ namespace BeldaRex
                                                                                                 LocalizeTools.GetString("Copy video file into project folder"));
                 importTask.TaskStarted();
             }
-            // A converted file always gets an .mp4 extension, so the name chosen for uniqueness
-            // above can change here.
+            // A converted file always gets an .mp4 extension, so the name is made unique again
+            // after the change.
             if (convert)
+            {
                 destPath = Path.ChangeExtension(destPath, ".mp4");
+                if (File.Exists(destPath))
+                    destPath = Utilities.GetUnqiueFilename(destPath);
+            }
 
             // Progress is forwarded, and cancelling the task also stops the wrapper on the next
             // progress report.
