@@ -295,8 +295,8 @@ namespace BeldaRex
         {
             // Pasting a copied selection first inserts one empty frame per image held in the
             // multi-frame clipboard at the current index, so each copied frame has a target. This
-            // branch assumes that clipboard was filled by a copy.
-            if (lastWholeClipAction == WholeClipAction.SelectionCopy)
+            // branch is skipped when no copy has filled that clipboard.
+            if (lastWholeClipAction == WholeClipAction.SelectionCopy && capturedFramesMultipleImageClipboard != null)
             {
                 // Undo state is saved before frames are inserted, so undo removes the new frames
                 // as well as the pasted content.
