@@ -373,6 +373,10 @@ namespace BeldaRex
       switch (curDrawingMode)
       {
         case DrawingMode.Brush:
+          if (currentBrush == null)
+          {
+            break;
+          }
           switch (currentBrush.Shape)
           {
             case ZuBrush.BrushShape.Circle:
@@ -539,8 +543,10 @@ namespace BeldaRex
         }
 
       }
-      // The context is not disposed here, unlike in GetCurrentGridImage.
-      return g.cachedGraphics;
+      // The context is disposed here, as in GetCurrentGridImage.
+      CachedGraphics retVal = g.cachedGraphics;
+      g.Dispose();
+      return retVal;
     }
     #endregion
 
