@@ -363,6 +363,7 @@ namespace BeldaRex
                 serializer.Serialize(file, projectSummary);
             }
 
+            bool saveFailed = false;
             Action<Object> doSaving = delegate(Object projToSave)
             {
                 Zu3DProject project = (Zu3DProject)projToSave;
@@ -450,6 +451,7 @@ namespace BeldaRex
                 {
                     string exMsg = String.Format("JSON Saving: tmpFilename: {0} | project.FullProjectPathandFilename: {1} | lastSavedFile.Length: {2} | newTmpSavedFile.Length {3}", tmpFilename, lastStepFilename, lastSavedSize, tmpSavedSize);
                     ErrorLog.LogError(saveEx, exMsg);
+                    saveFailed = true;
                 }
             };
 
@@ -458,12 +460,15 @@ namespace BeldaRex
                 asyncSaveTask = new Task(doSaving, projectClone);
 
                 // The continuation runs whether the save succeeded or logged an error. Either way
-                // it frees the slot for the next async save and clears the dirty flag.
+                // it frees the slot for the next async save; the dirty flag is cleared only on success.
                 asyncSaveTask.ContinueWith(delegate(Task arg)
                 {
                     asyncSaveTask.Dispose();
                     asyncSaveTask = null;
-                    bIsDirty = false;
+                    if (!saveFailed)
+                    {
+                        bIsDirty = false;
+                    }
                 });
 
                 asyncSaveTask.Start();
