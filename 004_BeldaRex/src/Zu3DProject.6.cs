@@ -635,9 +635,8 @@ namespace BeldaRex
 
             if (UndoActions.Count > 0)
             {
-                // Each restore step must succeed for the result to be true. With &&
-                // short-circuiting, once one step fails, the later restore calls in this chain are
-                // skipped.
+                // Each restore step must succeed for the result to be true. Every step runs even
+                // after one fails, so each part's own undo list stays in step with this entry.
                 bool fromTempFolder = true;
                 UndoInfo ui = UndoActions[0];
 
@@ -648,41 +647,41 @@ namespace BeldaRex
                     || (action & UndoActionType.CapturedImageMultiEdit) == UndoActionType.CapturedImageMultiEdit
                     || (action & UndoActionType.CapturedImage) == UndoActionType.CapturedImage)
                 {
-                    fromTempFolder = fromTempFolder && VideoTracks.UndoFramesList();
+                    fromTempFolder = VideoTracks.UndoFramesList() && fromTempFolder;
                 }
                 if ((action & UndoActionType.EditSounds) == UndoActionType.EditSounds)
                 {
-                    fromTempFolder = fromTempFolder && activeSounds.Undo();
+                    fromTempFolder = activeSounds.Undo() && fromTempFolder;
                 }
                 if ((action & UndoActionType.EditTitles) == UndoActionType.EditTitles)
                 {
-                    fromTempFolder = fromTempFolder && Titles.Undo();
+                    fromTempFolder = Titles.Undo() && fromTempFolder;
                 }
                 if ((action & UndoActionType.EditClips) == UndoActionType.EditClips
                     && (action & UndoActionType.EditFrames) != UndoActionType.EditFrames)
                 {
-                    fromTempFolder = fromTempFolder && VideoTracks.UndoClipChanges();
+                    fromTempFolder = VideoTracks.UndoClipChanges() && fromTempFolder;
                 }
                 if ((action & UndoActionType.Drawing) == UndoActionType.Drawing)
                 {
-                    fromTempFolder = fromTempFolder && UndoRedoSingleFrameImage(UndoRedoType.Undo, ImageType.Drawing);
+                    fromTempFolder = UndoRedoSingleFrameImage(UndoRedoType.Undo, ImageType.Drawing) && fromTempFolder;
                 }
                 if ((action & UndoActionType.DrawingMultiEdit) == UndoActionType.DrawingMultiEdit)
                 {
-                    fromTempFolder = fromTempFolder && UndoWholeClipActionsAsync(UndoRedoType.Undo, ImageType.Drawing);
+                    fromTempFolder = UndoWholeClipActionsAsync(UndoRedoType.Undo, ImageType.Drawing) && fromTempFolder;
                 }
                 if ((action & UndoActionType.VideoTracks) == UndoActionType.VideoTracks)
                 {
-                    fromTempFolder = fromTempFolder && VideoTracks.UndoVideoTrackState();
+                    fromTempFolder = VideoTracks.UndoVideoTrackState() && fromTempFolder;
                     StoreSafeVideoTrackInfo();
                 }
                 if ((action & UndoActionType.CapturedImageMultiEdit) == UndoActionType.CapturedImageMultiEdit)
                 {
-                    fromTempFolder = fromTempFolder && UndoWholeClipActionsAsync(UndoRedoType.Undo, ImageType.Captured);
+                    fromTempFolder = UndoWholeClipActionsAsync(UndoRedoType.Undo, ImageType.Captured) && fromTempFolder;
                 }
                 if ((action & UndoActionType.CapturedImage) == UndoActionType.CapturedImage)
                 {
-                    fromTempFolder = fromTempFolder && UndoRedoSingleFrameImage(UndoRedoType.Undo, ImageType.Captured);
+                    fromTempFolder = UndoRedoSingleFrameImage(UndoRedoType.Undo, ImageType.Captured) && fromTempFolder;
                 }
                 // The saved frame index may now be past the end of the animation, and the saved
                 // track may be gone, so both fall back to valid values.
@@ -700,7 +699,7 @@ namespace BeldaRex
                 if ((action & UndoActionType.Selection) == UndoActionType.Selection
                         && curSelectionController != null)
                 {
-                    fromTempFolder = fromTempFolder && curSelectionController.UndoSelectionState(ActivePlaybackFrame);
+                    fromTempFolder = curSelectionController.UndoSelectionState(ActivePlaybackFrame) && fromTempFolder;
                 }
 
                 // The frame rate is restored without creating a new undo entry.
@@ -777,49 +776,49 @@ namespace BeldaRex
                     || (action & UndoActionType.CapturedImageMultiEdit) == UndoActionType.CapturedImageMultiEdit
                     || (action & UndoActionType.CapturedImage) == UndoActionType.CapturedImage)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && VideoTracks.RedoFramesList();
+                    refreshFromTempFolder = VideoTracks.RedoFramesList() && refreshFromTempFolder;
                 }
                 if ((action & UndoActionType.EditSounds) == UndoActionType.EditSounds)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && activeSounds.Redo();
+                    refreshFromTempFolder = activeSounds.Redo() && refreshFromTempFolder;
                 }
                 if ((action & UndoActionType.EditClips) == UndoActionType.EditClips
                     && (action & UndoActionType.EditFrames) != UndoActionType.EditFrames)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && VideoTracks.RedoClipChanges();
+                    refreshFromTempFolder = VideoTracks.RedoClipChanges() && refreshFromTempFolder;
                 }
                 if ((action & UndoActionType.EditTitles) == UndoActionType.EditTitles)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && Titles.Redo();
+                    refreshFromTempFolder = Titles.Redo() && refreshFromTempFolder;
                 }
                 if ((action & UndoActionType.Drawing) == UndoActionType.Drawing)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && UndoRedoSingleFrameImage(UndoRedoType.Redo, ImageType.Drawing);
+                    refreshFromTempFolder = UndoRedoSingleFrameImage(UndoRedoType.Redo, ImageType.Drawing) && refreshFromTempFolder;
                 }
 
                 if ((action & UndoActionType.DrawingMultiEdit) == UndoActionType.DrawingMultiEdit)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && UndoWholeClipActionsAsync(UndoRedoType.Redo, ImageType.Drawing);
+                    refreshFromTempFolder = UndoWholeClipActionsAsync(UndoRedoType.Redo, ImageType.Drawing) && refreshFromTempFolder;
                 }
                 if ((action & UndoActionType.VideoTracks) == UndoActionType.VideoTracks)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && VideoTracks.RedoVideoTrackState();
+                    refreshFromTempFolder = VideoTracks.RedoVideoTrackState() && refreshFromTempFolder;
                     StoreSafeVideoTrackInfo();
                 }
 
                 if ((action & UndoActionType.CapturedImageMultiEdit) == UndoActionType.CapturedImageMultiEdit)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && UndoWholeClipActionsAsync(UndoRedoType.Redo, ImageType.Captured);
+                    refreshFromTempFolder = UndoWholeClipActionsAsync(UndoRedoType.Redo, ImageType.Captured) && refreshFromTempFolder;
                 }
                 if ((action & UndoActionType.CapturedImage) == UndoActionType.CapturedImage)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && UndoRedoSingleFrameImage(UndoRedoType.Redo, ImageType.Captured);
+                    refreshFromTempFolder = UndoRedoSingleFrameImage(UndoRedoType.Redo, ImageType.Captured) && refreshFromTempFolder;
                 }
 
                 if ((action & UndoActionType.Selection) == UndoActionType.Selection
                         && curSelectionController != null)
                 {
-                    refreshFromTempFolder = refreshFromTempFolder && curSelectionController.RedoSelectionState(ActivePlaybackFrame);
+                    refreshFromTempFolder = curSelectionController.RedoSelectionState(ActivePlaybackFrame) && refreshFromTempFolder;
                 }
 
                 SetFrameRate(ui.FrameRate, false);
