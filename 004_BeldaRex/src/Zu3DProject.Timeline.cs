@@ -216,7 +216,7 @@ namespace BeldaRex
                         {
                             // Sound trims also record frames and titles in the undo state, not
                             // only sounds.
-                            SaveStateForUndo(UndoActionType.EditFrames | UndoActionType.EditTitles, LocalizeTools.GetString("urTrimSounds"));
+                            SaveStateForUndo(UndoActionType.EditFrames | UndoActionType.EditTitles | UndoActionType.EditSounds, LocalizeTools.GetString("urTrimSounds"));
                             
                             trimmingStartIndx = selectedSound.StartFrameIndex;
                             trimmingEndIndx = selectedSound.EndFrameIndx;
@@ -377,7 +377,8 @@ namespace BeldaRex
                                     // Go to thePress
                                     GotoFrameAtIndx(curLocationInfo.FrameIndx);
 
-                                    pressedDownTitle.Selected = true;
+                                    if (!ctrlPressed)
+                                        pressedDownTitle.Selected = true;
 
                                     //set the draggingPos.
                                     curTimeLineAction = TimelineUserAction.PressDownOnTitle;
