@@ -14,9 +14,8 @@ namespace BeldaRex
     public class ZuFileCopier : ZuProjectSyncer
     {
         /// <summary>
-        /// This flag is set from the retry path once a copy has failed too often. It is never
-        /// reset, so after the first hard failure every later CopyDirectory on this instance
-        /// returns at once.
+        /// This flag is set from the retry path once a copy has failed too often. It is
+        /// cleared at the start of each sync, so a hard failure stops only the current sync.
         /// </summary>
         private volatile bool cancel;
         const int MAX_ATTEMPTS = 10;
@@ -84,6 +83,7 @@ namespace BeldaRex
             // Copying runs before pruning, so a failed copy never leaves the destination with
             // fewer files than before. Any exception thrown here escapes instead of being
             // returned.
+            cancel = false;
             CopyDirectory(replicaSrcRootPath, replicaDestPath,true,true);
             DeleteDeletedNetworkedFiles(replicaSrcRootPath, replicaDestPath);
             OnSyncFinished(EventArgs.Empty);
