@@ -59,9 +59,9 @@ namespace BeldaRex
 			string filename;
 			if (srcFilename != null)
 			{
-				// Only the base name is used, so two sources with the same name in different
-				// folders write to the same file.
-				filename = Path.GetFileNameWithoutExtension(srcFilename);
+				// The base name is prefixed with the list index, so two sources with the same name
+				// in different folders write to different files.
+				filename = string.Format("{0}_{1}", filenames.Count, Path.GetFileNameWithoutExtension(srcFilename));
 			}
 			else
 			{
