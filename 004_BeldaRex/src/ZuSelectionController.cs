@@ -376,6 +376,7 @@ namespace BeldaRex
 				}
 			}
 			g.StrokePath (ZuColor.White, 2.5 * lastDrwnThisScale, p_old);
+			p_old.Dispose ();
 			
 			if (TransformModeEnabled) {
 				
@@ -1703,7 +1704,7 @@ namespace BeldaRex
 				if (ActivePlaybackFrame.HasSelectionImage) {
 					clipboardImg = ActivePlaybackFrame.SelectionImage;
 				} else {
-					clipboardImg = ActivePlaybackFrame.CopySelection (SelectionDrawingPath, editImageType);
+					clipboardImg = ActivePlaybackFrame.CopySelection (getPathTransformedToCurrentImage (SelectionDrawingPath.Copy ()), editImageType);
 				}
 			}
 			if (clipBoardPath != null) {
