@@ -382,10 +382,13 @@ namespace BeldaRex
         }
         internal void CopyGroupInformation(ZuTimelineObject sourceObject)
         {
-            // This shares the source's group object without adding this object to the group's
-            // list. Group moves and selection therefore do not reach it, but TimelineObjectGroupID
-            // still reports the group.
-            this.timelineObjectGroup = sourceObject.timelineObjectGroup;
+            // This leaves any previous group and joins the source's group, so group moves and
+            // selection reach this object too.
+            RemoveFromGroup();
+            if (sourceObject.timelineObjectGroup != null)
+            {
+                sourceObject.timelineObjectGroup.Add(this);
+            }
         }
         internal RectangleF FadeInRect(double topOfTrack, double height)
         {
