@@ -133,6 +133,22 @@ namespace Tests
         }
 
         [Fact]
+        public void ExportedFrameOfALaterSoundIsScaledByItsFadeIn()
+        {
+            ZuSound placed = proj.AddSoundToTimeline(ImportedSound(), 10, 0);
+            placed.FadeIn = true;
+            placed.FadeInFrameCount = 12;
+
+            // Film frame 16 is frame 6 of the sound, half-way through its fade-in; the sound
+            // manager passes the frame counted from the sound's start.
+            byte[] raw = placed.GetSoundFrameBytes(6, false);
+            byte[] faded = placed.GetSoundFrameBytes(6);
+            Assert.Contains(raw, b => b != 0);
+            for (int i = 0; i < raw.Length; i += 2)
+                Assert.Equal((short)(BitConverter.ToInt16(raw, i) * 0.5), BitConverter.ToInt16(faded, i));
+        }
+
+        [Fact]
         public void ConvertedVideoDoesNotOverwriteASourceOfTheSameName()
         {
             string avi = F("clip.avi");

@@ -967,9 +967,8 @@ namespace BeldaRex
 				}
 				else
 				{
-					// The volume is looked up at an offset from the untrimmed start, so fade
-					// envelopes stay at the same place whatever the trim.
-					tmpPlayingSound.UpdateVolume(CurrentFrameIndex - tmpPlayingSound.UnTrimmedStartFrame);
+					// The volume is looked up on the film frame, as UpdateVolume takes it.
+					tmpPlayingSound.UpdateVolume(CurrentFrameIndex);
 					if (!theInterfaceSettings.bMute
 						&& tmpPlayingSound.SoundShouldBePlayingAtFrame(CurrentFrameIndex)
 						&& !tmpPlayingSound.IsPlaying())

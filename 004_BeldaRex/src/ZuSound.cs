@@ -170,6 +170,19 @@ namespace BeldaRex
         public void Dispose()
         {
             Stop();
+            if (soundConverter != null)
+            {
+                soundConverter.ConvertSoundProgressChanged -= new ZuSoundConverter.ConvertSoundProgressChangedEventHandler(soundConverter_ConvertSoundProgressChanged);
+                soundConverter.CreateWaveFormProgressChnaged -= HandleCreateWaveFormProgressChnaged;
+                soundConverter.ConvertSoundCompleted -= new ZuSoundConverter.ConvertSoundCompleteChangedEventHandler(soundConverter_ConvertComplete);
+                soundConverter.CreateWaveFormComplete -= HandleConverterWaveFormComplete;
+            }
+            if (soundBuffer != null)
+            {
+                soundBuffer.SoundPlaybackComplete -= new ZuOpenAL.ZuOLSound.SoundPlaybackCompleteEventHandler(PlayBack_Complete);
+                soundBuffer.SoundAboutToStopPlaying -= PlayBack_Complete;
+                soundBuffer = null;
+            }
         }
 
         public bool Disposed { get { return soundBuffer == null; } }
@@ -476,8 +489,14 @@ namespace BeldaRex
                 soundConverter.ConvertSoundCompleted += new ZuSoundConverter.ConvertSoundCompleteChangedEventHandler(soundConverter_ConvertComplete);
                 // A finished waveform makes the cached image out of date, so the next draw redraws
                 // it fully.
-                soundConverter.CreateWaveFormComplete += (sender, e) => { ClearCachedSoundImage(); if (this.CreateWaveFormComplete != null) this.CreateWaveFormComplete(this, e);};
+                soundConverter.CreateWaveFormComplete += HandleConverterWaveFormComplete;
             }
+        }
+
+        private void HandleConverterWaveFormComplete(object sender, AsyncCompletedEventArgs e)
+        {
+            ClearCachedSoundImage();
+            if (this.CreateWaveFormComplete != null) this.CreateWaveFormComplete(this, e);
         }
 
         private void HandleCreateWaveFormProgressChnaged(object sender, ProgressChangedEventArgs e)
@@ -703,8 +722,10 @@ namespace BeldaRex
         {
             if (soundBuffer != null)
             {
+                // frame counts from the untrimmed start of the sound, as the sound manager passes
+                // it; the volume ramps are worked out on the film frame.
                 if (ApplyVolume)
-                    UpdateVolume(frame);
+                    UpdateVolume(frame + this.UnTrimmedStartFrame);
                 // Byte offset of the frame from the start of the buffer, for example 3675 samples
                 // * 2 channels * 2 bytes * frame 10 = 147000.
                 int frameOffsetinBytes = (this.SamplesPerFrame * soundBuffer.Channels * BytesPerSample * frame);
@@ -712,9 +733,9 @@ namespace BeldaRex
                 soundBuffer.GetDataBytes(ref dataBytes, frameOffsetinBytes, BytesPerSample*this.SamplesPerFrame*soundBuffer.Channels);
                 double vol = this.VolumeScaler;
 
-                // When the buffer volume is zero or ApplyVolume is false, the raw bytes are
+                // When ApplyVolume is false, the raw bytes are
                 // returned unscaled.
-                if (soundBuffer.Volume != 0 && ApplyVolume)
+                if (ApplyVolume)
                 {
                     byte[] dataBytesWVolCalculated = new byte[dataBytes.Length];
                     for (int i = 0; i < dataBytesWVolCalculated.Length; i++)
@@ -1222,11 +1243,10 @@ namespace BeldaRex
 
         public double Volume { get { if (soundBuffer != null) return soundBuffer.Volume; else return 0; } set { if (soundBuffer != null) soundBuffer.Volume = value; } }
         /// <summary>
-        /// The getter truncates the buffer volume to int and reads it as a log level, but the
-        /// setter stores the linear value unchanged, so a value written here is not the value read
-        /// back.
+        /// The getter and the setter both use the linear buffer volume, so a value written here is
+        /// the value read back.
         /// </summary>
-        public double VolumeScaler { get { if (soundBuffer != null) return LogToLinearVol((int)soundBuffer.Volume); return 1; } set { if (soundBuffer != null) soundBuffer.Volume = value; } }
+        public double VolumeScaler { get { if (soundBuffer != null) return soundBuffer.Volume; return 1; } set { if (soundBuffer != null) soundBuffer.Volume = value; } }
 
         static int LinearToLogVol(double fLevel)
         {
