@@ -215,6 +215,7 @@ namespace BeldaRex
                 var waveFormSubFiles = new List<SubFileInformation>();
                 lock (subFilesInformationLocker)
                 {
+                    if (subFilesInformation != null)
                     foreach (var subFile in subFilesInformation)
                     {
                         subFile.UpdateDestinationFolder(this.convertedFile_destinationDir);
@@ -476,6 +477,7 @@ namespace BeldaRex
             byteIndexInFile = 0;
             lock (subFilesInformationLocker)
             {
+                if (subFilesInformation != null)
                 for (int i = 0; i < subFilesInformation.Length; i++)
                 {
                     // Ranges are half-open, [StartByteIndex, EndByteIndex). Returns null both when
@@ -546,13 +548,13 @@ namespace BeldaRex
             {
             //check if this a future wave form and save if is
 
-            if (wf.index > nextRequiredWaveFormSection)
+            lock (pendingWaveFormsLocker)
             {
-                lock (pendingWaveFormsLocker)
+                if (wf.index > nextRequiredWaveFormSection)
                 {
                     pendingWaveFormSections.Add(wf);  
-                }  
-                return;
+                    return;
+                }
             }
 
 
@@ -999,9 +1001,16 @@ namespace BeldaRex
             var info = NextFileToCreateInfo;
 
             CreateWaveFormAsync(info);
-            // If the output is missing or empty, the file stays pending and the else branch
-            // converts it again.
+            // If the output is missing or empty, the file stays pending and conversion stops
+            // until the next request.
             SetFileCreated(info.StartByteIndex);
+
+            var stillPending = NextFileToCreateInfo;
+            if (stillPending != null && stillPending.StartByteIndex == info.StartByteIndex)
+            {
+                IsConverting = false;
+                return;
+            }
 
             tmpDesiredConvertedBytes = SecondsToBytes(DesiredConvertedLength);
 
