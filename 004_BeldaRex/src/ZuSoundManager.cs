@@ -82,6 +82,7 @@ namespace BeldaRex
 		private ZuSoundManager(ZuSoundManager soundManagerToCopy)
 		{
 			projectReference = soundManagerToCopy.projectReference;
+			soundTracks = new List<ZuSoundTrack>(soundManagerToCopy.soundTracks);
 			activeSounds = soundManagerToCopy.CreateSoundListCopyForUndo();
 			
 			//copy the project sounds, but not the converters as
@@ -410,7 +411,7 @@ namespace BeldaRex
 						//fade in
 						draggingFade.FadeOutObject = null;
 						if (draggingFade.FadeInObject == null ||
-							snd.ID == draggingFade.FadeInObject.objectId)
+							snd.ID != draggingFade.FadeInObject.objectId)
 						{
 							draggingFade.FadeInObject = new FadeDragInformation(
 								TimelineTrackType.Audio, snd, soundTrackIndx, FadeDirection.FadeIn);
