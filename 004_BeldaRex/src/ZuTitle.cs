@@ -774,7 +774,7 @@ namespace BeldaRex
 
             CachedGraphics dropShadowimg;
             // The effect is baked into a new image so it can be drawn like any other image.
-            if (tb.DropShadow || tb.OuterGlow)
+            if ((tb.DropShadow || tb.OuterGlow) && textBoxImg != null)
             {
                 var dg = BrataTiaContext.ForImage((int)textBoxImg.RetinaWidth, (int)textBoxImg.RetinaHeight);
                 dg.DV.Effect = tb.GetWindowsEffect();
@@ -1760,7 +1760,7 @@ namespace BeldaRex
 
                 if (!textbox.Editing)
                 {
-                    if (textbox.DropShadow)
+                    if (textbox.DropShadow || textbox.OuterGlow)
                     {
                         iBoxes.TextImage.Effect = textbox.GetWindowsEffect();
                     }
