@@ -437,6 +437,8 @@ namespace BeldaRex
                 this.theTitle = info.title.CreateCopy();
                 if (!FilmAsBackground)
                     this.backgroundInfo = new AutoGenerateInformation(info.BkgInfo);
+                if (!FilmAsBackground)
+                    this.SetBackgroundImage(this.backgroundInfo.CreateImage(Zu3DProject.theProject.CaptureFrameSize, Zu3DProject.theProject.ImageResizeMode));
                 foreach (TitleTextBox tb in this.theTitle.TextBoxes)
                 {
                     tb.UpdateTextLines();
@@ -626,6 +628,7 @@ namespace BeldaRex
 
                     this.StopEditingAllTextBoxes();
                     this.RefreshPreviewWindow();
+                    this.aboutToCreateNewTextbox = false;
                     return;
                 }
                 else if (rsf != TitleTextBox.ResizeState.Move)
