@@ -249,5 +249,34 @@ namespace Tests
             tracks[0].UserHoldFrame(2, 3);
             Assert.Equal("[0,8) [8,13)", Ranges(tracks[0]));
         }
+
+        // ChangeSpeed makes mono fail to load ZuImage, as copying a clip for undo does: it runs in
+        // an application domain of its own.
+        [Fact]
+        public void SpeedChangeOfAStartTrimmedClipKeepsTheTrim()
+        {
+            AppDomain domain = AppDomain.CreateDomain("Speed", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(TrimThenDoubleTheSpeed);
+                Assert.Equal("[3,7)", (string)domain.GetData("ranges"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void TrimThenDoubleTheSpeed()
+        {
+            var p = Project(out var tracks);
+            Place(p, tracks[0], 0, 10);
+            ZuVideoClip clip = tracks[0].ClipFromIndex(0);
+            clip.UpdateTrimming(3, 10);
+
+            clip.ChangeSpeed(2);
+            clip.ResetVisibleFrameList();
+            AppDomain.CurrentDomain.SetData("ranges", Ranges(tracks[0]));
+        }
     }
 }

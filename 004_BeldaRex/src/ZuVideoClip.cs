@@ -633,7 +633,7 @@ namespace BeldaRex
                {
                   AnimationFrame newAnimFrame = AnimationFrame.CreateEmptyFrame(this.projectReference);
                   newAnimFrame.LoadImageFromVideoSource = ProvideImageFromVideoSource;
-                  this.FullFrameList.AddLast(newAnimFrame);
+                  AddFrameLast(newAnimFrame);
                }
 
             }
@@ -1390,6 +1390,10 @@ namespace BeldaRex
 
       internal void Reverse()
       {
+         if (FullFrameList.Count < 2)
+         {
+            return;
+         }
          LinkedListNode<AnimationFrame> stpRev = FullFrameList.First;
          LinkedListNode<AnimationFrame> endRev = FullFrameList.Last;
          // Each pass moves the current first node to just after the original last node. For
@@ -1603,8 +1607,8 @@ namespace BeldaRex
             {
                // The new clip's source window starts where the split lands: frames skipped before
                // the split plus this clip's own start trim. For example, startIndex 10, start trim
-               // 5 and filmFrameIndx 19 give 14.
-               newclip.startTrimmedAmount = (filmFrameIndx - this.startIndex) + this.startTrimmedAmount;
+               // 5 and filmFrameIndx 19 give 15.
+               newclip.startTrimmedAmount = (filmFrameIndx + 1 - this.startIndex) + this.startTrimmedAmount;
                // The trim is also kept in seconds, so a later ChangeSpeed can rebuild the trim in
                // frames without adding up rounding errors.
                newclip.derivedClipStartTrimmedTime = (double)newclip.startTrimmedAmount / newclip.DerivedVideoSourceLockedFrameRate;
@@ -2220,7 +2224,10 @@ namespace BeldaRex
          }
          this.speedAdjust = changeAmount;
          //when you change the speed, you need to adjust the amount that the source is trimmed.
-         this.startTrimmedAmount = (int)Math.Round(((this.derivedClipStartTrimmedTime / changeAmount) * this.DerivedVideoSourceLockedFrameRate));
+         if (this.DerivedFromVideoSource)
+         {
+            this.startTrimmedAmount = (int)Math.Round(((this.derivedClipStartTrimmedTime / changeAmount) * this.DerivedVideoSourceLockedFrameRate));
+         }
          // The source offset is scaled by the same factor. For example, an offset of 10 at speed 2
          // becomes 5.
          this.videoStrtOffset = (int)Math.Round((videoStrtOffset / changeAmount));
