@@ -250,6 +250,17 @@ namespace Tests
             Assert.Equal("[0,8) [8,13)", Ranges(tracks[0]));
         }
 
+        [Fact]
+        public void FramesInsertedInAGapStartAtTheIndex()
+        {
+            var p = Project(out var tracks);
+            Place(p, tracks[0], 0, 5);
+            Place(p, tracks[0], 10, 5);
+
+            tracks[0].InsertNewFrameAtIndex(AnimationFrame.CreateEmptyFrame(p), 2, 7);
+            Assert.Equal("[0,5) [7,9) [10,15)", Ranges(tracks[0]));
+        }
+
         // ChangeSpeed makes mono fail to load ZuImage, as copying a clip for undo does: it runs in
         // an application domain of its own.
         [Fact]

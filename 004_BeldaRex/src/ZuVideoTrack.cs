@@ -564,10 +564,9 @@ namespace BeldaRex {
                 clip = ClipFromIndex(frmIndex-1); }
             if (clip==null || clip.DerivedFromVideoSource) {
                 clip = new ZuVideoClip(this);
-                // The new clip starts one frame before frmIndex, unlike other paths that start at
-                // the index itself.
-                clip.startIndex = frmIndex-1;
-                AddVideoClip(clip); }
+                // The new clip starts at frmIndex, like the other paths. It joins the track only
+                // after the shuffle, so the shuffle moves the clips after it and not the clip itself.
+                clip.startIndex = frmIndex; }
             // The end is read before insertion so following clips are pushed right by exactly the
             // frames added.
             int origEndIndex = clip.EndFrameIndx;
@@ -576,6 +575,8 @@ namespace BeldaRex {
                 addedFrame = clip.AddFrameAtFilmIndex(newFrame.CreateCopy(), frmIndex); }
             clip.ResetVisibleFrameList();
             ShuffleClipsRight(origEndIndex, clip.EndFrameIndx);
+            AddVideoClip(clip);
+            TrackClips.Sort();
             return addedFrame;}
 
         internal void PlaceFramesAtIndex(List<AnimationFrame> newFrames, 
