@@ -63,6 +63,9 @@ namespace BrataTia
                     rtb.Render(dv);
 
                     var drawingGroup = VisualTreeHelper.GetDrawing(dv);
+                    // Reopen the context with the committed content so drawing can continue.
+                    gc = dv.RenderOpen();
+                    gc.DrawDrawing(drawingGroup);
 
                     return new ZuImage(rtb);
                 }
@@ -124,12 +127,16 @@ namespace BrataTia
 
         /// <summary>
         /// Pops whatever entry was pushed last, which is the opacity only if nothing was pushed
-        /// after TurnOnTransparency. The save-state counter is not decremented here.
+        /// after TurnOnTransparency. The save-state counter of the current frame is decremented here.
         /// </summary>
         public void TurnOffTransparency()
         {
             transparencyIsOn = false;
             gc.Pop();
+            if (SavedStates.Count > 0 && SavedStates.Peek() > 0)
+            {
+                SavedStates.Push(SavedStates.Pop() - 1);
+            }
         }
         public bool TransparencyIsOn => transparencyIsOn;
 
@@ -355,7 +362,7 @@ namespace BrataTia
             gradientBrush.GradientStops[1].Offset = 1.4;
 
             gradientBrush.Freeze();
-            gc.DrawRectangle(gradientBrush, null, visibleRect);
+            gc.DrawRectangle(gradientBrush, null, destRect);
         }
 
          public void StrokeCircle(ZuColor col, RectangleF rec)
