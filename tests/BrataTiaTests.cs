@@ -91,6 +91,10 @@ namespace Tests
             ChromaKey.GetHSL(255, 0, 51, out h, out l, out s);
             Near(-12, h);
             Near(1, s);
+
+            // The histogram's conversion also gives degrees: pure green is 120.
+            ChromaKey.GetHSL2(0, 255, 0, out h, out l, out s);
+            Near(120, h);
         }
     }
 }

@@ -167,7 +167,7 @@ namespace BrataTia
             H = Math.Abs(myTemp + (var_G - var_B) / (6 * del_Max + 1e-20f));
             S = del_Max / (var_R + 1e-20f);
             L = var_R;
-            H = H * 60;
+            H = H * 360;
 
         }
 
@@ -267,11 +267,11 @@ namespace BrataTia
                 }
                 if (g == cMax)
                 {
-                    H = 2 * 256 + (b - r) / (cMax - cMin);
+                    H = 2 + (b - r) / (cMax - cMin);
                 }
                 if (b == cMax)
                 {
-                    H = 4 * 256 + (r - g) / (cMax - cMin);
+                    H = 4 + (r - g) / (cMax - cMin);
                 }
             }
             H = H * 60;
