@@ -74,6 +74,11 @@ namespace Tests
             Assert.Equal(new RectangleF(12, 8, 3, 2), r);
             r.Intersect(new RectangleF(30, 30, 5, 5));
             Assert.Equal(0, r.Width);
+
+            // A flat rectangle (a line's bounds) grows like any other.
+            var flat = new RectangleF(5, 5, 10, 0);
+            flat.Inflate(2, 2);
+            Assert.Equal(new RectangleF(3, 3, 14, 4), flat);
         }
 
         [Fact]

@@ -208,16 +208,15 @@ namespace BrataTia {
         }
 
         /// <summary>
-        /// Inflation is done by WPF Rect, which moves each side outward: (10, 10, 4, 4) inflated by
+        /// Inflation moves each side outward, as WPF Rect does: (10, 10, 4, 4) inflated by
         /// 1 and 2 becomes (9, 8, 6, 8).
         /// </summary>
         public void Inflate(double x, double y)
         {
-            var r = (System.Windows.Rect)this;
-            if (!r.IsEmpty)
-                r.Inflate(x, y);
-
-            this = r;
+            this.x -= x;
+            this.y -= y;
+            this.width += 2 * x;
+            this.height += 2 * y;
         }
 
         /// <summary>
