@@ -102,13 +102,13 @@ namespace BrataTia
             _brushFuzziness = fuzziness;
             _brushRadius = radius;
 
-            // Normal mode leaves the colour null here, and CreateBrushImage reads BrushColor.R, so
-            // that path needs a colour.
+            // Every mode other than Rubber starts red here, since CreateBrushImage reads
+            // BrushColor.R and so needs a colour.
             if (mode == BrushMode.Rubber)
             {
                 _brushColor = ZuColor.White;
             }
-            else if (mode == BrushMode.Replacer || mode == BrushMode.Magic)
+            else
             {
                 _brushColor = ZuColor.Red;
             }
