@@ -128,11 +128,11 @@ namespace BrataTia
         public ZuColor GetGrayScale()
         {
             byte tempRedChannel = 0, tempBlueChannel = 0, tempGreenChannel = 0;
-            // Reads baseColor directly, which is still default after deserialization until
-            // BaseColor is read.
-            tempRedChannel = (baseColor.R);
-            tempGreenChannel = (baseColor.G);
-            tempBlueChannel = (baseColor.B);
+            // Reads through BaseColor, which rebuilds baseColor from the bytes after
+            // deserialization.
+            tempRedChannel = (BaseColor.R);
+            tempGreenChannel = (BaseColor.G);
+            tempBlueChannel = (BaseColor.B);
             int gray = (int)(tempRedChannel * 0.30 + tempGreenChannel * 0.59 + tempBlueChannel * 0.11);
             return ZuColor.FromARGB((byte)255, (byte)gray, (byte)gray, (byte)gray);
         }
@@ -140,9 +140,9 @@ namespace BrataTia
         public ZuColor GetInverseColor()
         {
             byte tempRedChannel = 0, tempBlueChannel = 0, tempGreenChannel = 0;
-            tempRedChannel = (baseColor.R);
-            tempGreenChannel = (baseColor.G);
-            tempBlueChannel = (baseColor.B);
+            tempRedChannel = (BaseColor.R);
+            tempGreenChannel = (BaseColor.G);
+            tempBlueChannel = (BaseColor.B);
             int gray = (int)(tempRedChannel * 0.30 + tempGreenChannel * 0.59 + tempBlueChannel * 0.11);
             if (gray < 128) { gray = 0; }
             if (gray >= 128) { gray = 255; }
