@@ -82,6 +82,7 @@ namespace BrataTia
                         {
 
                             bitmapGuide.GoToPoint((int)p.X, (int)p.Y);
+                            bitmapData.GoToPoint((int)p.X, (int)p.Y);
 
                             if (!ZuImageTools.FuzzyPixelCompare(bitmapData.R, bitmapData.G, bitmapData.B, bitmapData.A, bitmapGuide.R, bitmapGuide.G, bitmapGuide.B, bitmapGuide.A, threshold))
                                 if (ZuImageTools.FuzzyPixelCompare(bitmapGuide.R, bitmapGuide.G, bitmapGuide.B, bitmapGuide.A, 0, 0, 0, 255, threshold))
@@ -142,10 +143,12 @@ namespace BrataTia
                 }
                 if(s != new Point(-1, -1))
                 {
-                    // The discarded path is disposed before the recursive call replaces
+                    // The discarded path is disposed once the recursive call has replaced
                     // CompletePath.
-                    CompletePath.Dispose();
+                    var discardedPath = CompletePath;
                     FindOuterBoundary(new Point(s.X - 1, s.Y));
+                    if (!ReferenceEquals(CompletePath, discardedPath))
+                        discardedPath.Dispose();
                 }
             }
             
@@ -186,8 +189,8 @@ namespace BrataTia
         private bool CheckForIsolatedPixel(Point start, ref HashSet<PointF> fillPath, FillType fillType)
         {
             if (PixComp(start.X, start.Y - 1, oldColour, threshold, fillType) == false &&
-                    PixComp(start.X + 1, start.Y, oldColour, threshold, fillType) == false &&
-                    PixComp(start.X, start.Y + 1, oldColour, threshold, fillType) == false &&
+                    (start.X + 1 >= bitmapData.Width || PixComp(start.X + 1, start.Y, oldColour, threshold, fillType) == false) &&
+                    (start.Y + 1 >= bitmapData.Height || PixComp(start.X, start.Y + 1, oldColour, threshold, fillType) == false) &&
                     PixComp(start.X - 1, start.Y, oldColour, threshold, fillType) == false)
             {
                 fillPath.Add(new PointF(start.X, start.Y - 1));
@@ -230,6 +233,7 @@ namespace BrataTia
 
             StartPoint = new Point (x, y);
             CurrentPosition = StartPoint;
+            curDirection = Direction.West;
             fillPath.Add (StartPoint);
 
                        
