@@ -42,15 +42,18 @@ namespace BrataTia
         }
         /// <summary>
         /// idx must lie between 0 and NumberOfFrames - 1. Selecting a frame changes the shared
-        /// Image before it is saved, so the PNG holds the frame selected last. repeatLastFrame is
-        /// always false here.
+        /// Image, so selecting and saving happen under the lock. repeatLastFrame is always false
+        /// here.
         /// </summary>
         public override ZuImage GetFrameAtIndex(int idx, out bool repeatLastFrame)
         {
             repeatLastFrame = false;
-            imageSource.SelectActiveFrame(dimension, idx);
             MemoryStream ms = new MemoryStream();
-            imageSource.Save(ms, ImageFormat.Png);
+            lock (imageSourceLocker)
+            {
+                imageSource.SelectActiveFrame(dimension, idx);
+                imageSource.Save(ms, ImageFormat.Png);
+            }
             ms.Position = 0;
             BitmapImage bitmap = new BitmapImage();
             bitmap.BeginInit();
