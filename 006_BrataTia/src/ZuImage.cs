@@ -27,7 +27,7 @@ namespace BrataTia
             if (_baseimg == null)
                 return true;
             else
-                return _baseimg.Dispatcher.CheckAccess();
+                return _baseimg.Dispatcher == null || _baseimg.Dispatcher.CheckAccess();
         }
 
         private BitmapSource _baseimg;
@@ -435,7 +435,7 @@ namespace BrataTia
             // group, so repeated calls add up.
             if (baseImage is TransformedBitmap)
             {
-                tgroup = (TransformGroup)((TransformedBitmap)baseImage).Transform;
+                tgroup = ((TransformGroup)((TransformedBitmap)baseImage).Transform).Clone();
                 isTransformed = true;
             }
             else
@@ -478,7 +478,7 @@ namespace BrataTia
             }
 
             if (isTransformed)
-                ((TransformedBitmap)baseImage).Transform = tgroup;
+                baseImage = new TransformedBitmap(((TransformedBitmap)baseImage).Source, tgroup);
             else
             {
                 var tmptransbmp = new TransformedBitmap(baseImage, tgroup);
@@ -488,7 +488,7 @@ namespace BrataTia
             }
             // The size is re-read from the transformed bitmap. 90 and 270 degree cases swap width
             // and height.
-            size = new Size((int)baseImage.Width,(int)baseImage.Height);
+            size = new Size(baseImage.PixelWidth, baseImage.PixelHeight);
         }
 
         // http://stackoverflow.com/questions/1349325/how-do-you-rotate-and-mirror-an-image-in-wpf-c
@@ -498,7 +498,7 @@ namespace BrataTia
             if (rotFlip != RotateFlipType.RotateNoneFlipNone)
             {
                 // The working copy is always Pbgra32, and each case replaces baseImage with a new
-                // bitmap. Size is not updated here, unlike in RotateFlipWPF.
+                // bitmap. Size is re-read afterwards, as in RotateFlipWPF.
                 WriteableBitmap img = BitmapFactory.ConvertToPbgra32Format(this.Img);
                 WriteableBitmap tmpImg1 = null, tmpImg2 = null;
 
@@ -539,6 +539,7 @@ namespace BrataTia
                         break;
                 }
 
+                size = new Size(baseImage.PixelWidth, baseImage.PixelHeight);
                 img = null; tmpImg1 = null; tmpImg2 = null;
             }
         }
