@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using System.Threading.Tasks;
 using BrataTia;
 using Xunit;
 
@@ -100,6 +102,16 @@ namespace Tests
             // The histogram's conversion also gives degrees: pure green is 120.
             ChromaKey.GetHSL2(0, 255, 0, out h, out l, out s);
             Near(120, h);
+        }
+
+        [Fact]
+        public async Task AutoDistanceOfAnAllTransparentSampleEnds()
+        {
+            // A sample of fully transparent pixels gives an all-zero distance histogram.
+            var find = typeof(ZuImageTools).GetMethod("FindThresholdFromMinMax", BindingFlags.NonPublic | BindingFlags.Static);
+            var search = Task.Run(() => (int)find.Invoke(null, new object[] { new int[450] }));
+            Assert.Same(search, await Task.WhenAny(search, Task.Delay(5000)));
+            Assert.Equal(0, await search);
         }
     }
 }

@@ -202,8 +202,8 @@ namespace BrataTia
             var imageWidth = SourceImage.PixelWidth;
             var imageHeight = SourceImage.PixelHeight;
 
-            // Assumes 4 bytes per pixel; the copied bytes are then labelled Bgra32 whatever the
-            // source format was.
+            // The source is converted to Bgra32 first, so the copied bytes match the Bgra32 label.
+            SourceImage = new FormatConvertedBitmap(SourceImage, PixelFormats.Bgra32, null, 0);
             var stride = imageWidth * 4; // 4 bytes per pixel
             var pixelData = new byte[stride * imageHeight];
 
@@ -760,7 +760,38 @@ namespace BrataTia
 
         public static ZuImage MedianFilter(ZuImage img, int size)
         {
-            return new ZuImage(new WriteableBitmap(img.Img).Convolute(WriteableBitmapExtensions.KernelEdgeHorix3x3));
+            var width = img.Width;
+            var height = img.Height;
+            var source = new ZuPixelData(img.Clone(), width, height);
+            var result = new ZuPixelData(img.Clone(), width, height);
+            var half = size / 2;
+            for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                var rs = new List<byte>();
+                var gs = new List<byte>();
+                var bs = new List<byte>();
+                for (var dy = -half; dy <= half; dy++)
+                for (var dx = -half; dx <= half; dx++)
+                {
+                    var sx = x + dx;
+                    var sy = y + dy;
+                    if (sx < 0 || sy < 0 || sx >= width || sy >= height) continue;
+                    source.GoToPoint(sx, sy);
+                    rs.Add(source.R);
+                    gs.Add(source.G);
+                    bs.Add(source.B);
+                }
+
+                source.GoToPoint(x, y);
+                result.GoToPoint(x, y);
+                // The bitmap holds premultiplied pixels, so the medians are multiplied by alpha.
+                result.SetPixelBytes(source.A, (byte)(Median(rs.ToArray()) * source.A / 255),
+                    (byte)(Median(gs.ToArray()) * source.A / 255), (byte)(Median(bs.ToArray()) * source.A / 255));
+            }
+
+            source.Dispose();
+            return result.GetResultImage();
         }
 
         private static byte Median(byte[] xs)
@@ -820,9 +851,9 @@ namespace BrataTia
                 // Bins the average brightness into 180 slots; the largest average, 255, maps to
                 // 179.
                 var lumIndx = (int)((pixelData.R + pixelData.G + pixelData.B) / 3 / 256.0 * histogram.Length);
-                // Hue is rounded into 2-degree bins; a hue near 360 rounds to 180, which is one
-                // past the array end.
-                histogram[(int)Math.Round(hue / (360 / histogram.Length))].H++;
+                // Hue is rounded into 2-degree bins; a hue near 360 rounds to 180, which wraps
+                // round to bin 0.
+                histogram[(int)Math.Round(hue / (360 / histogram.Length)) % histogram.Length].H++;
                 histogram[(int)(sat * (histogram.Length - 1))].S++;
                 histogram[lumIndx].L++;
                 pixelData.StepForwardOnePixel();
@@ -1131,7 +1162,7 @@ namespace BrataTia
                         maxmin.Add(new HistMax(lastMax, data[lastMax]));
                     }
                 }
-            } while (lastMax < data.Length - 2);
+            } while (lastMax < data.Length - 2 && cp != maxIndx);
 
             // Both lists are sorted by index through HistMaxMin.CompareTo, so neighbours in maxmin
             // are adjacent in the histogram.
@@ -1229,7 +1260,7 @@ namespace BrataTia
         /// <summary>
         /// Moves from startPoint until the next step would climb and the current bin is at least
         /// MinPeakHeight-sized (1) below the start; equal neighbours counted on the way are
-        /// subtracted at the end, so the result is pulled back toward the start by the plateau
+        /// stepped back at the end, so the result is pulled back toward the start by the plateau
         /// length.
         /// </summary>
         private static int findNextMinima(int[] data, int startPoint, bool goRight, out int plateauLength)
@@ -1254,7 +1285,7 @@ namespace BrataTia
                         plateauLength++;
                     cp++;
                 }
-            cp -= plateauLength;
+            cp = goRight ? cp - plateauLength : cp + plateauLength;
             return cp;
         }
 
