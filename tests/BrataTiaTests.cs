@@ -38,9 +38,9 @@ namespace Tests
             flat.Scale(0, 1);
             Assert.Equal(flat, flat.Invert());
 
-            // Rectangles go through as vectors: the scale applies, the translation does not.
+            // A rectangle's origin moves with the translation; its size takes only the scale.
             var r = m.TransformRect(new RectangleF(1, 2, 3, 4));
-            Assert.Equal(new RectangleF(2, 8, 6, 16), r);
+            Assert.Equal(new RectangleF(5, 13, 6, 16), r);
         }
 
         [Fact]

@@ -135,9 +135,10 @@ namespace BrataTia
             System.Windows.Vector v2 = new System.Windows.Vector(rect.Width, rect.Height);
             System.Windows.Vector[] ptsa = new System.Windows.Vector[2] { v1, v2 };
 
-            // Vector transforms ignore the offset, so translation does not move the rectangle's
-            // origin; scale and rotation change both the origin and the size.
+            // The origin is transformed as a point, so translation moves it; the size is
+            // transformed as a vector and ignores the offset. Scale and rotation change both.
             baseTrans.Transform(ptsa);
+            ptsa[0] = (System.Windows.Vector)baseTrans.Transform((System.Windows.Point)v1);
 
 
             return new RectangleF(ptsa[0].X,
@@ -206,12 +207,20 @@ namespace BrataTia
         #region Equals, GetHashCode, operator ==, operator !=
 
         /// <summary>
-        /// Uses the reference hash while Equals compares values, so two equal matrices can give
-        /// different hashes in hash sets or dictionaries.
+        /// Hashes the same six float elements that Equals compares, so equal matrices give
+        /// equal hashes.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                foreach (float e in Elements)
+                {
+                    hash = hash * 31 + (e == 0f ? 0 : e.GetHashCode());
+                }
+                return hash;
+            }
         }
 
         public override bool Equals(object obj)
