@@ -163,7 +163,7 @@ namespace BrataTia {
 
         public unsafe void CopyPixelBlock(int x, int y, int numPixels, ZuPixelData srcData) {
 
-            for (int j = curOffset; j < (curOffset + numPixels); j++)
+            for (int j = (w * y) + x; j < ((w * y) + x + numPixels); j++)
                 for (int i = 0; i < numPixels; i++)
                    bufPtr[j + i * w] = srcData[j + i * w];
         }
