@@ -171,7 +171,9 @@ namespace BrataTia
 
         public ZuRotatableRect Copy()
         {
-            return new ZuRotatableRect(p0, p1, p2, p3);
+            ZuRotatableRect ret = new ZuRotatableRect(p0, p1, p2, p3);
+            ret.otherPoint = otherPoint;
+            return ret;
         }
 
     }
