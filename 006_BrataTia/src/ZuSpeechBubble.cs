@@ -108,7 +108,7 @@ namespace BrataTia {
             return ID == ((ZuSpeechBubble)obj).ID;
         }
 
-        public override int GetHashCode() => base.GetHashCode();
+        public override int GetHashCode() => id.GetHashCode();
 
         public ZuSpeechBubble(Point ellipseLocation, Size ellipseSize) {
             BaseEllipseLocation = ellipseLocation;
@@ -358,9 +358,8 @@ namespace BrataTia {
 
             if (!working) {
 
-                // The cache is only built if absent here; a stale image for another ellipse or
-                // scale is reused as it is.
-                if (cachedImage == null)
+                // The cache is rebuilt if absent or built for another ellipse or scale.
+                if (cachedImage == null || cachedScale != lineWidthScaler || cachedTargetEllipse != targetEllipse)
                     GetCachedImage(targetEllipse, lineWidthScaler);
 
                 double x = targetEllipse.X - (targetEllipse.Width / (float)BaseEllipseSize.Width * (BaseEllipseLocation.X - path.X)) - LineWidth * lineWidthScaler;
