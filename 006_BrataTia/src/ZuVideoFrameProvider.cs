@@ -480,7 +480,13 @@ namespace BrataTia
 
                  if (File.Exists(tempPath))
                  {
-                     File.Move(tempPath, previewPath);
+                     if (File.Exists(previewPath))
+                     {
+                         previewAssetPath = tempPath;
+                         setupPreviewReader();
+                     }
+                     else
+                         File.Move(tempPath, previewPath);
                  }
                  else
                  {
@@ -489,9 +495,11 @@ namespace BrataTia
                  }
                  if (finishedAction != null)
                      finishedAction();
-                 runningWrappers.Remove(ffmpeg);
+                 lock (runningWrappers)
+                     runningWrappers.Remove(ffmpeg);
              };
-            runningWrappers.Add(ffmpeg);
+            lock (runningWrappers)
+                runningWrappers.Add(ffmpeg);
             ffmpeg.ConvertToX264(oldPath, 960, tempPath);
             
             ffmpeg.OnProgressChanged += (s, e) =>
@@ -529,6 +537,7 @@ namespace BrataTia
                 // hitting a disposed reader. The new reader has a 0 by 0 output size, not
                 // productionOutSize.
                 lock (lockerProductionReader)
+                if (File.Exists(convertedFullVideoFilePath))
                 {
                     fullAssetPath = convertedFullVideoFilePath;
                     videoFilename = Path.GetFileName(convertedFullVideoFilePath);
@@ -537,9 +546,11 @@ namespace BrataTia
                     productionReader = new ActualReader(fullAssetPath, 0, 0);
                     fullVideoConverted = true;
                 }
-                runningWrappers.Remove(ffmpeg);
+                lock (runningWrappers)
+                    runningWrappers.Remove(ffmpeg);
             };
-            runningWrappers.Add(ffmpeg);
+            lock (runningWrappers)
+                runningWrappers.Add(ffmpeg);
             ffmpeg.ConvertToX264(oldPath, convertedFullVideoFilePath);
             ffmpeg.OnProgressChanged += (s, e) =>
                   {
@@ -557,9 +568,11 @@ namespace BrataTia
         }
         public override void CancelConversion()
         {
-            // Completion handlers remove wrappers from this list, so this loop can fail if a
-            // conversion finishes while it runs.
-            foreach (var wrapper in runningWrappers)
+            // Completion handlers remove wrappers from this list, so the loop runs over a copy.
+            ZuVCWrapper.ZuVCWrapper[] wrappers;
+            lock (runningWrappers)
+                wrappers = runningWrappers.ToArray();
+            foreach (var wrapper in wrappers)
             {
                 wrapper.Cancel();
             }
