@@ -1403,7 +1403,7 @@ namespace BeldaRex
                 ZuImage drawingImg = this.CachedDrawingFullImage;
                 if (drawingImg != null)
                 {
-                    gC.DrawImage((CachedGraphics)drawingImg, new RectangleF(0,0,(int)gC.VisibleRect.Width, (int)(int)gC.VisibleRect.Height), true);
+                    gC.DrawImage((CachedGraphics)drawingImg, new RectangleF(0,0,(int)gC.VisibleRect.Width, (int)gC.VisibleRect.Height), true);
                     drawingImg.Dispose();
                 }
                 lock (cachedCapPreviewImageLocker)

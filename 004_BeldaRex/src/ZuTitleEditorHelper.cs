@@ -1058,7 +1058,6 @@ namespace BeldaRex
                             clip.AssociatedTitleID = theTitle.ID;
 
                             // when undone, the clip object on the currentplaybackframe (in the player window) isn't affected and doesn't get the new background image
-                            // - issue 15363
                             if (Zu3DProject.theProject.CurrentPlaybackFrames != null && Zu3DProject.theProject.CurrentPlaybackFrames.Length > 0 && Zu3DProject.theProject.CurrentPlaybackFrames[0] != null)
                             {
                                 Zu3DProject.theProject.CurrentPlaybackFrames[0].RefreshAutoGenerateFrame();
