@@ -131,20 +131,12 @@ namespace BrataTia
 
         public RectangleF TransformRect(RectangleF rect)
         {
-            System.Windows.Vector v1 = new System.Windows.Vector(rect.X, rect.Y);
-            System.Windows.Vector v2 = new System.Windows.Vector(rect.Width, rect.Height);
-            System.Windows.Vector[] ptsa = new System.Windows.Vector[2] { v1, v2 };
-
             // The origin is transformed as a point, so translation moves it; the size is
             // transformed as a vector and ignores the offset. Scale and rotation change both.
-            baseTrans.Transform(ptsa);
-            ptsa[0] = (System.Windows.Vector)baseTrans.Transform((System.Windows.Point)v1);
+            System.Windows.Point origin = baseTrans.Transform(new System.Windows.Point(rect.X, rect.Y));
+            System.Windows.Vector size = baseTrans.Transform(new System.Windows.Vector(rect.Width, rect.Height));
 
-
-            return new RectangleF(ptsa[0].X,
-                                  ptsa[0].Y,
-                                  ptsa[1].X,
-                                  ptsa[1].Y);
+            return new RectangleF(origin.X, origin.Y, size.X, size.Y);
         }
 
         /// <summary>
