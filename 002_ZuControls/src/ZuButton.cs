@@ -74,9 +74,10 @@ namespace ZuControls {
     /// </summary>
     protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo) {
       base.OnRenderSizeChanged(sizeInfo);
-      ((RectangleGeometry)this.Template.FindName("clipRect",this)).Rect=new Rect(5,5,Math.Max(0,sizeInfo.NewSize.Width-10),Math.Max(0,sizeInfo.NewSize.Height-10));
-      ((RectangleGeometry)this.Template.FindName("clipRect2",this)).Rect=new Rect(5,5,Math.Max(0,sizeInfo.NewSize.Width-10),Math.Max(0,sizeInfo.NewSize.Height-10));
-      ((RectangleGeometry)this.Template.FindName("clipRect3",this)).Rect=new Rect(5,5,Math.Max(0,sizeInfo.NewSize.Width-10),Math.Max(0,sizeInfo.NewSize.Height-10));
+      Rect clip=new Rect(5,5,Math.Max(0,sizeInfo.NewSize.Width-10),Math.Max(0,sizeInfo.NewSize.Height-10));
+      ((RectangleGeometry)this.Template.FindName("clipRect",this)).Rect=clip;
+      ((RectangleGeometry)this.Template.FindName("clipRect2",this)).Rect=clip;
+      ((RectangleGeometry)this.Template.FindName("clipRect3",this)).Rect=clip;
     }
 
     /// <summary>
