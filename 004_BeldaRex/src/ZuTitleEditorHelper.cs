@@ -436,9 +436,10 @@ namespace BeldaRex
 
                 this.theTitle = info.title.CreateCopy();
                 if (!FilmAsBackground)
+                {
                     this.backgroundInfo = new AutoGenerateInformation(info.BkgInfo);
-                if (!FilmAsBackground)
                     this.SetBackgroundImage(this.backgroundInfo.CreateImage(Zu3DProject.theProject.CaptureFrameSize, Zu3DProject.theProject.ImageResizeMode));
+                }
                 foreach (TitleTextBox tb in this.theTitle.TextBoxes)
                 {
                     tb.UpdateTextLines();
