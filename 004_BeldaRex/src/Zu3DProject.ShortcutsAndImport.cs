@@ -656,11 +656,7 @@ namespace BeldaRex
             // A converted file always gets an .mp4 extension, so the name is made unique again
             // after the change.
             if (convert)
-            {
-                destPath = Path.ChangeExtension(destPath, ".mp4");
-                if (File.Exists(destPath))
-                    destPath = Utilities.GetUnqiueFilename(destPath);
-            }
+                destPath = Utilities.GetUnqiueFilename(Path.ChangeExtension(destPath, ".mp4"));
 
             // Progress is forwarded, and cancelling the task also stops the wrapper on the next
             // progress report.
