@@ -729,9 +729,9 @@ namespace BeldaRex
 
         /// <summary>
         /// Marks a sub-file created only if its file now exists with non-zero length. Otherwise it
-        /// stays pending and NextFileToCreateInfo will choose it again.
+        /// stays pending and NextFileToCreateInfo will choose it again. Returns whether it was marked.
         /// </summary>
-        private void SetFileCreated(int startByteIndex)
+        private bool SetFileCreated(int startByteIndex)
         {
             lock (subFilesInformationLocker)
             {
@@ -743,11 +743,12 @@ namespace BeldaRex
                         if (info.Exists && info.Length > 0)
                         {
                             subFilesInformation[i].FileCreated = true;
-                            break;
+                            return true;
                         }
                     }
                 }
             }
+            return false;
         }
 
         #endregion
@@ -1003,10 +1004,7 @@ namespace BeldaRex
             CreateWaveFormAsync(info);
             // If the output is missing or empty, the file stays pending and conversion stops
             // until the next request.
-            SetFileCreated(info.StartByteIndex);
-
-            var stillPending = NextFileToCreateInfo;
-            if (stillPending != null && stillPending.StartByteIndex == info.StartByteIndex)
+            if (!SetFileCreated(info.StartByteIndex))
             {
                 IsConverting = false;
                 return;
