@@ -88,7 +88,13 @@ namespace Tests
 
             ErrorLog.SendEmail("the subject", "the message", true);
 
-            Assert.NotNull(WaitFor(() => File.ReadAllText(log).Contains("Info          : Error sending error log") ? "" : null));
+            // Read with no sharing, so the entry counts only once the log's writer has closed it;
+            // the next test writes the log afresh.
+            Assert.NotNull(WaitFor(() =>
+            {
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.None)))
+                    return reader.ReadToEnd().Contains("Info          : Error sending error log") ? "" : null;
+            }));
         }
 
         [Fact]
