@@ -55,15 +55,20 @@ namespace Tests
             return output.Trim();
         }
 
-        // A sound of the project's sounds, imported as the Sound tab's Import does it, once converted.
+        // A sound of the project's sounds, imported as the Sound tab's Import does it, once converted
+        // and its waveform made (else the waveform's work outlives the project and logs errors
+        // into the log file the next test class writes).
         ZuSound ImportedSound()
         {
             Run("sox", "-n -r 22050 -c 1 " + F("tone.wav") + " synth 1 sine 300");
             var converter = new ZuSoundConverter(F("tone.wav"), proj.SoundsPath);
             var converted = new ManualResetEventSlim();
+            var waveform = new ManualResetEventSlim();
             converter.ConvertSoundCompleted += (s, e) => converted.Set();
+            converter.CreateWaveFormComplete += (s, e) => waveform.Set();
             ZuSound sound = proj.AddNewProjectSound(converter, proj.MaximumRequiredSoundClipLength);
             Assert.True(converted.Wait(30000));
+            Assert.True(waveform.Wait(30000));
             return sound;
         }
 
