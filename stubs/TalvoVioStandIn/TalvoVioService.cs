@@ -23,6 +23,8 @@ namespace TalvoVioStandIn
         static readonly XNamespace T = Ns;
 
         readonly HttpListener listener = new HttpListener();
+        // Held while a call is answered, so Stop lets the answer in hand go out first.
+        readonly object answering = new object();
         public readonly string Folder;
 
         public TalvoVioService(int port, string folder)
@@ -52,7 +54,8 @@ namespace TalvoVioStandIn
 
         public void Stop()
         {
-            listener.Close();
+            lock (answering)
+                listener.Close();
         }
 
         void Serve()
@@ -68,23 +71,29 @@ namespace TalvoVioStandIn
                 {
                     return;
                 }
-                XElement reply;
-                try
-                {
-                    string method = context.Request.Headers["SOAPAction"].Trim('"').Substring(Ns.Length + 1);
-                    XElement call = XDocument.Load(context.Request.InputStream).Root.Element(Soap + "Body").Element(T + method);
-                    reply = new XElement(T + (method + "Response"), Answer(method, call));
-                }
-                catch (Exception e)
-                {
-                    context.Response.StatusCode = 500;
-                    reply = new XElement(Soap + "Fault", new XElement("faultcode", "soap:Server"), new XElement("faultstring", e.Message));
-                }
-                context.Response.ContentType = "text/xml; charset=utf-8";
-                new XDocument(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap),
-                    new XElement(Soap + "Body", reply))).Save(context.Response.OutputStream);
-                context.Response.Close();
+                lock (answering)
+                    Reply(context);
             }
+        }
+
+        void Reply(HttpListenerContext context)
+        {
+            XElement reply;
+            try
+            {
+                string method = context.Request.Headers["SOAPAction"].Trim('"').Substring(Ns.Length + 1);
+                XElement call = XDocument.Load(context.Request.InputStream).Root.Element(Soap + "Body").Element(T + method);
+                reply = new XElement(T + (method + "Response"), Answer(method, call));
+            }
+            catch (Exception e)
+            {
+                context.Response.StatusCode = 500;
+                reply = new XElement(Soap + "Fault", new XElement("faultcode", "soap:Server"), new XElement("faultstring", e.Message));
+            }
+            context.Response.ContentType = "text/xml; charset=utf-8";
+            new XDocument(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap),
+                new XElement(Soap + "Body", reply))).Save(context.Response.OutputStream);
+            context.Response.Close();
         }
 
         // The Result element and one element per out parameter of the method's response.
