@@ -204,7 +204,7 @@ namespace Tests
             try
             {
                 domain.DoCallBack(PasteTwiceThenUndoAndRedo);
-                Assert.Equal(new[] { "True [0,5) [10,15)", "True [0,5) [10,15) [20,25)", "True True [0,5)" }, (string[])domain.GetData("steps"));
+                Assert.Equal(new[] { "True [0,5) [10,15)", "True [0,5) [10,15) [20,25)", "True True [0,5)", "False" }, (string[])domain.GetData("steps"));
             }
             finally
             {
@@ -225,6 +225,8 @@ namespace Tests
             steps.Add(p.Undo() + " " + Ranges(tracks[0]));
             steps.Add(p.Redo() + " " + Ranges(tracks[0]));
             steps.Add(p.Undo() + " " + p.Undo() + " " + Ranges(tracks[0]));
+            // No track has a step left to undo.
+            steps.Add(tracks.UndoFramesList().ToString());
             AppDomain.CurrentDomain.SetData("steps", steps.ToArray());
         }
 
@@ -248,6 +250,17 @@ namespace Tests
 
             tracks[0].UserHoldFrame(2, 3);
             Assert.Equal("[0,8) [8,13)", Ranges(tracks[0]));
+        }
+
+        [Fact]
+        public void KeyFrameRemovalAndCropWithNoClipUnderThePlayCursorChangeNothing()
+        {
+            var p = Project(out var tracks);
+            Place(p, tracks[0], 5, 5);
+
+            p.RemoveKeyFrame();
+            p.SetActiveClipCrops(new BrataTia.RectangleF(1, 2, 3, 4));
+            Assert.Equal(new BrataTia.RectangleF(), tracks[0].ClipFromIndex(5).CropRectangle);
         }
 
         [Fact]

@@ -451,7 +451,7 @@ namespace BeldaRex
 
         private bool UndoVideoTracksChanges()
         {
-            bool undoSuccessful = true;
+            bool undoSuccessful = false;
             foreach (ZuVideoTrack theTrack in this)
             {
                 if (!theTrack.Deleted)
