@@ -585,10 +585,9 @@ namespace BeldaRex
 
         public void UserConvertCurrentDervivedClipToFrames()
         {
-            // This assumes an active clip exists; chroma keys are refreshed whether or not the
-            // clip is converted.
+            // Chroma keys are refreshed whether or not a clip is converted.
             var clip = GetActiveVideoClip();
-            if (clip.DerivedFromVideoSource)
+            if (clip != null && clip.DerivedFromVideoSource)
                 ConvertDervivedClipToFrames(clip);
             ChromaKeysChanged();
         }

@@ -499,7 +499,8 @@ namespace BeldaRex
 		public void RemoveKeyFrame()
 		{
 			ZuVideoClip clip = GetActiveVideoClip();
-			// Unlike SetKeyFrame there is no null check; this requires an active clip.
+			if (clip == null)
+				return;
 			clip.RemoveKeyFrame(currentNodeIndx - clip.startIndex);
 			RefreshFilmView();
 			RefreshTimeLine();
@@ -508,6 +509,8 @@ namespace BeldaRex
 		public void SetActiveClipCrops(RectangleF rect)
 		{
 			var clip = GetActiveVideoClip();
+			if (clip == null)
+				return;
 			clip.CropRectangle = rect;
 
 
@@ -984,7 +987,7 @@ namespace BeldaRex
 				{
 					bottom = (int)TopOfSoundTrack(0);
 				}
-				g.DrawLine(ZuColor.Red, 4, new PointF(-TimelineRowHeaderWidth, bottom), new PointF(imgDragTrack.Width, bottom));
+				g.DrawLine(ZuColor.Red, 4, new PointF(-TimelineRowHeaderWidth, bottom), new PointF(imgDragTrack?.Width ?? 0, bottom));
 			}
 
 			if (curTimeLineAction == TimelineUserAction.DraggingAudioTrack)
@@ -1009,7 +1012,7 @@ namespace BeldaRex
 				{
 					bottom = (int)TopOfSoundTrack(0);
 				}
-				g.DrawLine(ZuColor.Red, 4, new PointF(-TimelineRowHeaderWidth, bottom), new PointF(imgDragTrack.Width, bottom));
+				g.DrawLine(ZuColor.Red, 4, new PointF(-TimelineRowHeaderWidth, bottom), new PointF(imgDragTrack?.Width ?? 0, bottom));
 			}
 		}
 
