@@ -281,6 +281,7 @@ namespace BeldaRex
 			SaveStateForUndo(UndoActionType.VideoTracks, LocalizeTools.GetString("urMoveVideoTrack"));
 			VideoTracks.MoveVideoTrack(startindx, endIndx, below);
 			UpdateAnimationLength();
+			StoreSafeVideoTrackInfo();
 			ActiveVideoTrackID = _activeVideoTrackID;
 		}
 
