@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using BeldaRex;
 using NAudio.Wave;
@@ -124,6 +125,25 @@ namespace Tests
                 Assert.Equal(new WaveFormat(44100, 16, 2), reader.WaveFormat);
                 Assert.Equal(44100, reader.SampleCount);
             }
+        }
+
+        [Fact]
+        public void FourHourSoundIsLaidOutInSubFilesThatRunToItsEnd()
+        {
+            // Made without the import's background copy of the source (which would outlive the test).
+            var converter = new ZuSoundConverter();
+            converter.UpdateProjectSoundFolderPath(proj.SoundsPath);
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(ZuSoundConverter).GetProperty("urlPath", Private).SetValue(converter, F("film.wav"));
+            typeof(ZuSoundConverter).GetMethod("SetupSubFileInformation", Private).Invoke(converter, new object[] { 4 * 3600.0 });
+
+            long end = 0;
+            foreach (object subFile in (Array)typeof(ZuSoundConverter).GetField("subFilesInformation", Private).GetValue(converter))
+            {
+                Assert.Equal(end, Convert.ToInt64(subFile.GetType().GetProperty("StartByteIndex").GetValue(subFile)));
+                end = Convert.ToInt64(subFile.GetType().GetProperty("EndByteIndex").GetValue(subFile));
+            }
+            Assert.Equal(4 * 3600 * 176400L, end);
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace BeldaRex
         private WaveFormat waveFormat;
         [JsonProperty]
         private double _desiredConvertedLength = 0;
-        private int tmpDesiredConvertedBytes = 0;
+        private long tmpDesiredConvertedBytes = 0;
 
         private bool _currentlyConvertingFile = false;
         private bool _hasConvertedFile = false;
@@ -442,11 +442,11 @@ namespace BeldaRex
         /// file. It stops at the first one not yet created, so a later created file after a gap is
         /// not counted. It returns 0 when none exist.
         /// </summary>
-        private int CurrentlyConvertedUpToBytes
+        private long CurrentlyConvertedUpToBytes
         {
             get 
             {
-                int i = 0;
+                long i = 0;
                 lock (subFilesInformationLocker)
                 {
                     for (int j = 0; j < subFilesInformation.Length; j++)
@@ -488,7 +488,7 @@ namespace BeldaRex
                         if (subFilesInformation[i].FileCreated)
                         {
                             fname = subFilesInformation[i].FullPathAndFilename;
-                            byteIndexInFile = byteIndex - subFilesInformation[i].StartByteIndex;
+                            byteIndexInFile = (int)(byteIndex - subFilesInformation[i].StartByteIndex);
                             break;
                         }
                         else
@@ -731,7 +731,7 @@ namespace BeldaRex
         /// Marks a sub-file created only if its file now exists with non-zero length. Otherwise it
         /// stays pending and NextFileToCreateInfo will choose it again. Returns whether it was marked.
         /// </summary>
-        private bool SetFileCreated(int startByteIndex)
+        private bool SetFileCreated(long startByteIndex)
         {
             lock (subFilesInformationLocker)
             {
@@ -816,11 +816,10 @@ namespace BeldaRex
             }
         }
 
-        private int SecondsToBytes(double seconds)
+        private long SecondsToBytes(double seconds)
         {
-            // 4 bytes per frame × 44100 frames per second = 176,400 bytes per second. The cast to
-            // int overflows once seconds go past about 12,173 (about 3.4 h).
-            return (int)(seconds * CHANNELS * BYTES_PER_SAMPLE * SAMPLES_PER_SECOND);
+            // 4 bytes per frame × 44100 frames per second = 176,400 bytes per second.
+            return (long)(seconds * CHANNELS * BYTES_PER_SAMPLE * SAMPLES_PER_SECOND);
         }
 
         private SubFileInformation[] CreateSubFileInformationCopy()
@@ -866,9 +865,8 @@ namespace BeldaRex
                 string fname = String.Format("{0}_{2}{1}.wav", s.Substring(0, l), i.ToString(), DateTime.Now.Ticks);
 
                 fname = Path.Combine(convertedFile_destinationDir, fname);
-                // Byte offsets are int, so startByte overflows from the 6th sub-file (i=5 gives
-                // 1,802,240,000, and i=6 goes past int.MaxValue).
-                int startByte = i * SUB_LENGTH_BYTES;
+                // Byte offsets are long: from the 7th sub-file on they pass int.MaxValue.
+                long startByte = (long)i * SUB_LENGTH_BYTES;
                 int duration = 0;
                 if (i < numberOfFiles - 1)
                     duration = SUB_LENGTH_BYTES;
@@ -876,7 +874,7 @@ namespace BeldaRex
                 {
                     var totalBytes = SecondsToBytes(totalDuration);
                     if (totalBytes < startByte + SUB_LENGTH_BYTES)
-                        duration = totalBytes - startByte;
+                        duration = (int)(totalBytes - startByte);
                 }
 
                 var subFile = new SubFileInformation(convertedFile_destinationDir, fname, startByte, duration, i);
@@ -1310,13 +1308,13 @@ namespace BeldaRex
                 get { return Path.Combine(convertedFile_destinationDir, Path.GetFileName(filename)); }
             }
 
-            public int StartByteIndex
+            public long StartByteIndex
             {
                 get { return startByteIndex; }
                 private set { startByteIndex = value; }
             }
             [JsonProperty]
-            private int startByteIndex;
+            private long startByteIndex;
 
             public int BtyeCount
             {
@@ -1339,7 +1337,7 @@ namespace BeldaRex
 
             }
 
-            public SubFileInformation(string folderPath, string filename, int strtByte, int durationBytes, int fileIndex)
+            public SubFileInformation(string folderPath, string filename, long strtByte, int durationBytes, int fileIndex)
             {
                 convertedFile_destinationDir = folderPath;
                 this.Filename = filename;
@@ -1367,7 +1365,7 @@ namespace BeldaRex
             /// <summary>
             /// Exclusive end: one past the last byte this sub-file covers.
             /// </summary>
-            public int EndByteIndex
+            public long EndByteIndex
             {
                 get { return startByteIndex + btyeCount; }
             }
