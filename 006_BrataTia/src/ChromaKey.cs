@@ -89,8 +89,7 @@ namespace BrataTia
         public ChromaKey() { }
 
         /// <summary>
-        /// Copies every field, including the ID, so the copy counts as the same key; the
-        /// HSL-distance flag is not copied and stays false.
+        /// Copies every field, including the ID, so the copy counts as the same key.
         /// </summary>
         public ChromaKey(ChromaKey keyToCopy)
         {
@@ -105,6 +104,7 @@ namespace BrataTia
             this.kG = keyToCopy.kG;
             this.kR = keyToCopy.kR;
             this.id = keyToCopy.id;
+            this.useHSLtoDistoryCube = keyToCopy.useHSLtoDistoryCube;
 
         }
 
