@@ -76,27 +76,29 @@ namespace BrataTia
             newWidth = this.baseImageSize.Width;
             offsetX = 0; offsetY = 0;
 
-            // The image is too wide, so the width is padded. At height 100, ratio 2 gives width
-            // 50, and the offset is half the difference.
-            if (this.AspectRatio > desiredAspectRatio) // Shrink Height
+            // The image is too wide, so the height is padded. At width 200, ratio 1 gives height
+            // 200, and the offset is half the difference.
+            if (this.AspectRatio > desiredAspectRatio) // Pad Height
             {
-                newWidth = this.baseImageSize.Height / desiredAspectRatio;
-                offsetX = (newWidth - this.baseImageSize.Width) / 2;
-            }
-            else if (this.AspectRatio < desiredAspectRatio) // Shrink Width
-            {
-                // Width is multiplied by the desired ratio, where the branch above divides by it.
-                // This is the same formula form the pad width uses.
-                newHeight = this.baseImageSize.Width * desiredAspectRatio;
+                newHeight = this.baseImageSize.Width / desiredAspectRatio;
                 offsetY = (newHeight - this.baseImageSize.Height) / 2;
+            }
+            else if (this.AspectRatio < desiredAspectRatio) // Pad Width
+            {
+                // The image is too tall, so the width is padded: the height times the ratio.
+                newWidth = this.baseImageSize.Height * desiredAspectRatio;
+                offsetX = (newWidth - this.baseImageSize.Width) / 2;
             }
 
             // The old image is drawn centred on a larger canvas, then disposed and replaced.
             // baseImageSize is not updated.
             BrataTiaContext zuG = BrataTiaContext.ForImage((int)newWidth, (int)newHeight);            
-            zuG.DrawImage(theImage, new RectangleF(offsetX, offsetY, baseImageSize.Width,baseImageSize.Height), true);
-            theImage.Dispose();
-            theImage = zuG.UnderLyingImage;
+            lock (ImageLocker)
+            {
+                zuG.DrawImage(theImage, new RectangleF(offsetX, offsetY, baseImageSize.Width,baseImageSize.Height), true);
+                theImage.Dispose();
+                theImage = zuG.UnderLyingImage;
+            }
         }
 
         public bool ValidImage { get { lock(ImageLocker) return ((theImage != null && theImage.isValid));  } }
@@ -284,13 +286,14 @@ namespace BrataTia
 
                         // The copy blend takes the rectangle's pixels as they are, alpha included,
                         // rather than blending them.
-                        imageEditorCopy.DrawImage(theImage, new RectangleF(0, 0, boundsNew.Width, boundsNew.Height), boundsNew, WriteableBitmapExtensions.BlendMode.Copy);
+                        // A trimmed part keeps its place in the selection's box, where the mask is.
+                        imageEditorCopy.DrawImage(theImage, new RectangleF(boundsNew.X - (float)Math.Floor(bounds.X), boundsNew.Y - (float)Math.Floor(bounds.Y), boundsNew.Width, boundsNew.Height), boundsNew, WriteableBitmapExtensions.BlendMode.Copy);
 
                         // The clip limits the final image to the selection shape, so pixels
                         // outside it stay transparent.
                         contextCopy.SetClip(pathRelativeToBounds);
 
-                        contextCopy.DrawImage(imageEditorCopy.UnderLyingImage, new RectangleF(0, 0, boundsNew.Width, boundsNew.Height), true);
+                        contextCopy.DrawImage(imageEditorCopy.UnderLyingImage, contextCopy.VisibleRect, true);
 
                         copycutimg = contextCopy.UnderLyingImage;
                         imageEditorCopy.Dispose();
